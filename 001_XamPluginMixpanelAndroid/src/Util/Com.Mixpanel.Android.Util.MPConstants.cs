@@ -1,0 +1,8 @@
+using Android.Runtime;
+
+namespace Xam.Plugin.Mixpanel.Android.Util {
+	// Metadata.xml XPath class reference: path="/api/package[@name='com.mixpanel.android.util']/class[@name='MPConstants']"
+	partial class MPConstants {
+
+	}
+}
