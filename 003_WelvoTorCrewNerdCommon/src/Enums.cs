@@ -6,6 +6,10 @@ namespace WelvoTor.CrewNerd.Common
 		Kayak,
 		Canoe,
 		DragonBoat,
+		NotSet,
+		Indoor,
+		ErgIndoor,
+		Android,
 	}
 
 	public enum DurationType

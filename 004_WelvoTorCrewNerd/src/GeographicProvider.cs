@@ -68,7 +68,7 @@ namespace WelvoTor.CrewNerd
             if (nextSegment == null && !createdSegment)
             {
                 createdSegment = true;
-                nextSegment = new Segment(Common.DurationType.None, 0)
+                nextSegment = new Segment(Common.DurationType.JustGo, 0)
                 {
                     GeoHelper = new(startPoints, finishPoints)
                 };

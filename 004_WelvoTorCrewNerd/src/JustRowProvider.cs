@@ -23,7 +23,7 @@ namespace WelvoTor.CrewNerd
             {
                 // Read from global settings on every access, so the name follows changes to the
                 // activity type.
-                if (Model.Instance.Settings.ActivityType == Common.ActivityType.Rowing)
+                if (Model.Instance.Settings.ActivityType == Common.ActivityType.Row)
                 {
                     return "Just Row";
                 }
@@ -59,7 +59,7 @@ namespace WelvoTor.CrewNerd
         {
             if (nextSegment == null)
             {
-                nextSegment = new Segment(Common.DurationType.None, 0);
+                nextSegment = new Segment(Common.DurationType.JustGo, 0);
             }
             return nextSegment;
         }

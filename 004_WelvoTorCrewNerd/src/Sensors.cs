@@ -470,7 +470,7 @@ namespace WelvoTor.CrewNerd
                     bCoef[3] = -0.9196317769695463;
                     strokeThreshold = 0.025;
                     break;
-                case ActivityType.Outdoor:
+                case ActivityType.Row:
                 case ActivityType.Android:
                     // With 50hz 2nd order
                     aCoef[0] = 0.001587714895262425;
@@ -645,7 +645,7 @@ namespace WelvoTor.CrewNerd
                 }
                 // The default window is 2 strokes for Outdoor with phone strokes, and 1 otherwise.
                 // Any positive value that is set overrides this default.
-                return (Model.Instance.Settings.ActivityType == ActivityType.Outdoor) ? (LastStrokeFromVaaka ? 1 : 2) : 1;
+                return (Model.Instance.Settings.ActivityType == ActivityType.Row) ? (LastStrokeFromVaaka ? 1 : 2) : 1;
             }
             set { averageOverStrokes = value; }
         }

@@ -7,6 +7,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.App;
+using WelvoTor.CrewNerd;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -9,6 +9,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.App;
+using WelvoTor.CrewNerd;
 
 namespace HtmlHelp
 {

@@ -6,6 +6,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.App;
+using WelvoTor.CrewNerd;
 using System.Collections.Generic;
 using Xamarin.Essentials;
 

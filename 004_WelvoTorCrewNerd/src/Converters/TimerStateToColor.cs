@@ -11,8 +11,8 @@ namespace WelvoTor.CrewNerd.Converters
 		{
 			TimerState state = (TimerState)value;
 
-			// Every state other than Stopped and Warning maps to Green.
-			return state == TimerState.Stopped ? "Red" : (state == TimerState.Warning ? "DarkOrange" : "Green");
+			// Every state other than Stopped and Paused maps to Green.
+			return state == TimerState.Stopped ? "Red" : (state == TimerState.Paused ? "DarkOrange" : "Green");
 		}
 
 		public object Convert(object value, Type targetType, object parameter, string language)

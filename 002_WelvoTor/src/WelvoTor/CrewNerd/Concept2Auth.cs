@@ -5,7 +5,6 @@ using Android.Runtime;
 using Android.Views;
 using AndroidX.AppCompat.App;
 using Android.OS;
-using WelvoTor.CrewNerd.Model;
 using Xamarin.Auth;
 using System.Collections.Generic;
 using System.Linq;

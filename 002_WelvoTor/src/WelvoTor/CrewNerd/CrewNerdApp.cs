@@ -4,7 +4,6 @@ using Android.OS;
 using System.Security;
 using Android.App;
 using Xamarin.Essentials;
-using zxingAnd = ZXing.Mobile;
 
 namespace WelvoTor.CrewNerd
 {

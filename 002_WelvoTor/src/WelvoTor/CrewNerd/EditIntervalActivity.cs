@@ -12,7 +12,6 @@ using Android.Speech;
 using Android.Runtime;
 using Xamarin.Essentials;
 using RadioButton = Android.Widget.RadioButton;
-using ZXing.Net.Mobile.Android;
 using ZXing;
 using Java.Lang;
 using ZXing.Common;
@@ -146,7 +145,7 @@ namespace WelvoTor.CrewNerd
                     tvDurationUnits.Text = Settings.DistanceUnits;
                     // The decimal marker is hidden for English units. Either way the digits still
                     // combine into a plain integer.
-                    tvDecimal.Visibility = Model.Instance.Settings.Units == WelvoTor.CrewNerd.Common.Units.English ? ViewStates.Gone : ViewStates.Visible;
+                    tvDecimal.Visibility = Model.Instance.Settings.Units == WelvoTor.CrewNerd.Common.Units.Meters ? ViewStates.Gone : ViewStates.Visible;
                     break;
                 case DurationType.Strokes:
                     tvDurationTitle.Text = "Strokes";

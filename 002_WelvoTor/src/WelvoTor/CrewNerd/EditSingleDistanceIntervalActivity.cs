@@ -10,7 +10,6 @@ using Android.Speech;
 using Android.Runtime;
 using Xamarin.Essentials;
 using RadioButton = Android.Widget.RadioButton;
-using ZXing.Net.Mobile.Android;
 using ZXing;
 using ZXing.Common;
 using View = Android.Views.View;
@@ -96,7 +95,7 @@ namespace WelvoTor.CrewNerd
             }
 
             // Change the units if required
-            FindViewById<TextView>(Resource.Id.tvDecimal).Visibility = Model.Instance.Settings.Units == WelvoTor.CrewNerd.Common.Units.English ? ViewStates.Gone : ViewStates.Visible;
+            FindViewById<TextView>(Resource.Id.tvDecimal).Visibility = Model.Instance.Settings.Units == WelvoTor.CrewNerd.Common.Units.Meters ? ViewStates.Gone : ViewStates.Visible;
             // The unit label follows the app's distance unit setting, like the decimal marker
             // above.
             FindViewById<TextView>(Resource.Id.tvUnits).Text = Settings.DistanceUnits;

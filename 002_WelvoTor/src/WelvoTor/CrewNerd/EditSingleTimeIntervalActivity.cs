@@ -12,7 +12,6 @@ using Android.Speech;
 using Android.Runtime;
 using Xamarin.Essentials;
 using RadioButton = Android.Widget.RadioButton;
-using ZXing.Net.Mobile.Android;
 using ZXing;
 using ZXing.Common;
 using View = Android.Views.View;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using WelvoTor.CrewNerd.Converters;
-using WelvoTor.CrewNerd.Language;
 
 using Android;
 using Android.App;
@@ -16,10 +15,10 @@ using Android.Provider;
 using Android.Graphics;
 using Java.Text;
 using Android.Net;
-using Android.Support.V4.Content;
-using Android.Support.V4.App;
+using AndroidX.Core.Content;
+using AndroidX.Core.App;
 using Android.Preferences;
-using Android.Support.V7.App;
+using AndroidX.AppCompat.App;
 
 namespace WelvoTor.CrewNerd
 {
@@ -48,7 +47,7 @@ namespace WelvoTor.CrewNerd
 		CheckBox cbSummaryCSV;
 		CheckBox cbDetailCSV;
 		Button btnExport;
-		ExportType exportType;
+		ExportTarget exportType;
 
 		List<InfoListItem> exportInfoList;
 		
@@ -94,7 +93,7 @@ namespace WelvoTor.CrewNerd
 			practiceIndex = Intent.GetIntExtra("PracticeIndex", -1);
 			// Only Email and USB are handled. Any other value leaves the default button text, and
 			// a click then only shows the progress indicator.
-			exportType = (ExportType)Intent.GetIntExtra("ExportType", -1);
+			exportType = (ExportTarget)Intent.GetIntExtra("ExportType", -1);
 
 			// Remember - this is the actual Practice, not a copy!
 			practice = Model.Instance.History.Practices[practiceIndex];
@@ -113,7 +112,7 @@ namespace WelvoTor.CrewNerd
 			cbGPX.Checked = (Model.Instance.Settings.ExportFormats & ExportFormats.GPX) != 0;
 			cbKML.Checked = (Model.Instance.Settings.ExportFormats & ExportFormats.KML) != 0;
 			cbTCX.Checked = (Model.Instance.Settings.ExportFormats & ExportFormats.TCX) != 0;
-			cbSummaryCSV.Checked = (Model.Instance.Settings.ExportFormats & ExportFormats.CSV) != 0;
+			cbSummaryCSV.Checked = (Model.Instance.Settings.ExportFormats & ExportFormats.SummaryCSV) != 0;
 			cbDetailCSV.Checked = (Model.Instance.Settings.ExportFormats & ExportFormats.DetailCSV) != 0;
 
 			// Handlers are attached after the saved formats are restored, so restoring them does
@@ -126,8 +125,8 @@ namespace WelvoTor.CrewNerd
 
 			switch (exportType)
 			{
-				case ExportType.Email: btnExport.SetText("Compose email...", TextView.BufferType.Normal); break;
-				case ExportType.USB: btnExport.SetText("Save to public storage...", TextView.BufferType.Normal); break;
+				case ExportTarget.Email: btnExport.SetText("Compose email...", TextView.BufferType.Normal); break;
+				case ExportTarget.USB: btnExport.SetText("Save to public storage...", TextView.BufferType.Normal); break;
 			}
 
 			// Detail CSV is not listed because it writes one file per work segment, which
@@ -152,7 +151,7 @@ namespace WelvoTor.CrewNerd
 			var formats = (ExportFormats)((cbGPX.Checked ? 1 : 0)
 				| (cbKML.Checked ? 2 : 0)
 				| (cbTCX.Checked ? 4 : 0)
-				| (cbSummaryCSV.Checked ? (int)ExportFormats.CSV : 0)
+				| (cbSummaryCSV.Checked ? (int)ExportFormats.SummaryCSV : 0)
 				| (cbDetailCSV.Checked ? (int)ExportFormats.DetailCSV : (int)0));
 			btnExport.Enabled = (int)formats != 0;
 			Model.Instance.Settings.ExportFormats = formats;
@@ -193,12 +192,12 @@ namespace WelvoTor.CrewNerd
 
 			switch (exportType)
 			{
-				case ExportType.Email:
+				case ExportTarget.Email:
 					DoEmailExport();
 					SetSupportProgressBarIndeterminateVisibility(false);
 					Finish();
 					break;
-				case ExportType.USB:
+				case ExportTarget.USB:
 					DoUsbExport();
 					break;
 			}

@@ -10,7 +10,6 @@ using Java.Lang;
 
 using Newtonsoft.Json.Linq;
 
-using WelvoTor.CrewNerd.Model;
 
 using System;
 using System.Collections.Generic;
@@ -205,7 +204,7 @@ namespace WelvoTor.CrewNerd
 		protected override void OnCreate(Bundle bundle)
 		{
 			base.OnCreate(bundle);
-			if (Model.Model.Instance.Settings.HideStatus)
+			if (Model.Instance.Settings.HideStatus)
 				Window.SetFlags(flags: Android.Views.WindowManagerFlags.Fullscreen, mask: Android.Views.WindowManagerFlags.Fullscreen);
 			var account = GetAccount(this);
 			if (account != null)

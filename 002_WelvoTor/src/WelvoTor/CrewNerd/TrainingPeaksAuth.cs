@@ -8,7 +8,6 @@ using AndroidX.AppCompat.App;
 
 using Newtonsoft.Json.Linq;
 
-using WelvoTor.CrewNerd.Model;
 
 using System.IO.Compression;
 using System;
@@ -183,7 +182,7 @@ namespace WelvoTor.CrewNerd
 		protected override void OnCreate(Bundle bundle)
 		{
 			base.OnCreate(bundle);
-			if (Model.Model.Instance.Settings.HideStatus)
+			if (Model.Instance.Settings.HideStatus)
 				Window.SetFlags(flags: Android.Views.WindowManagerFlags.Fullscreen, mask: Android.Views.WindowManagerFlags.Fullscreen);
 			var account = GetAccount(this);
 			if (account != null)

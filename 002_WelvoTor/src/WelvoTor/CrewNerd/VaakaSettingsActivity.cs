@@ -10,6 +10,7 @@ using System.Linq;
 using Xamarin.Essentials;
 using WelvoTor.CrewNerd.Common;
 using AndroidX.AppCompat.App;
+using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 
 namespace WelvoTor.CrewNerd
 {
@@ -112,7 +113,7 @@ namespace WelvoTor.CrewNerd
                     {
                         0 => ActivityType.Kayak,
                         1 => ActivityType.Canoe,
-                        2 => ActivityType.Dragonboat,
+                        2 => ActivityType.DragonBoat,
                         _ => ActivityType.Canoe
                     };
                     ((Dialog)s).Dismiss();

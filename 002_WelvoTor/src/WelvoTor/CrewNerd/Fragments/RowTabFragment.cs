@@ -382,21 +382,21 @@ namespace WelvoTor.CrewNerd.Fragments
 			{
 				case Common.TimerState.Paused:
 					titleBar.Background = darkYellow;
-                    // With LockOrientation.Always, rotation is frozen while paused or running and
+                    // With LockOrientation.TimerActive, rotation is frozen while paused or running and
                     // released again when stopped.
-                    if (Model.Instance.Settings.LockOrientation == Common.LockOrientation.Always) {
+                    if (Model.Instance.Settings.LockOrientation == Common.LockOrientation.TimerActive) {
                         Activity.RequestedOrientation = Android.Content.PM.ScreenOrientation.Nosensor;
                     }
 					break;
 				case Common.TimerState.Running:
 					titleBar.Background = darkGreen;
-                    if (Model.Instance.Settings.LockOrientation == Common.LockOrientation.Always) {
+                    if (Model.Instance.Settings.LockOrientation == Common.LockOrientation.TimerActive) {
                         Activity.RequestedOrientation = Android.Content.PM.ScreenOrientation.Nosensor;
                     }
                     break;
 				case Common.TimerState.Stopped:
 					titleBar.Background = darkRed;
-                    if (Model.Instance.Settings.LockOrientation == Common.LockOrientation.Always) {
+                    if (Model.Instance.Settings.LockOrientation == Common.LockOrientation.TimerActive) {
                         Activity.RequestedOrientation = Android.Content.PM.ScreenOrientation.Unspecified;
                     }
                     break;

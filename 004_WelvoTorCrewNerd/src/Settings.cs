@@ -1,0 +1,70 @@
+using System;
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using Android.App;
+using Android.Content;
+using Android.Preferences;
+using WelvoTor.CrewNerd.Common;
+
+namespace WelvoTor.CrewNerd
+{
+	/// <summary>
+	/// The user's settings. Each one lives in the app's shared preferences under its property name,
+	/// and every change is saved at once.
+	/// </summary>
+	public partial class Settings
+	{
+		readonly ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(Application.Context);
+
+		/// <summary>
+		/// Not a saved preference, so that no setting passes the subscription check.
+		/// </summary>
+		public bool AppIsFree => false;
+
+		public ActivityType ActivityType { get => (ActivityType)GetInt((int)ActivityType.Row); set => SetInt((int)value); }
+		public bool AutoPauseEnabled { get => GetBool(false); set => SetBool(value); }
+		public float AutoStartThreshold { get => GetFloat(2.0f); set => SetFloat(value); }
+		public string BleHrmDeviceAddress { get => GetString(string.Empty); set => SetString(value); }
+		public float ChartSpeedSmoothing { get => GetFloat(50.0f); set => SetFloat(value); }
+		public int ChartStrokeRateSmoothing { get => GetInt(3); set => SetInt(value); }
+		public bool CoachModeEnabled { get => GetBool(false); set => SetBool(value); }
+		public bool DebugInAppReview { get => GetBool(false); set => SetBool(value); }
+		public ExportFormats ExportFormats { get => (ExportFormats)GetInt((int)(ExportFormats.GPX | ExportFormats.SummaryCSV)); set => SetInt((int)value); }
+		public bool HideStatus { get => GetBool(false); set => SetBool(value); }
+		public long LastReviewTime { get => GetLong(0); set => SetLong(value); }
+		public LockOrientation LockOrientation { get => (LockOrientation)GetInt((int)LockOrientation.Never); set => SetInt((int)value); }
+		public bool LockScreenEnabled { get => GetBool(false); set => SetBool(value); }
+		public string PendingPurchaseToken { get => GetString(string.Empty); set => SetString(value); }
+		public bool RequireManualUnlock { get => GetBool(false); set => SetBool(value); }
+		public bool ShouldStrokeCountBeDoubled { get => GetBool(false); set => SetBool(value); }
+		public double SmoothingWindow { get => GetFloat(20.0f); set => SetFloat((float)value); }
+		public bool SoundsEnabled { get => GetBool(true); set => SetBool(value); }
+		public bool SpeechEnabled { get => GetBool(true); set => SetBool(value); }
+		public bool SpeechCountdownEnabled { get => GetBool(true); set => SetBool(value); }
+		public string SportlyzerUserName { get => GetString(string.Empty); set => SetString(value); }
+		public string SportlyzerPassword { get => GetString(string.Empty); set => SetString(value); }
+		public float StrokeThreshold { get => GetFloat(1.0f); set => SetFloat(value); }
+		public long SubscriptionExpirationInTicks { get => GetLong(0); set => SetLong(value); }
+		public bool SunlightDisplay { get => GetBool(false); set => SetBool(value); }
+		public float TrackingHours { get => GetFloat(0.0f); set => SetFloat(value); }
+		public Units Units { get => (Units)GetInt((int)Units.Meters); set => SetInt((int)value); }
+		public bool UnlockWithVolumeButtons { get => GetBool(false); set => SetBool(value); }
+		public bool UseDevCloud { get => GetBool(false); set => SetBool(value); }
+		public bool UserFacingBow { get => GetBool(false); set => SetBool(value); }
+		public string VaakaDeviceAddress { get => GetString(string.Empty); set => SetString(value); }
+		public bool VelocityAsSpeed { get => GetBool(false); set => SetBool(value); }
+		public bool VideoSyncEnabled { get => GetBool(false); set => SetBool(value); }
+
+		bool GetBool(bool defaultValue, [CallerMemberName] string key = null) => prefs.GetBoolean(key, defaultValue);
+		int GetInt(int defaultValue, [CallerMemberName] string key = null) => prefs.GetInt(key, defaultValue);
+		long GetLong(long defaultValue, [CallerMemberName] string key = null) => prefs.GetLong(key, defaultValue);
+		float GetFloat(float defaultValue, [CallerMemberName] string key = null) => prefs.GetFloat(key, defaultValue);
+		string GetString(string defaultValue, [CallerMemberName] string key = null) => prefs.GetString(key, defaultValue);
+
+		void SetBool(bool value, [CallerMemberName] string key = null) => prefs.Edit().PutBoolean(key, value).Commit();
+		void SetInt(int value, [CallerMemberName] string key = null) => prefs.Edit().PutInt(key, value).Commit();
+		void SetLong(long value, [CallerMemberName] string key = null) => prefs.Edit().PutLong(key, value).Commit();
+		void SetFloat(float value, [CallerMemberName] string key = null) => prefs.Edit().PutFloat(key, value).Commit();
+		void SetString(string value, [CallerMemberName] string key = null) => prefs.Edit().PutString(key, value ?? string.Empty).Commit();
+	}
+}

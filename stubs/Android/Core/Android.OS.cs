@@ -1,0 +1,75 @@
+// Stand-in for Android.OS's clock and for the device's data folder, which holds every folder the
+// app writes to. DEVICE_DATA names that folder; it defaults to device-data/ in the working folder.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace Android.OS
+{
+	public static class DeviceData
+	{
+		static readonly Dictionary<string, DateTime> written = new Dictionary<string, DateTime>();
+
+		public static string Root
+		{
+			get
+			{
+				var root = Environment.GetEnvironmentVariable("DEVICE_DATA");
+				return Path.GetFullPath(string.IsNullOrEmpty(root) ? "device-data" : root);
+			}
+		}
+
+		public static Java.IO.File Folder(string relative)
+		{
+			var path = Path.Combine(Root, relative);
+			Directory.CreateDirectory(path);
+			return new Java.IO.File(path);
+		}
+
+		// A preferences file changed by someone else (the device's pref command) is read again.
+		internal static bool Changed(string path, object owner)
+		{
+			lock (written)
+				return File.Exists(path) && (!written.TryGetValue(path, out var when) || File.GetLastWriteTimeUtc(path) != when);
+		}
+
+		internal static void Saw(string path, object owner)
+		{
+			lock (written)
+				written[path] = File.GetLastWriteTimeUtc(path);
+		}
+	}
+
+	public static class SystemClock
+	{
+		static readonly Stopwatch clock = Stopwatch.StartNew();
+		static long offset;
+
+		/// <summary>Milliseconds since boot, monotonic, including deep sleep.</summary>
+		public static long ElapsedRealtime() => clock.ElapsedMilliseconds + System.Threading.Interlocked.Read(ref offset);
+
+		public static long UptimeMillis() => ElapsedRealtime();
+
+		/// <summary>
+		/// Moves the clock on without waiting. Only tests call this, so that a rule measured in
+		/// minutes need not take minutes.
+		/// </summary>
+		public static void Advance(TimeSpan by) => System.Threading.Interlocked.Add(ref offset, (long)by.TotalMilliseconds);
+	}
+}
+
+namespace Java.IO
+{
+	public class File : Java.Lang.Object
+	{
+		public File(string path) { AbsolutePath = System.IO.Path.GetFullPath(path); }
+		public File(File dir, string name) : this(System.IO.Path.Combine(dir.AbsolutePath, name)) { }
+		public File(string dir, string name) : this(System.IO.Path.Combine(dir, name)) { }
+		public string AbsolutePath { get; }
+		public string Path => AbsolutePath;
+		public string Name => System.IO.Path.GetFileName(AbsolutePath);
+		public bool Exists() => System.IO.File.Exists(AbsolutePath) || Directory.Exists(AbsolutePath);
+		public override string ToString() => AbsolutePath;
+	}
+}
