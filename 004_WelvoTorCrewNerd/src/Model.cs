@@ -1,14 +1,29 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using Android.App;
+using Android.Locations;
+using Android.OS;
+using Android.Util;
+using Android.Views;
+using WelvoTor.CrewNerd.Cloud;
+using WelvoTor.CrewNerd.Common;
 using Xam.Plugin.Mixpanel.Android.MPMetrics;
 
 namespace WelvoTor.CrewNerd
 {
 	/// <summary>
-	/// The app's state: settings, the running workout and the sensors that feed it.
+	/// The app's state: settings, the running workout and the sensors that feed it. Sensor
+	/// callbacks arrive on their own threads and screen calls on the UI thread, so every step of
+	/// the workout engine runs under one lock; PropertyChanged is raised on the UI thread.
 	/// </summary>
-	public partial class Model
+	public class Model : INotifyPropertyChanged
 	{
+		private static readonly string TAG = typeof(Model).Name;
+
 		static Model instance;
 		static readonly object instanceLock = new object();
 
@@ -28,23 +43,72 @@ namespace WelvoTor.CrewNerd
 			}
 		}
 
+		public static bool IsInDesigner => false;
+
+		readonly object engineLock = new object();
+		SynchronizationContext uiContext;
+		long clockBase;
+		Workout currentWorkout;
+		List<GeographicProvider> customCourses;
+		bool playWarningSound;
+		bool playStopSound;
+
+		// What the screens were last told, so that only changes are raised.
+		TimerState lastTimerState = TimerState.Stopped;
+		string lastWorkoutName;
+		string lastIntervalNumber;
+
 		// Settings come first: much of what Model builds reads them through Instance.
 		Model()
 		{
 			Settings = new Settings();
 		}
 
-		partial void Initialize();
+		/// <summary>
+		/// Runs once Instance is set, because the workout and the queues read it.
+		/// </summary>
+		void Initialize()
+		{
+			var filesDir = Application.Context.FilesDir.AbsolutePath;
+			WorkoutLibraryPath = Path.Combine(filesDir, "WorkoutLibrary.xml");
+			PracticeDirectoryPath = Path.Combine(filesDir, "Practices");
+			WorkoutDirectoryPath = Path.Combine(filesDir, "Workouts");
+			Directory.CreateDirectory(PracticeDirectoryPath);
+			Directory.CreateDirectory(WorkoutDirectoryPath);
 
-		partial void StartEngine();
+			// The practice clock starts at 1 ms, because the segment timer reads 0 as "not set".
+			clockBase = SystemClock.ElapsedRealtime() - 1;
+			PracticeStartTime = new DateTimeOffset(DateTime.UtcNow.Ticks, TimeSpan.Zero);
+
+			SpeechManager = new SpeechManager();
+			History = new History();
+			StrokeQueue = new StrokeQueue();
+			WorkoutLibrary = WorkoutLibrary.Load(WorkoutLibraryPath);
+			currentWorkout = new Workout(WorkoutLibrary.WorkoutList[0].Clone());
+			lastWorkoutName = WorkoutName;
+			lastIntervalNumber = IntervalNumber;
+		}
 
 		/// <summary>
-		/// Starts the sensors that feed the running workout. The main screen calls it when it starts.
+		/// Starts the sensors that feed the running workout. The main screen calls it when it
+		/// starts, on the UI thread, whose context then carries PropertyChanged.
 		/// </summary>
 		public void Start()
 		{
-			StartEngine();
+			lock (engineLock)
+			{
+				uiContext = SynchronizationContext.Current;
+				if (StrokeMonitor == null)
+				{
+					StrokeMonitor = new StrokeMonitor(StrokeDetected, TimerTick);
+					LocationMonitor = new LocationMonitor { LocationCallback = LocationChanged };
+					StrokeMonitor.Start();
+					LocationMonitor.Start();
+				}
+			}
 		}
+
+		public event PropertyChangedEventHandler PropertyChanged;
 
 		public Settings Settings { get; }
 
@@ -57,5 +121,331 @@ namespace WelvoTor.CrewNerd
 
 		/// <summary>The monthly or annual product id, when one of those is the active subscription.</summary>
 		public string RecurringSubscriptionSku { get; set; }
+
+		/// <summary>
+		/// Set by a segment that has run for more than 10 minutes. In evaluation mode the timer is
+		/// then stopped and stays stopped until the app is started again.
+		/// </summary>
+		public bool TrialUseExpired { get; set; }
+
+		#region Storage
+
+		public string WorkoutLibraryPath { get; private set; }
+		public string PracticeDirectoryPath { get; private set; }
+		public string WorkoutDirectoryPath { get; private set; }
+
+		public WorkoutLibrary WorkoutLibrary { get; private set; }
+
+		public History History { get; private set; }
+
+		/// <summary>
+		/// Re-reads the library, dropping edits that were never saved.
+		/// </summary>
+		public void ReloadWorkoutLibrary()
+		{
+			WorkoutLibrary = WorkoutLibrary.Load(WorkoutLibraryPath);
+		}
+
+		public void SaveWorkoutLibrary()
+		{
+			WorkoutLibrary.Save(WorkoutLibraryPath);
+		}
+
+		/// <summary>
+		/// The courses from courses.kml; read again when GeographicProvider.LoadedCoursesStale is set.
+		/// </summary>
+		public List<GeographicProvider> CustomCourses
+		{
+			get
+			{
+				if (customCourses == null || GeographicProvider.LoadedCoursesStale)
+				{
+					GeographicProvider.LoadedCoursesStale = false;
+					CustomCoursesException = null;
+					try
+					{
+						// No file means no courses.
+						customCourses = File.Exists(GeographicProvider.CoursesPath) ? GeographicProvider.LoadCourses() : new List<GeographicProvider>();
+					}
+					catch (Exception e)
+					{
+						Log.Warn(TAG, "Courses not loaded: " + e.Message);
+						customCourses = new List<GeographicProvider>();
+						CustomCoursesException = e;
+					}
+				}
+				return customCourses;
+			}
+		}
+
+		/// <summary>
+		/// Why courses.kml could not be read, or null.
+		/// </summary>
+		public Exception CustomCoursesException { get; private set; }
+
+		#endregion
+
+		#region Practice clock and sensors
+
+		public DateTimeOffset PracticeStartTime { get; private set; }
+
+		/// <summary>
+		/// Milliseconds since the practice started, from the monotonic clock.
+		/// </summary>
+		public int Now => (int)(SystemClock.ElapsedRealtime() - clockBase);
+
+		public StrokeMonitor StrokeMonitor { get; private set; }
+		public LocationMonitor LocationMonitor { get; private set; }
+		public StrokeQueue StrokeQueue { get; private set; }
+		public SpeechManager SpeechManager { get; private set; }
+
+		public SurfaceOrientation CurrentOrientation { get; set; }
+		public bool IsPortrait { get; set; } = true;
+		public bool HaveBluetoothPermission { get; set; }
+
+		public float PracticeTotalDistance { get; set; }
+
+		public Location Location { get; private set; }
+		public float Speed => LocationMonitor?.Speed ?? 0;
+		public int HeartRate { get; set; }
+		public int Check => StrokeMonitor?.HorizontalQuality ?? -1;
+		public int Bounce => StrokeMonitor?.VerticalQuality ?? -1;
+		public float StrokeRate => CurrentWorkout.CurrentSegment.StrokeRate;
+		public string MetersPerStroke => CurrentWorkout.CurrentSegment.MetersPerStroke;
+
+		/// <summary>
+		/// 1 (no usable fix) to 6 (within 5 m), from the accuracy of the last fix.
+		/// </summary>
+		public int GpsSignalStrength
+		{
+			get
+			{
+				float accuracy = LocationMonitor == null || LocationMonitor.LastLocation == null ? float.PositiveInfinity : LocationMonitor.LastAccuracy;
+				if (accuracy <= 5) return 6;
+				if (accuracy <= 10) return 5;
+				if (accuracy <= 20) return 4;
+				if (accuracy <= 40) return 3;
+				if (accuracy <= 60) return 2;
+				return 1;
+			}
+		}
+
+		/// <summary>
+		/// A stroke from the accelerometer, or a coach-mode tap at the given practice time.
+		/// </summary>
+		public void StrokeDetected(int time)
+		{
+			lock (engineLock)
+			{
+				StrokeQueue.EnqueueStroke(time);
+				CurrentWorkout.ProcessStroke(StrokeQueue);
+				Update();
+			}
+		}
+
+		void TimerTick(int time)
+		{
+			lock (engineLock)
+			{
+				CurrentWorkout.ProcessTimer(StrokeQueue.LastStrokeTime);
+				Update();
+			}
+		}
+
+		void LocationChanged()
+		{
+			lock (engineLock)
+			{
+				Location = LocationMonitor.LastLocation;
+				CurrentWorkout.ProcessLocation(LocationMonitor);
+				Update();
+			}
+		}
+
+		#endregion
+
+		#region Workout
+
+		public Workout CurrentWorkout
+		{
+			get { lock (engineLock) return currentWorkout; }
+		}
+
+		public TimerState TimerState
+		{
+			get
+			{
+				var segment = CurrentWorkout.CurrentSegment;
+				if (segment.Timer.IsRunning)
+					return TimerState.Running;
+				return segment.IsTimerPaused ? TimerState.Paused : TimerState.Stopped;
+			}
+		}
+
+		/// <summary>
+		/// Setting it to false stops the timer (a long rest that the rower asked to skip waits
+		/// stopped for confirmation).
+		/// </summary>
+		public bool TimerEnabled
+		{
+			get { return CurrentWorkout.CurrentSegment.TimerEnabled; }
+			set
+			{
+				lock (engineLock)
+				{
+					CurrentWorkout.CurrentSegment.TimerEnabled = value;
+					Update();
+				}
+			}
+		}
+
+		public string WorkoutName => CurrentWorkout.Provider.Name;
+
+		public string IntervalNumber => CurrentWorkout.IntervalNumber;
+
+		/// <summary>
+		/// "Repeat" once the workout has nothing left, "Reset" (a new piece) for the open-ended
+		/// workout, otherwise "Skip".
+		/// </summary>
+		public string SkipButtonText
+		{
+			get
+			{
+				var workout = CurrentWorkout;
+				if (workout.CurrentSegment.HasFinished && !workout.CanAdvanceSegment)
+					return "Repeat";
+				return workout.Provider.IsJustRow ? "Reset" : "Skip";
+			}
+		}
+
+		public bool LiveTrackingEnabled { get; set; }
+		public bool ICrewTrackingEnabled { get; set; }
+		public AzureClient WebSocketClient { get; set; }
+
+		/// <summary>
+		/// Makes the given workout current; the one it replaces is stopped and saved.
+		/// </summary>
+		public void StartWorkout(Workout workout)
+		{
+			lock (engineLock)
+			{
+				if (currentWorkout.CurrentSegment.Timer.IsRunning)
+					currentWorkout.CurrentSegment.TimerEnabled = false;
+				SaveWorkout(currentWorkout);
+				currentWorkout = workout;
+				Update();
+			}
+		}
+
+		public void StartStopPressed()
+		{
+			lock (engineLock)
+			{
+				var segment = currentWorkout.CurrentSegment;
+				if (TimerState == TimerState.Stopped)
+				{
+					if (IsTrial && TrialUseExpired)
+						Log.Info(TAG, "Evaluation time used up: the timer stays stopped until the app is started again");
+					else if (!segment.HasFinished)
+						segment.TimerEnabled = true;
+				}
+				else
+				{
+					segment.TimerEnabled = false;
+				}
+				Update();
+			}
+		}
+
+		public void SkipPressed()
+		{
+			lock (engineLock)
+			{
+				// A new piece of the open-ended workout only makes sense once this one has run.
+				if (currentWorkout.Provider.IsJustRow && currentWorkout.CurrentSegment.Timer.ElapsedTime == TimeSpan.Zero)
+					return;
+				currentWorkout.ManualSegmentAdvance();
+				Update();
+			}
+		}
+
+		public bool PlayWarningSound
+		{
+			get { return playWarningSound; }
+			set { playWarningSound = value; if (value) RaisePropertyChanged(); }
+		}
+
+		public bool PlayStopSound
+		{
+			get { return playStopSound; }
+			set { playStopSound = value; if (value) RaisePropertyChanged(); }
+		}
+
+		/// <summary>
+		/// After each engine step: holds the evaluation limit, saves a workout whose timer has
+		/// stopped, and tells the screens what changed.
+		/// </summary>
+		void Update()
+		{
+			var segment = currentWorkout.CurrentSegment;
+			if (IsTrial && TrialUseExpired && (segment.TimerEnabled || segment.Timer.IsRunning))
+			{
+				Log.Info(TAG, "Evaluation time used up: stopping the timer");
+				segment.TimerEnabled = false;
+			}
+
+			var timerState = TimerState;
+			if (timerState != lastTimerState)
+			{
+				if (timerState == TimerState.Stopped)
+					SaveWorkout(currentWorkout);
+				lastTimerState = timerState;
+				RaisePropertyChanged(nameof(TimerState));
+			}
+
+			if (WorkoutName != lastWorkoutName)
+			{
+				lastWorkoutName = WorkoutName;
+				RaisePropertyChanged(nameof(WorkoutName));
+			}
+
+			if (IntervalNumber != lastIntervalNumber)
+			{
+				lastIntervalNumber = IntervalNumber;
+				RaisePropertyChanged(nameof(IntervalNumber));
+			}
+		}
+
+		/// <summary>
+		/// Saves a workout that holds something, and its practice, so that History lists both.
+		/// </summary>
+		void SaveWorkout(Workout workout)
+		{
+			if (!workout.IsDirty)
+				return;
+			workout.SaveWorkout();
+
+			var practice = History.GetPracticeAtTime(PracticeStartTime.Ticks);
+			bool isNew = practice == null;
+			practice ??= new Practice(PracticeStartTime);
+			practice.AddWorkout(workout.WorkoutStartTime);
+			practice.TotalDistance = PracticeTotalDistance;
+			practice.PracticeEndTime = PracticeStartTime + TimeSpan.FromMilliseconds(Now);
+			practice.Save();
+			if (isNew)
+				History.Refresh();
+		}
+
+		void RaisePropertyChanged([CallerMemberName] string name = null)
+		{
+			var args = new PropertyChangedEventArgs(name);
+			var context = uiContext;
+			if (context == null)
+				PropertyChanged?.Invoke(this, args);
+			else
+				context.Post(_ => PropertyChanged?.Invoke(this, args), null);
+		}
+
+		#endregion
 	}
 }

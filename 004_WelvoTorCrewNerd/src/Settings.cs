@@ -23,7 +23,8 @@ namespace WelvoTor.CrewNerd
 
 		public ActivityType ActivityType { get => (ActivityType)GetInt((int)ActivityType.Row); set => SetInt((int)value); }
 		public bool AutoPauseEnabled { get => GetBool(false); set => SetBool(value); }
-		public float AutoStartThreshold { get => GetFloat(2.0f); set => SetFloat(value); }
+		// In g: Sensors.cs compares it with the forward acceleration after dividing by 9.81.
+		public float AutoStartThreshold { get => GetFloat(0.2f); set => SetFloat(value); }
 		public string BleHrmDeviceAddress { get => GetString(string.Empty); set => SetString(value); }
 		public float ChartSpeedSmoothing { get => GetFloat(50.0f); set => SetFloat(value); }
 		public int ChartStrokeRateSmoothing { get => GetInt(3); set => SetInt(value); }
@@ -54,6 +55,48 @@ namespace WelvoTor.CrewNerd
 		public string VaakaDeviceAddress { get => GetString(string.Empty); set => SetString(value); }
 		public bool VelocityAsSpeed { get => GetBool(false); set => SetBool(value); }
 		public bool VideoSyncEnabled { get => GetBool(false); set => SetBool(value); }
+
+		/// <summary>Label of the current distance unit.</summary>
+		public static string DistanceUnits => UnitsToDistanceUnits(Model.Instance.Settings.Units);
+
+		/// <summary>Speed or pace label, as VelocityAsSpeed chooses.</summary>
+		public static string VelocityUnits => UnitsToVelocityUnits(Model.Instance.Settings.Units);
+
+		public static string SpeedUnits => UnitsToSpeedUnits(Model.Instance.Settings.Units);
+
+		public static string PaceUnits => UnitsToPaceUnits(Model.Instance.Settings.Units);
+
+		public static string HeartRateUnits => "bpm";
+
+		public static string StrokeRateUnits => "spm";
+
+		public static string UnitsToDistanceUnits(Units units)
+		{
+			switch (units)
+			{
+				case Units.Kilometers: return "km";
+				case Units.Miles: return "mi";
+				case Units.NauticalMiles: return "nmi";
+				default: return "m";
+			}
+		}
+
+		public static string UnitsToVelocityUnits(Units units) =>
+			Model.Instance.Settings.VelocityAsSpeed ? UnitsToSpeedUnits(units) : UnitsToPaceUnits(units);
+
+		static string UnitsToSpeedUnits(Units units)
+		{
+			switch (units)
+			{
+				case Units.Kilometers: return "km/h";
+				case Units.Miles: return "mph";
+				case Units.NauticalMiles: return "kn";
+				default: return "m/s";
+			}
+		}
+
+		// Pace in metres is per 500 m, as rowers count it; the other units use their whole unit.
+		static string UnitsToPaceUnits(Units units) => "/" + (units == Units.Meters ? "500m" : UnitsToDistanceUnits(units));
 
 		bool GetBool(bool defaultValue, [CallerMemberName] string key = null) => prefs.GetBoolean(key, defaultValue);
 		int GetInt(int defaultValue, [CallerMemberName] string key = null) => prefs.GetInt(key, defaultValue);

@@ -99,6 +99,7 @@ namespace Android.Content
 			this.path = path;
 			if (!File.Exists(path))
 				return;
+			Android.OS.DeviceData.Saw(path, this);
 			foreach (var e in XDocument.Load(path).Root.Elements())
 			{
 				var key = (string)e.Attribute("name");

@@ -3,6 +3,10 @@ namespace Android.Content
 {
 	public abstract partial class Context
 	{
-		Java.Lang.Object GetUiService(string name) => null;
+		Java.Lang.Object GetUiService(string name) => name switch
+		{
+			LayoutInflaterService => new Android.Views.LayoutInflater(this),
+			_ => null,
+		};
 	}
 }

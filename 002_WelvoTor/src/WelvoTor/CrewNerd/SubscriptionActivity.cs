@@ -610,6 +610,6 @@ namespace WelvoTor.CrewNerd
             }
         }
 
-        private static Xam.Plugin.Mixpanel.Android.MPMetrics.MixpanelAPI MixpanelAPI;
+        private static Xam.Plugin.Mixpanel.Android.MPMetrics.MixpanelAPI MixpanelAPI { get => Model.Instance.MixpanelAPI; set => Model.Instance.MixpanelAPI = value; }
     }
 }

@@ -1,0 +1,77 @@
+// The stand-in phone's console: starts the app as a launcher would, prints the screen, then reads
+// commands one per line from standard input (typed, or piped from a script) until quit or EOF.
+using System;
+using System.Threading;
+using Device;
+
+var echo = Console.IsInputRedirected;
+Phone.Start();
+Console.Write(Phone.Screen());
+if (Android.StandIn.UiThread.Crashes.Count > 0)
+{
+	Console.WriteLine("app crashed: " + Android.StandIn.UiThread.Crashes[0].Message);
+	return 1;
+}
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+	line = line.Trim();
+	if (line.Length == 0 || line.StartsWith("#"))
+		continue;
+	if (echo)
+		Console.WriteLine("> " + line);
+	var space = line.IndexOf(' ');
+	var command = space < 0 ? line : line.Substring(0, space);
+	var arg = space < 0 ? "" : line.Substring(space + 1).Trim();
+	try
+	{
+		switch (command)
+		{
+			case "quit":
+				return 0;
+			case "screen":
+				Console.Write(Phone.Screen());
+				break;
+			case "tap":
+				Phone.Tap(arg);
+				break;
+			case "dialog":
+				Phone.PressDialogButton(arg);
+				break;
+			case "back":
+				Phone.Back();
+				break;
+			case "pref":
+				var parts = arg.Split(' ', 2, StringSplitOptions.TrimEntries);
+				if (parts.Length != 2)
+					throw new ArgumentException("usage: pref <name> <value>");
+				Phone.SetPreference(parts[0], parts[1]);
+				break;
+			case "restart":
+				Phone.Start();
+				break;
+			case "wait":
+				Thread.Sleep(int.Parse(arg));
+				Phone.Settle();
+				break;
+			case "replay":
+				Replay.Run(arg);
+				Phone.Settle();
+				break;
+			default:
+				Console.WriteLine("unknown command: " + command + " (screen, tap, dialog, back, pref, restart, wait, replay, quit)");
+				break;
+		}
+	}
+	catch (Exception e) when (e is InvalidOperationException || e is ArgumentException || e is FormatException || e is System.IO.IOException)
+	{
+		Console.WriteLine("error: " + e.Message);
+	}
+	// An exception that reached the UI thread's looper ends the app, as on a phone.
+	if (Android.StandIn.UiThread.Crashes.Count > 0)
+	{
+		Console.WriteLine("app crashed: " + Android.StandIn.UiThread.Crashes[0].Message);
+		return 1;
+	}
+}
+return 0;
