@@ -1,22 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Android.OS;
 using Device;
 using WelvoTor.CrewNerd;
 using Xunit;
 
+// Model is one per process, so the tests share it and run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WelvoTor.Tests
 {
-	/// <summary>
-	/// Model is one per process, so the engine tests share it and run alone, one after another.
-	/// </summary>
-	[CollectionDefinition("Engine", DisableParallelization = true)]
-	public class EngineCollection
-	{
-	}
-
 	/// <summary>
 	/// Starts the engine as the main screen does, and feeds it replay rows through the phone's GPS
 	/// receiver and accelerometer, moving the clock on instead of waiting.
@@ -36,10 +30,28 @@ namespace WelvoTor.Tests
 
 		protected static Model Model => Model.Instance;
 
-		protected static List<Replay.Row> Rowing { get; } = Replay.Parse(DataPath("rowing-60s.txt"));
+		/// <summary>
+		/// 60 s of rowing at 30 strokes/min and 4 m/s due north from 51.5 N 0.12 W: a GPS fix each
+		/// second, and the accelerometer at 50 Hz. The boat's forward acceleration is a stroke-rate
+		/// sine with a second harmonic and a little noise; the phone lies flat, screen up, top toward
+		/// the stern, so it reads as -y.
+		/// </summary>
+		protected static List<Replay.Row> Rowing { get; } = MakeRowing();
 
-		protected static string DataPath(string name, [CallerFilePath] string here = null) =>
-			Path.Combine(Path.GetDirectoryName(here), "data", name);
+		static List<Replay.Row> MakeRowing()
+		{
+			var random = new Random(7);
+			var rows = new List<Replay.Row>();
+			for (int ms = 0; ms <= 60000; ms += 20)
+			{
+				if (ms % 1000 == 0)
+					rows.Add(new Replay.Row { Time = ms, Kind = "gps", Values = new[] { 51.5 + 4.0 * ms / 1000 / 111257.0, -0.12, 5, 4.0 } });
+				double x = Math.PI * ms / 1000.0;
+				double g = 0.30 * Math.Sin(x) + 0.08 * Math.Sin(2 * x) + (random.NextDouble() - 0.5) * 0.02;
+				rows.Add(new Replay.Row { Time = ms, Kind = "accel", Values = new[] { 0, -g * 9.81, 9.81 } });
+			}
+			return rows;
+		}
 
 		/// <summary>
 		/// Delivers the rows timed from fromMs up to toMs, moving the clock to each row's time.

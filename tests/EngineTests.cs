@@ -7,7 +7,6 @@ using Xunit;
 
 namespace WelvoTor.Tests
 {
-	[Collection("Engine")]
 	public class EngineTests : EngineTest
 	{
 		[Fact]
