@@ -22,6 +22,8 @@ namespace WelvoTor.Tests
 			// A fresh device folder, unless an earlier test of this process already chose one.
 			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DEVICE_DATA")))
 				Environment.SetEnvironmentVariable("DEVICE_DATA", Path.Combine(Path.GetTempPath(), "welvotor-tests-" + Guid.NewGuid().ToString("N")));
+			// Only the rows move the clock, however long delivering them takes.
+			SystemClock.Freeze();
 			Model.Start();
 			Model.IsTrial = false;
 			// Well apart from what earlier tests fed, so stroke and GPS queues start afresh.

@@ -9,10 +9,16 @@ namespace WelvoTor.Tests
 {
 	public class StartTests
 	{
+		public StartTests()
+		{
+			// A fresh device folder, unless an earlier test of this process already chose one.
+			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DEVICE_DATA")))
+				Environment.SetEnvironmentVariable("DEVICE_DATA", Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N")));
+		}
+
 		[Fact]
 		public void UnpaidLicenceCheckLeadsToEvaluationMode()
 		{
-			Environment.SetEnvironmentVariable("DEVICE_DATA", Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N")));
 			Phone.Start();
 
 			// The store knows no purchase, so the options show with the store's prices.
@@ -28,6 +34,40 @@ namespace WelvoTor.Tests
 			Assert.IsType<MainActivity>(Phone.Foreground);
 			Assert.True(Model.Instance.IsTrial);
 			Assert.Same(Phone.Foreground, Model.Instance.Activity);
+		}
+
+		[Fact]
+		public void UnpaidPurchaseEndsInPurchaseNotCompleted()
+		{
+			Phone.Start();
+
+			foreach (var option in new[] { "btnSubscribeMonthly", "btnSubscribeAnnual", "btnSubscribeLifetime" })
+			{
+				Phone.Tap(option);
+				Assert.Equal("Purchase not completed", Phone.Dialog.Title);
+				Phone.PressDialogButton("OK");
+				// A declined payment does not go on into the app.
+				Assert.IsType<SubscriptionActivity>(Phone.Foreground);
+			}
+		}
+
+		[Fact]
+		public void VideoSyncNoticeComesFirst()
+		{
+			Model.Instance.Settings.VideoSyncEnabled = true;
+			try
+			{
+				Phone.Start();
+				Assert.IsType<SplashActivity>(Phone.Foreground);
+				Assert.Equal("Video Sync", Phone.Dialog.Title);
+
+				Phone.PressDialogButton("Start Practice");
+				Assert.IsType<SubscriptionActivity>(Phone.Foreground);
+			}
+			finally
+			{
+				Model.Instance.Settings.VideoSyncEnabled = false;
+			}
 		}
 	}
 }

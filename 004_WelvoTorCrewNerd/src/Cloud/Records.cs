@@ -44,8 +44,10 @@ namespace WelvoTor.CrewNerd.Cloud
 		public bool IsRestInterval { get; set; }
 	}
 
-	[DataTable("crewnerd_table")]
-	public class IntervalData : CommonData
+	/// <summary>
+	/// Where the boat is and how the current interval is going.
+	/// </summary>
+	public abstract class IntervalValues : CommonData
 	{
 		public float Speed { get; set; }
 		public int HeartRate { get; set; }
@@ -59,24 +61,17 @@ namespace WelvoTor.CrewNerd.Cloud
 		public float ElapsedTime { get; set; }
 		public float DistanceTime { get; set; }
 		public int StrokeCount { get; set; }
+	}
+
+	[DataTable("crewnerd_table")]
+	public class IntervalData : IntervalValues
+	{
 		public bool IsTimerRunning { get; set; }
 	}
 
 	[DataTable("crewnerd_table")]
-	public class IntervalEnd : CommonData
+	public class IntervalEnd : IntervalValues
 	{
-		public float Speed { get; set; }
-		public int HeartRate { get; set; }
-		public int Check { get; set; }
-		public int Bounce { get; set; }
-		public float StrokeRate { get; set; }
-		public string MetersPerStroke { get; set; }
-		public double Latitude { get; set; }
-		public double Longitude { get; set; }
-		public float Distance { get; set; }
-		public float ElapsedTime { get; set; }
-		public float DistanceTime { get; set; }
-		public int StrokeCount { get; set; }
 		public int AverageHeartRate { get; set; }
 		public int MaxHeartRate { get; set; }
 		public float AverageStrokeRate { get; set; }

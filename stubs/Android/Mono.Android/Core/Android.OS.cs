@@ -56,6 +56,11 @@ namespace Android.OS
 		/// minutes need not take minutes.
 		/// </summary>
 		public static void Advance(TimeSpan by) => System.Threading.Interlocked.Add(ref offset, (long)by.TotalMilliseconds);
+
+		/// <summary>
+		/// Stops the clock running by itself, so that only Advance moves it. Only tests call this.
+		/// </summary>
+		public static void Freeze() => clock.Stop();
 	}
 }
 
