@@ -61,8 +61,11 @@ namespace WelvoTor.Tests
 				Assert.IsType<SplashActivity>(Phone.Foreground);
 				Assert.Equal("Video Sync", Phone.Dialog.Title);
 
+				// Pressing it is the practice's official start.
+				var pressed = DateTimeOffset.UtcNow;
 				Phone.PressDialogButton("Start Practice");
 				Assert.IsType<SubscriptionActivity>(Phone.Foreground);
+				Assert.True(Model.Instance.PracticeStartTime >= pressed);
 			}
 			finally
 			{

@@ -76,17 +76,28 @@ namespace WelvoTor.CrewNerd
 			Directory.CreateDirectory(PracticeDirectoryPath);
 			Directory.CreateDirectory(WorkoutDirectoryPath);
 
-			// The practice clock starts at 1 ms, because the segment timer reads 0 as "not set".
-			clockBase = SystemClock.ElapsedRealtime() - 1;
-			PracticeStartTime = new DateTimeOffset(DateTime.UtcNow.Ticks, TimeSpan.Zero);
-
 			SpeechManager = new SpeechManager();
 			History = new History();
 			StrokeQueue = new StrokeQueue();
 			WorkoutLibrary = WorkoutLibrary.Load(WorkoutLibraryPath);
-			currentWorkout = new Workout(WorkoutLibrary.WorkoutList[0].Clone());
+			StartPractice();
 			lastWorkoutName = WorkoutName;
 			lastIntervalNumber = IntervalNumber;
+		}
+
+		/// <summary>
+		/// Starts the practice now, with the open-ended workout. The video-sync notice calls it when
+		/// "Start Practice" is pressed, which is the official start time in the exported data.
+		/// </summary>
+		public void StartPractice()
+		{
+			lock (engineLock)
+			{
+				// The practice clock starts at 1 ms, because the segment timer reads 0 as "not set".
+				clockBase = SystemClock.ElapsedRealtime() - 1;
+				PracticeStartTime = new DateTimeOffset(DateTime.UtcNow.Ticks, TimeSpan.Zero);
+				currentWorkout = new Workout(WorkoutLibrary.WorkoutList[0].Clone());
+			}
 		}
 
 		/// <summary>

@@ -52,6 +52,7 @@ namespace WelvoTor.CrewNerd
                  .SetIcon(Resource.Drawable.ic_dialog_alert)
                  .SetPositiveButton("Start Practice", (s, e) =>
                  {
+                     Model.Instance.StartPractice();
                      this.StartActivity(typeof(SubscriptionActivity));
                  }
                  )
