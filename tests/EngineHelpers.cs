@@ -19,15 +19,23 @@ namespace WelvoTor.Tests
 	{
 		protected EngineTest()
 		{
-			// A fresh device folder, unless an earlier test of this process already chose one.
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DEVICE_DATA")))
-				Environment.SetEnvironmentVariable("DEVICE_DATA", Path.Combine(Path.GetTempPath(), "welvotor-tests-" + Guid.NewGuid().ToString("N")));
+			UseFreshDeviceFolder();
 			// Only the rows move the clock, however long delivering them takes.
 			SystemClock.Freeze();
 			Model.Start();
 			Model.IsTrial = false;
 			// Well apart from what earlier tests fed, so stroke and GPS queues start afresh.
 			SystemClock.Advance(TimeSpan.FromSeconds(60));
+		}
+
+		/// <summary>
+		/// A fresh device folder, unless an earlier test of this process already chose one: Model
+		/// keeps the folder it first saw.
+		/// </summary>
+		public static void UseFreshDeviceFolder()
+		{
+			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DEVICE_DATA")))
+				Environment.SetEnvironmentVariable("DEVICE_DATA", Path.Combine(Path.GetTempPath(), "welvotor-tests-" + Guid.NewGuid().ToString("N")));
 		}
 
 		protected static Model Model => Model.Instance;

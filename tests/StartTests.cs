@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Android.Widget;
 using Device;
 using WelvoTor.CrewNerd;
@@ -11,9 +10,7 @@ namespace WelvoTor.Tests
 	{
 		public StartTests()
 		{
-			// A fresh device folder, unless an earlier test of this process already chose one.
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DEVICE_DATA")))
-				Environment.SetEnvironmentVariable("DEVICE_DATA", Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N")));
+			EngineTest.UseFreshDeviceFolder();
 		}
 
 		[Fact]

@@ -88,7 +88,7 @@ namespace Android.Content
 			var path = Path.Combine(Android.OS.DeviceData.Folder("shared_prefs").AbsolutePath, name + ".xml");
 			lock (open)
 			{
-				if (!open.TryGetValue(path, out var prefs) || Android.OS.DeviceData.Changed(path, prefs))
+				if (!open.TryGetValue(path, out var prefs))
 					open[path] = prefs = new SharedPreferences(path);
 				return prefs;
 			}
@@ -99,7 +99,6 @@ namespace Android.Content
 			this.path = path;
 			if (!File.Exists(path))
 				return;
-			Android.OS.DeviceData.Saw(path, this);
 			foreach (var e in XDocument.Load(path).Root.Elements())
 			{
 				var key = (string)e.Attribute("name");
@@ -148,7 +147,6 @@ namespace Android.Content
 				}));
 			}
 			new XDocument(root).Save(path);
-			Android.OS.DeviceData.Saw(path, this);
 		}
 
 		sealed class Editor : ISharedPreferencesEditor

@@ -1,7 +1,6 @@
 // Stand-in for Android.OS's clock and for the device's data folder, which holds every folder the
 // app writes to. DEVICE_DATA names that folder; it defaults to device-data/ in the working folder.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -9,8 +8,6 @@ namespace Android.OS
 {
 	public static class DeviceData
 	{
-		static readonly Dictionary<string, DateTime> written = new Dictionary<string, DateTime>();
-
 		public static string Root
 		{
 			get
@@ -25,19 +22,6 @@ namespace Android.OS
 			var path = Path.Combine(Root, relative);
 			Directory.CreateDirectory(path);
 			return new Java.IO.File(path);
-		}
-
-		// A preferences file changed by someone else (the device's pref command) is read again.
-		internal static bool Changed(string path, object owner)
-		{
-			lock (written)
-				return File.Exists(path) && (!written.TryGetValue(path, out var when) || File.GetLastWriteTimeUtc(path) != when);
-		}
-
-		internal static void Saw(string path, object owner)
-		{
-			lock (written)
-				written[path] = File.GetLastWriteTimeUtc(path);
 		}
 	}
 
