@@ -1526,8 +1526,8 @@ namespace WelvoTor.CrewNerd
                         jsonValue.d = (int)Math.Round(distance * 10);
                         // Pace is tenths of a second per 500 m. For example, 4 m/s gives 125 s,
                         // written as 1250. t and d are likewise in tenths of a second and tenths
-                        // of a meter.
-                        jsonValue.p = (int)Math.Round(10.0 * (500.0 / locationQueue.Speed));  // sec / 500m paddling pace * 10
+                        // of a meter. With no speed yet the pace is 0.
+                        jsonValue.p = locationQueue.Speed > 0 ? (int)Math.Round(10.0 * (500.0 / locationQueue.Speed)) : 0;  // sec / 500m paddling pace * 10
                         jsonValue.spm = (int)Math.Round((float)strokeQueue.StrokeRate);
 
                         // Heart rate is left out of the point when the reading is 0.
@@ -1675,10 +1675,10 @@ namespace WelvoTor.CrewNerd
                     strokeQueue.EnqueueStroke(currentTime, strokeEvent);
                     longStrokeQueue.EnqueueStroke(currentTime, strokeEvent);
 
-                    // Stroke values are taken only when no valid location exists at all, or once a
-                    // location event has been seen. Strokes between the timer start and the first
-                    // fix are skipped otherwise.
-                    if (FirstValidLocation == null || lastEventTime != DateTimeOffset.MinValue)
+                    // Stroke values are taken only when no valid location exists at all (a reloaded
+                    // segment without fixes holds a NaN one), or once a location event has been
+                    // seen. Strokes between the timer start and the first fix are skipped otherwise.
+                    if (FirstValidLocation == null || Double.IsNaN(FirstValidLocation.Latitude) || lastEventTime != DateTimeOffset.MinValue)
                     {
                         if (timerRunning)
                         {
@@ -1755,10 +1755,10 @@ namespace WelvoTor.CrewNerd
                             // this gives us a fresh set of data starting @ 0 sec
                             segmentStartTime = RoundToNearestSecond(controlEvent.Timestamp);
 
-                            if (FirstValidLocation != null)
+                            if (FirstTimedLocation != null && !Double.IsNaN(FirstTimedLocation.Latitude))
                             {
-                                pendingLat = firstTimedLocation.Latitude;
-                                pendingLon = firstTimedLocation.Longitude;
+                                pendingLat = FirstTimedLocation.Latitude;
+                                pendingLon = FirstTimedLocation.Longitude;
                             }
 
                             // The trackpoint at second zero carries the whole segment's average
