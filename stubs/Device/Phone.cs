@@ -72,6 +72,41 @@ namespace Device
 			Settle();
 		}
 
+		public static void LongTap(string idOrText) => Touch(() => Android.StandIn.Screen.LongTap(idOrText));
+
+		public static void Item(string listId, int position) => Touch(() => Android.StandIn.Screen.Item(listId, position, false));
+
+		public static void LongItem(string listId, int position) => Touch(() => Android.StandIn.Screen.Item(listId, position, true));
+
+		/// <summary>Presses the options-menu item with that title; with no title, returns the items.</summary>
+		public static string Menu(string title = null)
+		{
+			var items = Android.StandIn.Screen.Menu(title);
+			Settle();
+			return items;
+		}
+
+		public static void Context(string title) => Touch(() => Android.StandIn.Screen.ContextItem(title));
+
+		public static void Type(string id, string text) => Touch(() => Android.StandIn.Screen.Type(id, text));
+
+		public static void Pick(string id, string value) => Touch(() => Android.StandIn.Screen.Pick(id, value));
+
+		public static void Pinch(string id, float scale) => Touch(() => Android.StandIn.Screen.Pinch(id, scale));
+
+		public static void Key(Android.Views.Keycode key) => Touch(() => Android.StandIn.Screen.Key(key));
+
+		public static void Up() => Touch(Android.StandIn.Screen.Up);
+
+		/// <summary>Answers the waiting chooser or picker: a path, "ok" or "cancel".</summary>
+		public static void Answer(string answer) => Touch(() => Activities.Answer(answer));
+
+		static void Touch(Action touch)
+		{
+			touch();
+			Settle();
+		}
+
 		/// <summary>
 		/// Writes one saved preference into the app's default shared preferences, keeping the
 		/// type the key already has there; a new key is a boolean, a whole number, a decimal

@@ -38,6 +38,53 @@ while ((line = Console.ReadLine()) != null)
 			case "dialog":
 				Phone.PressDialogButton(arg);
 				break;
+			case "longtap":
+				Phone.LongTap(arg);
+				break;
+			case "check":
+				Phone.Tap(arg);
+				break;
+			case "item":
+			case "longitem":
+				var at = arg.LastIndexOf(' ');
+				if (at < 0)
+					throw new ArgumentException($"usage: {command} <list-id> <position>");
+				if (command == "item")
+					Phone.Item(arg.Substring(0, at), int.Parse(arg.Substring(at + 1)));
+				else
+					Phone.LongItem(arg.Substring(0, at), int.Parse(arg.Substring(at + 1)));
+				break;
+			case "menu":
+				var items = Phone.Menu(arg);
+				if (items != null)
+					Console.WriteLine(items);
+				break;
+			case "context":
+				Phone.Context(arg);
+				break;
+			case "type":
+			case "pick":
+			case "pinch":
+				var two = arg.Split(' ', 2, StringSplitOptions.TrimEntries);
+				if (two.Length != 2)
+					throw new ArgumentException($"usage: {command} <id> <{(command == "pinch" ? "scale" : command == "type" ? "text" : "value")}>");
+				if (command == "type")
+					Phone.Type(two[0], two[1]);
+				else if (command == "pick")
+					Phone.Pick(two[0], two[1]);
+				else
+					Phone.Pinch(two[0], float.Parse(two[1], System.Globalization.CultureInfo.InvariantCulture));
+				break;
+			case "volume":
+				Phone.Key(arg == "up" ? Android.Views.Keycode.VolumeUp : arg == "down" ? Android.Views.Keycode.VolumeDown
+					: throw new ArgumentException("usage: volume up|down"));
+				break;
+			case "up":
+				Phone.Up();
+				break;
+			case "answer":
+				Phone.Answer(arg);
+				break;
 			case "back":
 				Phone.Back();
 				break;
@@ -59,7 +106,7 @@ while ((line = Console.ReadLine()) != null)
 				Phone.Settle();
 				break;
 			default:
-				Console.WriteLine("unknown command: " + command + " (screen, tap, dialog, back, pref, restart, wait, replay, quit)");
+				Console.WriteLine("unknown command: " + command + " (screen, tap, longtap, check, item, longitem, menu, context, type, pick, pinch, volume, up, answer, dialog, back, pref, restart, wait, replay, quit)");
 				break;
 		}
 	}

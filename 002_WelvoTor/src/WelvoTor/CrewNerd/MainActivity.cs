@@ -1,9 +1,13 @@
+using System;
 using Android.App;
+using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using AndroidX.AppCompat.App;
+using AndroidX.Fragment.App;
+using AndroidX.LocalBroadcastManager.Content;
 using com.crewnerd;
 using Xamarin.Essentials;
 
@@ -15,6 +19,11 @@ namespace WelvoTor.CrewNerd
     [Activity(Label = "CrewNerd", Icon = "@drawable/crewnerdicon", Exported = false)]
     public class MainActivity : AppCompatActivity
     {
+        // The tabs in their order; the Workouts tab selects tab 0 to show a launched workout.
+        private readonly (string Title, Func<Fragment> Create)[] tabs =
+        {
+        };
+
         public LockableViewPager ViewPager { get; private set; }
 
         protected override void OnCreate(Bundle savedInstanceState)
@@ -33,12 +42,56 @@ namespace WelvoTor.CrewNerd
             SupportActionBar.NavigationMode = AndroidX.AppCompat.App.ActionBar.NavigationModeTabs;
 
             Model.Instance.Start();
+
+            ViewPager.Adapter = new TabsAdapter(SupportFragmentManager, tabs);
+            ViewPager.PageSelected += (s, e) => SupportActionBar.SetSelectedNavigationItem(e.Position);
+            foreach (var (title, _) in tabs)
+            {
+                var tab = SupportActionBar.NewTab().SetText(title);
+                tab.TabSelected += (s, e) => ViewPager.CurrentItem = tab.Position;
+                SupportActionBar.AddTab(tab);
+            }
+        }
+
+        /// <summary>
+        /// Builds the Row tab's view again, so that a changed row configuration is laid out
+        /// afresh.
+        /// </summary>
+        public void RunTableRedrawHack()
+        {
+            Fragment rowTab = SupportFragmentManager.FindFragmentByTag("android:switcher:" + ViewPager.Id + ":0");
+            SupportFragmentManager.BeginTransaction().Detach(rowTab).Attach(rowTab).Commit();
+        }
+
+        public override bool OnKeyDown([GeneratedEnum] Keycode keyCode, KeyEvent e)
+        {
+            // The Row tab's locked screen says to press a volume key to unlock when this is set.
+            if (Model.Instance.Settings.UnlockWithVolumeButtons && (keyCode == Keycode.VolumeUp || keyCode == Keycode.VolumeDown))
+            {
+                LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("unlock-screen"));
+                return true;
+            }
+            return base.OnKeyDown(keyCode, e);
         }
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
             Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+        }
+
+        private class TabsAdapter : FragmentPagerAdapter
+        {
+            private readonly (string Title, Func<Fragment> Create)[] tabs;
+
+            public TabsAdapter(AndroidX.Fragment.App.FragmentManager fm, (string, Func<Fragment>)[] tabs) : base(fm)
+            {
+                this.tabs = tabs;
+            }
+
+            public override int Count => tabs.Length;
+
+            public override Fragment GetItem(int position) => tabs[position].Create();
         }
     }
 }

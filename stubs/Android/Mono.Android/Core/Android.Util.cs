@@ -5,6 +5,12 @@ using System.Collections.Generic;
 
 namespace Android.Util
 {
+	public enum ComplexUnitType
+	{
+		Px = 0,
+		Sp = 2,
+	}
+
 	public static class Log
 	{
 		static readonly List<string> lines = new List<string>();

@@ -17,6 +17,15 @@ namespace Java.Lang
 {
 	public interface ICharSequence : Android.Runtime.IJavaObject { }
 
+	public sealed class String : Object, ICharSequence
+	{
+		readonly string text;
+
+		public String(string text) { this.text = text; }
+
+		public override string ToString() => text;
+	}
+
 	public class Object : Android.Runtime.IJavaObject
 	{
 		// A boxed .NET value, for the implicit conversions the app relies on.

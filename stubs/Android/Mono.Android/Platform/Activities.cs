@@ -13,6 +13,9 @@ namespace Android.StandIn
 		static readonly List<Activity> stack = new List<Activity>();
 		static readonly List<Dialog> dialogs = new List<Dialog>();
 
+		/// <summary>The open context menu and where its chosen item goes; closed by a pick or by back.</summary>
+		public static (Menu menu, Func<Android.Views.IMenuItem, bool> select) ContextMenu { get; internal set; }
+
 		/// <summary>The activity in front, or null when the app has no activity left.</summary>
 		public static Activity Foreground => UiThread.Invoke(() => stack.LastOrDefault());
 
@@ -24,21 +27,30 @@ namespace Android.StandIn
 		});
 
 		/// <summary>Queues the start of an activity, as startActivity does.</summary>
-		internal static void Start(Intent intent, Activity caller, int requestCode)
+		internal static void Start(Intent intent, Activity caller, int requestCode, AndroidX.Fragment.App.Fragment fragment = null)
 		{
 			if (intent.Component == null)
-				throw new ActivityNotFoundException("No Activity found to handle " + intent);
-			UiThread.Post(() => Launch(intent, caller, requestCode));
+			{
+				if (intent.Action == null)
+					throw new ActivityNotFoundException("No Activity found to handle " + intent);
+				// A system action (chooser, file or folder picker, Bluetooth, a web page) waits for
+				// the user's answer on the device.
+				UiThread.Post(() => Request = new SystemRequest(intent, caller, requestCode, fragment));
+				return;
+			}
+			UiThread.Post(() => Launch(intent, caller, requestCode, fragment));
 		}
 
-		static void Launch(Intent intent, Activity caller, int requestCode)
+		static void Launch(Intent intent, Activity caller, int requestCode, AndroidX.Fragment.App.Fragment fragment = null)
 		{
 			var below = stack.LastOrDefault();
 			below?.PerformPause();
+			ContextMenu = default;
 			var activity = (Activity)Activator.CreateInstance(intent.Component);
 			activity.Intent = intent;
 			activity.caller = caller;
 			activity.requestCode = requestCode;
+			activity.callerFragment = fragment;
 			stack.Add(activity);
 			activity.PerformCreate();
 			activity.PerformStart(false);
@@ -65,13 +77,45 @@ namespace Android.StandIn
 			{
 				var below = stack.Last();
 				if (activity.requestCode >= 0 && activity.caller == below)
-					below.DeliverResult(activity.requestCode, activity.resultCode, activity.resultData);
+				{
+					if (activity.callerFragment != null)
+						activity.callerFragment.OnActivityResult(activity.requestCode, (int)activity.resultCode, activity.resultData);
+					else
+						below.DeliverResult(activity.requestCode, activity.resultCode, activity.resultData);
+				}
 				below.PerformStart(true);
 				below.PerformResume();
 			}
 			activity.PerformStop();
 			activity.PerformDestroy();
 		}
+
+		/// <summary>The system action waiting for the user's answer, or null.</summary>
+		public static SystemRequest Request { get; private set; }
+
+		/// <summary>
+		/// Answers the waiting system action: "cancel", "ok", or a file or folder path, which comes
+		/// back as the result's file:// Data. The result goes to the activity or fragment that asked.
+		/// </summary>
+		public static void Answer(string answer) => UiThread.Invoke(() =>
+		{
+			var request = Request ?? throw new InvalidOperationException("nothing is waiting for an answer");
+			Request = null;
+			var result = answer == "cancel" ? Result.Canceled : Result.Ok;
+			Intent data = null;
+			if (answer != "cancel" && answer != "ok")
+				data = new Intent { Data = Android.Net.Uri.FromFile(new Java.IO.File(answer)) };
+			Answered?.Invoke(request.Intent, result);
+			if (request.RequestCode < 0 || request.Caller == null || !stack.Contains(request.Caller))
+				return;
+			if (request.Fragment != null)
+				request.Fragment.OnActivityResult(request.RequestCode, (int)result, data);
+			else
+				request.Caller.DeliverResult(request.RequestCode, result, data);
+		});
+
+		/// <summary>Tells the stand-ins that a system action was answered (before the app hears of it).</summary>
+		public static event Action<Intent, Result> Answered;
 
 		internal static void Shown(Dialog dialog)
 		{
@@ -87,6 +131,11 @@ namespace Android.StandIn
 		/// </summary>
 		public static void Back() => UiThread.Invoke(() =>
 		{
+			if (ContextMenu.menu != null)
+			{
+				ContextMenu = default;
+				return;
+			}
 			var dialog = Dialogs.LastOrDefault();
 			if (dialog != null)
 			{
@@ -109,4 +158,9 @@ namespace Android.StandIn
 			dialogs.Clear();
 		});
 	}
+}
+
+namespace Android.StandIn
+{
+	public sealed record SystemRequest(Intent Intent, Activity Caller, int RequestCode, AndroidX.Fragment.App.Fragment Fragment);
 }

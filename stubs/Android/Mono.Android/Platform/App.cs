@@ -108,10 +108,12 @@ namespace Android.App
 		LayoutInflater inflater;
 		internal View content;
 		internal Activity caller;
+		internal AndroidX.Fragment.App.Fragment callerFragment;
 		internal int requestCode = -1;
 		internal Result resultCode = Result.Canceled;
 		internal Intent resultData;
 		internal bool resumed, started;
+		internal readonly List<AndroidX.Fragment.App.Fragment> fragments = new List<AndroidX.Fragment.App.Fragment>();
 
 		public virtual Intent Intent { get; set; }
 
@@ -140,6 +142,34 @@ namespace Android.App
 		public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults) { }
 
 		public virtual void OnBackPressed() => Finish();
+
+		public virtual bool OnKeyDown([GeneratedEnum] Keycode keyCode, KeyEvent e)
+		{
+			if (keyCode != Keycode.Back)
+				return false;
+			OnBackPressed();
+			return true;
+		}
+
+		public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
+
+		public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
+
+		public virtual void OnCreateContextMenu(IContextMenu menu, View v, IContextMenuContextMenuInfo menuInfo) { }
+
+		public virtual bool OnContextItemSelected(IMenuItem item) => false;
+
+		public virtual bool OnNavigateUp() => false;
+
+		/// <summary>A long press on the view opens the context menu that this activity fills.</summary>
+		public virtual void RegisterForContextMenu(View view) =>
+			view.contextMenu = ((menu, info) => OnCreateContextMenu(menu, view, info), OnContextItemSelected);
+
+		public virtual Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; } = Android.Content.PM.ScreenOrientation.Unspecified;
+
+		public virtual IWindowManager WindowManager => Android.StandIn.Display.WindowManager;
+
+		public Application Application => App;
 
 		public virtual void SetContentView(int layoutResID) => SetContentView(LayoutInflater.Inflate(layoutResID, null));
 
@@ -200,6 +230,8 @@ namespace Android.App
 				return;
 			OnResume();
 			resumed = true;
+			foreach (var fragment in fragments.ToArray())
+				fragment.PerformResume();
 			App?.Dispatch(c => c.OnActivityResumed(this));
 			OnPostResume();
 		}
@@ -208,6 +240,8 @@ namespace Android.App
 		{
 			if (!resumed)
 				return;
+			foreach (var fragment in fragments.ToArray())
+				fragment.PerformPause();
 			OnPause();
 			resumed = false;
 			App?.Dispatch(c => c.OnActivityPaused(this));
@@ -248,6 +282,8 @@ namespace Android.App
 		public virtual bool IsShowing { get; private set; }
 
 		public void SetTitle(string title) => this.title = title;
+
+		public bool RequestWindowFeature(int featureId) => true;
 
 		public virtual void SetCancelable(bool flag) => cancelable = flag;
 

@@ -155,7 +155,15 @@ namespace Android.StandIn
 		public static string IdName(int id)
 		{
 			Load();
-			return idNames.TryGetValue(id, out var name) ? name : null;
+			return idNames.TryGetValue(id, out var name) ? name
+				: id == Android.Resource.Id.Text1 ? "text1" : id == Android.Resource.Id.Text2 ? "text2" : null;
+		}
+
+		/// <summary>The name of a resource of one kind (Raw, Drawable, Attribute…), or null.</summary>
+		public static string Name(string kind, int id)
+		{
+			Load();
+			return byKind.TryGetValue(kind, out var names) ? names.FirstOrDefault(kv => kv.Value == id).Key : null;
 		}
 
 		public static string LayoutName(int layoutId)
