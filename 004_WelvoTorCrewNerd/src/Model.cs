@@ -127,6 +127,9 @@ namespace WelvoTor.CrewNerd
 
 		public Activity Activity { get; set; }
 
+		/// <summary>The app's version, as its package declares it.</summary>
+		public string Version => Application.Context.PackageManager.GetPackageInfo(Application.Context.PackageName, 0).VersionName;
+
 		/// <summary>Evaluation mode, set by the subscription check.</summary>
 		public bool IsTrial { get; set; }
 

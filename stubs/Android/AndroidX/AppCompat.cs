@@ -165,7 +165,13 @@ namespace AndroidX.AppCompat.App
 			buttons.Add((whichButton, text, handler));
 		}
 
-		public void SetMessage(string message) => this.message = message;
+		/// <summary>A new message; one given to a showing (progress) dialog is printed, as it may change before the screen is read.</summary>
+		public void SetMessage(string message)
+		{
+			this.message = message;
+			if (IsShowing)
+				Console.WriteLine($"dialog \"{title}\": {message}");
+		}
 
 		public void SetView(Android.Views.View view) => this.view = view;
 

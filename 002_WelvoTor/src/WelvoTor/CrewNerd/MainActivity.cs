@@ -24,6 +24,9 @@ namespace WelvoTor.CrewNerd
         {
         };
 
+        // Options-menu item ids.
+        private const int RestoreCommand = 1, SendLogsCommand = 2, HelpCommand = 3;
+
         public LockableViewPager ViewPager { get; private set; }
 
         protected override void OnCreate(Bundle savedInstanceState)
@@ -72,6 +75,31 @@ namespace WelvoTor.CrewNerd
                 return true;
             }
             return base.OnKeyDown(keyCode, e);
+        }
+
+        public override bool OnCreateOptionsMenu(IMenu menu)
+        {
+            menu.Add(0, RestoreCommand, 0, "Restore");
+            menu.Add(0, SendLogsCommand, 0, "Send logs");
+            menu.Add(0, HelpCommand, 0, "Help");
+            return true;
+        }
+
+        public override bool OnOptionsItemSelected(IMenuItem item)
+        {
+            switch (item.ItemId)
+            {
+                case RestoreCommand:
+                    StartActivity(typeof(RestoreActivity));
+                    return true;
+                case SendLogsCommand:
+                    StartActivity(typeof(SendLogsActivity));
+                    return true;
+                case HelpCommand:
+                    HtmlHelp.HtmlHelpActivity.Activate(this, "help.html", Model.Instance.Settings.HideStatus);
+                    return true;
+            }
+            return base.OnOptionsItemSelected(item);
         }
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)

@@ -188,8 +188,8 @@ namespace WelvoTor.CrewNerd
                     baseFullPath += Path.DirectorySeparatorChar;
                 }
 
-                // One entry is left out of the total shown, e.g. 5 entries give "of 4". Skipped
-                // entries still advance the counter.
+                // One entry (the marker) is left out of the total shown, e.g. 5 entries give "of
+                // 4". Only written entries advance the counter.
                 int numEntries = zipArchive.Entries.Count - 1;
                 int numCurrentEntry = 1;
 
@@ -207,7 +207,6 @@ namespace WelvoTor.CrewNerd
                     // Only .xml entries are written, and the match is case-sensitive.
                     if (!entry.Name.EndsWith(".xml"))
                     {
-                        numCurrentEntry += 1;
                         continue;
                     }
 
@@ -216,10 +215,10 @@ namespace WelvoTor.CrewNerd
                     var destPath = Path.GetFullPath(Path.Combine(baseFullPath, entry.FullName));
                     if (!destPath.StartsWith(baseFullPath, StringComparison.Ordinal))
                     {
-                        numCurrentEntry += 1;
                         continue;
                     }
 
+                    progressDialog.SetMessage(string.Format("Restoring file {0} of {1}", numCurrentEntry, numEntries));
                     var entryStream = entry.Open();
                     // Length is the uncompressed size. ReadAsync may return fewer bytes than
                     // asked, so reading repeats until the buffer is full. A zero read ends early
@@ -240,7 +239,6 @@ namespace WelvoTor.CrewNerd
                     await File.WriteAllBytesAsync(destPath, entryData);
 
                     numCurrentEntry += 1;
-                    progressDialog.SetMessage(string.Format("Restoring file {0} of {1}", numCurrentEntry, numEntries));
                 }
 
                 progressDialog.Dismiss();

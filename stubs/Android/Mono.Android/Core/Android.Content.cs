@@ -41,6 +41,8 @@ namespace Android.Content
 			LocationService => Android.Locations.LocationManager.Default,
 			SensorService => Android.Hardware.SensorManager.Default,
 			BluetoothService => Android.Bluetooth.BluetoothManager.Default,
+			ActivityService => Android.App.ActivityManager.Default,
+			DisplayService => Android.Hardware.Display.DisplayManager.Default,
 			_ => GetUiService(name),
 		};
 	}

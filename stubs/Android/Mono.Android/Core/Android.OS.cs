@@ -59,6 +59,19 @@ namespace Java.IO
 		public string Path => AbsolutePath;
 		public string Name => System.IO.Path.GetFileName(AbsolutePath);
 		public bool Exists() => System.IO.File.Exists(AbsolutePath) || Directory.Exists(AbsolutePath);
+
+		/// <summary>A new empty file named prefix, a random number and suffix (".tmp" when null).</summary>
+		public static File CreateTempFile(string prefix, string suffix, File directory)
+		{
+			if (prefix.Length < 3)
+				throw new Java.Lang.IllegalArgumentException("Prefix string too short");
+			var path = System.IO.Path.Combine(directory.AbsolutePath, prefix + (ulong)Random.Shared.NextInt64() + (suffix ?? ".tmp"));
+			using (new FileStream(path, FileMode.CreateNew)) { }
+			return new File(path);
+		}
+
+		public void DeleteOnExit() => AppDomain.CurrentDomain.ProcessExit += (s, e) => System.IO.File.Delete(AbsolutePath);
+
 		public override string ToString() => AbsolutePath;
 	}
 }

@@ -1,5 +1,6 @@
-// Stand-in for the phone's screen as the window manager reports it (Android.Views.Display,
-// IWindowManager, Android.Graphics.Point): a 1080 × 1920 pixel screen held upright.
+// Stand-in for the phone's screen as the window manager and the display manager report it
+// (Android.Views.Display, IWindowManager, DisplayManager, DisplayMetrics, Android.Graphics.Point):
+// a 1080 × 1920 pixel screen held upright.
 namespace Android.Views
 {
 	public interface IWindowManager : Android.Runtime.IJavaObject
@@ -20,6 +21,16 @@ namespace Android.Views
 			outSize.X = WidthPixels;
 			outSize.Y = HeightPixels;
 		}
+
+		/// <summary>The whole panel: 480 dpi, 3 pixels a dp, font scale 1.</summary>
+		public void GetRealMetrics(Android.Util.DisplayMetrics outMetrics)
+		{
+			outMetrics.WidthPixels = WidthPixels;
+			outMetrics.HeightPixels = HeightPixels;
+			outMetrics.DensityDpi = Android.Util.DisplayMetricsDensity.Xxhigh;
+			outMetrics.Density = 3f;
+			outMetrics.ScaledDensity = 3f;
+		}
 	}
 }
 
@@ -29,6 +40,10 @@ namespace Android.Graphics
 	{
 		public int X;
 		public int Y;
+
+		public Point() { }
+
+		public Point(int x, int y) { X = x; Y = y; }
 	}
 }
 
@@ -42,5 +57,36 @@ namespace Android.StandIn
 		}
 
 		public static readonly Android.Views.IWindowManager WindowManager = new Manager();
+	}
+}
+
+namespace Android.Hardware.Display
+{
+	public sealed class DisplayManager : Java.Lang.Object
+	{
+		internal static readonly DisplayManager Default = new DisplayManager();
+
+		public Android.Views.Display[] GetDisplays() => new[] { Android.StandIn.Display.WindowManager.DefaultDisplay };
+	}
+}
+
+namespace Android.Util
+{
+	public enum DisplayMetricsDensity
+	{
+		Xxhigh = 480,
+	}
+
+	public class DisplayMetrics : Java.Lang.Object
+	{
+		public DisplayMetricsDensity DensityDpi { get; set; }
+
+		public float Density { get; set; }
+
+		public float ScaledDensity { get; set; }
+
+		public int HeightPixels { get; set; }
+
+		public int WidthPixels { get; set; }
 	}
 }

@@ -50,6 +50,8 @@ namespace Android.StandIn
 				text.Append(ctv.Checked ? " [checked]" : " [unchecked]");
 			if (view is NumberPicker picker)
 				text.Append($" = \"{Quote(picker.Shown)}\"");
+			if (view is Android.Webkit.WebView web && web.html != null)
+				text.Append(" html: \"").Append(Quote(web.html)).Append('"');
 			if (view is ImageView image && image.ImageResource != 0)
 				text.Append(" image=" + (AppResources.Name("Drawable", image.ImageResource) ?? image.ImageResource.ToString()));
 			if (!view.Enabled)
