@@ -104,7 +104,9 @@ namespace WelvoTor.CrewNerd
 			// Only one retry thread runs at a time; a second Start just swaps in the new callback.
 			if (this.retryBluetoothThread == null)
 			{
-				this.retryBluetoothThread = new System.Threading.Thread(this.RetryUntilStarted);
+				// An interrupt during a sleep outside the loop's own catch (after a failed attempt)
+				// ends the thread too.
+				this.retryBluetoothThread = new System.Threading.Thread(() => { try { this.RetryUntilStarted(); } catch (System.Threading.ThreadInterruptedException) { } });
 				this.retryBluetoothThread.Start();
 			}
 		}
@@ -131,8 +133,8 @@ namespace WelvoTor.CrewNerd
 			{
 				if (rbt.IsAlive)
 				{
-					// Stops the retry loop; the loop catches ThreadAbortException to exit.
-					rbt.Abort();
+					// Stops the retry loop; the loop catches ThreadInterruptedException to exit.
+					rbt.Interrupt();
 				}
 				retryBluetoothThread = null;
 			}
@@ -162,7 +164,7 @@ namespace WelvoTor.CrewNerd
 						Android.Util.Log.Info(TAG, "BLE starter loop - BT turned off; sleeping...");
 						System.Threading.Thread.Sleep(5000);
 					}
-					catch (System.Threading.ThreadAbortException)
+					catch (System.Threading.ThreadInterruptedException)
 					{
 						try
 						{
@@ -216,7 +218,7 @@ namespace WelvoTor.CrewNerd
 
 						Android.Util.Log.Info(TAG, "connection lost (retrying)");
 					}
-					catch (System.Threading.ThreadAbortException)
+					catch (System.Threading.ThreadInterruptedException)
 					{
 						try
 						{
@@ -307,7 +309,7 @@ namespace WelvoTor.CrewNerd
 			private void CloseConnection(BluetoothGatt gatt)
 			{
 				// Clearing this lets the retry thread leave its wait and reconnect, unless it has
-				// been aborted.
+				// been interrupted.
 				this.parent.IsConnected = false;
 				gatt.Close();
 

@@ -29,9 +29,9 @@ namespace WelvoTor.CrewNerd
 			{
 				if (this.readerThread.IsAlive)
 				{
-					// Aborting wakes the reader from blocking reads and sleeps; its catch blocks
+					// Interrupting wakes the reader from blocking reads and sleeps; its catch blocks
 					// close the socket and exit.
-					this.readerThread.Abort();
+					this.readerThread.Interrupt();
 				}
 				this.readerThread = null;
 			}
@@ -124,7 +124,7 @@ namespace WelvoTor.CrewNerd
 							hrmDevice = null;
 						}					
 
-						if(ex is System.Threading.ThreadAbortException)
+						if(ex is System.Threading.ThreadInterruptedException)
 						{
 							Android.Util.Log.Info(TAG, "HeartRateSensorZephyr: Normal termination of Zephyr read thread");
 							break;
@@ -180,10 +180,10 @@ namespace WelvoTor.CrewNerd
 								hrmDevice = null;
 							}					
 
-							if(ex is System.Threading.ThreadAbortException)
+							if(ex is System.Threading.ThreadInterruptedException)
 							{
 								Android.Util.Log.Info(TAG, "HeartRateSensorZephyr: Normal termination of Zephyr read thread");
-								break;
+								return;
 							}
 
 							Android.Util.Log.Info(TAG, "Error in Zephyr reader loop - restarting connection");
@@ -220,8 +220,10 @@ namespace WelvoTor.CrewNerd
 				}
 				catch(Exception ex)
 				{
-					// Catch-all so no exception ends the thread; only a thread abort leaves the
-					// loop.
+					// Catch-all so no exception ends the thread; only an interrupt (here, from a
+					// retry's sleep) leaves the loop.
+					if (ex is System.Threading.ThreadInterruptedException)
+						break;
 					Android.Util.Log.Info(TAG, "HeartRateSensorZephyr: Fail-safe exception handler reached! {0}", ex.Message);
 				}
 			}

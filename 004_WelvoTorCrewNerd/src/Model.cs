@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Android.App;
+using Android.Bluetooth;
 using Android.Locations;
 using Android.OS;
 using Android.Util;
@@ -52,6 +54,8 @@ namespace WelvoTor.CrewNerd
 		List<GeographicProvider> customCourses;
 		bool playWarningSound;
 		bool playStopSound;
+		IHeartRateSensor heartRateSensor;
+		VaakaCadenceSensor vaakaSensor;
 
 		// What the screens were last told, so that only changes are raised.
 		TimerState lastTimerState = TimerState.Stopped;
@@ -116,7 +120,47 @@ namespace WelvoTor.CrewNerd
 					StrokeMonitor.Start();
 					LocationMonitor.Start();
 				}
+
+				// The manifest declares the Bluetooth permissions, and the phone grants what it declares.
+				HaveBluetoothPermission = true;
+				if (heartRateSensor == null)
+				{
+					heartRateSensor = CreateHeartRateSensor();
+					heartRateSensor?.Start(e => HeartRate = e.HeartRate);
+				}
+				if (vaakaSensor == null && !string.IsNullOrEmpty(Settings.VaakaDeviceAddress))
+				{
+					vaakaSensor = new VaakaCadenceSensor(VaakaStrokeRateChanged, VaakaConnectionChanged);
+					vaakaSensor.Start();
+				}
 			}
+		}
+
+		/// <summary>
+		/// Stops the Bluetooth sensors that Start started; the main screen calls it when it goes away.
+		/// </summary>
+		public void Stop()
+		{
+			lock (engineLock)
+			{
+				heartRateSensor?.Stop();
+				heartRateSensor = null;
+				vaakaSensor?.Stop();
+				vaakaSensor = null;
+			}
+		}
+
+		/// <summary>
+		/// The BLE strap paired in the settings, or else a Zephyr HXM paired with the phone, or none:
+		/// without its device either sensor's loop would spin.
+		/// </summary>
+		IHeartRateSensor CreateHeartRateSensor()
+		{
+			if (!string.IsNullOrEmpty(Settings.BleHrmDeviceAddress))
+				return new HeartRateSensorBle();
+			if (BluetoothAdapter.DefaultAdapter?.BondedDevices.Any(d => d.Name?.StartsWith("HXM") == true) == true)
+				return new HeartRateSensorZephyr();
+			return null;
 		}
 
 		public event PropertyChangedEventHandler PropertyChanged;
@@ -225,6 +269,12 @@ namespace WelvoTor.CrewNerd
 		public string MetersPerStroke => CurrentWorkout.CurrentSegment.MetersPerStroke;
 
 		/// <summary>
+		/// Whether the Vaaka cadence sensor is connected; then it counts the strokes, and the
+		/// stroke-rate units say so.
+		/// </summary>
+		public bool IsVaakaConnected { get; private set; }
+
+		/// <summary>
 		/// 1 (no usable fix) to 6 (within 5 m), from the accuracy of the last fix.
 		/// </summary>
 		public int GpsSignalStrength
@@ -248,10 +298,38 @@ namespace WelvoTor.CrewNerd
 		{
 			lock (engineLock)
 			{
+				// The Vaaka's strokes would be counted twice.
+				if (IsVaakaConnected)
+					return;
 				StrokeQueue.EnqueueStroke(time);
 				CurrentWorkout.ProcessStroke(StrokeQueue);
 				Update();
 			}
+		}
+
+		/// <summary>
+		/// One stroke from the Vaaka sensor, now, at the rate it measured. Its Stop reports 0, which
+		/// is no stroke.
+		/// </summary>
+		void VaakaStrokeRateChanged(float strokeRate)
+		{
+			if (strokeRate <= 0)
+				return;
+			lock (engineLock)
+			{
+				StrokeQueue.EnqueueVaakaStroke(Now, strokeRate);
+				CurrentWorkout.ProcessStroke(StrokeQueue);
+				Update();
+			}
+		}
+
+		/// <summary>The sensor reports on every assignment; the screens hear of changes only.</summary>
+		void VaakaConnectionChanged(bool connected)
+		{
+			if (connected == IsVaakaConnected)
+				return;
+			IsVaakaConnected = connected;
+			RaisePropertyChanged(nameof(IsVaakaConnected));
 		}
 
 		void TimerTick(int time)

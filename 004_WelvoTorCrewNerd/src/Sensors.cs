@@ -954,7 +954,7 @@ namespace WelvoTor.CrewNerd
             isClosing = false;
             while (true)
             {
-                // This thread polls forever until it is aborted. It waits 5 s while Bluetooth is
+                // This thread polls forever until it is interrupted. It waits 5 s while Bluetooth is
                 // off, permission is missing or no address is set, and 5 s after a failed attempt.
                 if (adapter.IsEnabled && Model.Instance.HaveBluetoothPermission)
 		        {
@@ -996,7 +996,7 @@ namespace WelvoTor.CrewNerd
 
                             Log.Info(TAG, "VaakaCadenceSensor: connection lost (retrying)");
                         }
-                        catch (System.Threading.ThreadAbortException)
+                        catch (System.Threading.ThreadInterruptedException)
                         {
                             Log.Info(TAG, "VaakaCadenceSensor: normal termination");
                             break;
@@ -1019,7 +1019,7 @@ namespace WelvoTor.CrewNerd
                         Log.Info(TAG, "BLE starter loop - BT turned off; sleeping...");
                         System.Threading.Thread.Sleep(5000);
                     }
-                    catch (System.Threading.ThreadAbortException)
+                    catch (System.Threading.ThreadInterruptedException)
                     {
                         Log.Info(TAG, "VaakaCadenceSensor: Normal termination of BLE starter thread");
                         return;
@@ -1036,7 +1036,9 @@ namespace WelvoTor.CrewNerd
             // the reported state.
             if (retryBluetoothThread == null)
             {
-                retryBluetoothThread = new System.Threading.Thread(RetryUntilStarted);
+                // An interrupt during a sleep outside the loop's own catches (no address, or after
+                // a failed attempt) ends the thread too.
+                retryBluetoothThread = new System.Threading.Thread(() => { try { RetryUntilStarted(); } catch (System.Threading.ThreadInterruptedException) { } });
                 retryBluetoothThread.Start();
             }
         }
@@ -1058,10 +1060,10 @@ namespace WelvoTor.CrewNerd
         {
             if (retryBluetoothThread != null)
             {
-                // Abort the retry thread so that it stops using objects that are about to be released
+                // Interrupt the retry thread so that it stops using objects that are about to be released
                 if (retryBluetoothThread.IsAlive)
                 {
-                    retryBluetoothThread.Abort();
+                    retryBluetoothThread.Interrupt();
                 }
                 retryBluetoothThread = null;
             }

@@ -68,7 +68,8 @@ namespace WelvoTor.CrewNerd
 
 		public static string HeartRateUnits => "bpm";
 
-		public static string StrokeRateUnits => "spm";
+		/// <summary>Says when the Vaaka sensor gives the stroke rate.</summary>
+		public static string StrokeRateUnits => Model.Instance.IsVaakaConnected ? "spm (Vaaka)" : "spm";
 
 		public static string UnitsToDistanceUnits(Units units)
 		{

@@ -58,8 +58,21 @@ while ((line = Console.ReadLine()) != null)
 				Replay.Run(arg);
 				Phone.Settle();
 				break;
+			case "bluetooth":
+				var bt = arg.Split(' ', 3, StringSplitOptions.TrimEntries);
+				var radio = Android.Bluetooth.BluetoothAdapter.DefaultAdapter;
+				if (bt[0] == "on")
+					radio.Enable();
+				else if (bt[0] == "off")
+					radio.Disable();
+				else if (bt[0] == "pair" && bt.Length == 3)
+					radio.Pair(bt[1], bt[2]);
+				else
+					throw new ArgumentException("usage: bluetooth on|off|pair <address> <name>");
+				Phone.Settle();
+				break;
 			default:
-				Console.WriteLine("unknown command: " + command + " (screen, tap, dialog, back, pref, restart, wait, replay, quit)");
+				Console.WriteLine("unknown command: " + command + " (screen, tap, dialog, back, pref, restart, wait, replay, bluetooth, quit)");
 				break;
 		}
 	}

@@ -1,5 +1,6 @@
-// The device's `replay <file>` command: feeds timed GPS fixes and accelerometer samples from a
-// plain text file to the phone's GPS receiver and accelerometer, each at its time.
+// The device's `replay <file>` command: feeds timed GPS fixes, accelerometer samples and Bluetooth
+// devices' doings from a plain text file to the phone's GPS receiver, accelerometer and Bluetooth
+// radio, each at its time.
 //
 // Replay file format: one row per line; blank lines and lines starting with '#' are skipped.
 // Numbers use '.' for decimals. The time is milliseconds from the start of the replay, and rows
@@ -7,6 +8,10 @@
 //
 //   <ms> gps <latitude> <longitude> <accuracy m> [speed m/s]
 //   <ms> accel <x> <y> <z>
+//   <ms> announce <address> <name> [<service>/<characteristic> ...]
+//   <ms> gone <address>
+//   <ms> notify <address> <characteristic> <hex bytes>
+//   <ms> rfcomm <address> <hex bytes>
 //
 // accel is the accelerometer reading in m/s² on the phone's axes, gravity included: a phone
 // lying flat with the screen up reads 0 0 9.81. Mounted flat with its top toward the stern (the
@@ -19,15 +24,28 @@
 //   ...
 //   1000 gps 51.500036 -0.120000 5 4.0
 //
+// announce: a Bluetooth device switches on nearby, with its GATT services and their notifying
+// characteristics as 16-bit ("180d/2a37") or full UUIDs; a name with spaces is written in double
+// quotes. gone: it switches off or leaves, and its links drop. notify: it sends a GATT notification
+// with these bytes. rfcomm: it sends these bytes on its classic (RFCOMM) link. Bytes are in hex,
+// spaces allowed. Example: a heart-rate strap at 140 and then 150 beats/min.
+//
+//   0 announce C0:FF:EE:00:00:01 "Polar H10 1A2B3C4D" 180d/2a37
+//   1000 notify C0:FF:EE:00:00:01 2a37 00 8c
+//   2000 notify C0:FF:EE:00:00:01 2a37 00 96
+//
 // The command returns at once; the rows go on arriving in the background (use `wait <ms>` to let
 // them play) and "replay: done" is printed after the last one. The phone delivers each row to the
-// app on its GPS or sensor thread, as a phone does.
+// app on its GPS, sensor or Bluetooth thread, as a phone does.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
+using Android.Bluetooth;
 using Android.Hardware;
 using Android.Locations;
 
@@ -41,6 +59,9 @@ namespace Device
 			public int Time { get; set; }
 			public string Kind { get; set; }
 			public double[] Values { get; set; }
+			/// <summary>A Bluetooth row's address and what follows it, bytes excepted.</summary>
+			public string[] Args { get; set; }
+			public byte[] Bytes { get; set; }
 		}
 
 		public static void Run(string path)
@@ -82,19 +103,33 @@ namespace Device
 				if (text.Length == 0 || text.StartsWith("#", StringComparison.Ordinal))
 					continue;
 
-				var parts = text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+				var parts = Regex.Matches(text, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
 				var kind = parts.Length > 1 ? parts[1] : null;
 				int count = parts.Length - 2;
-				if (!((kind == "gps" && (count == 3 || count == 4)) || (kind == "accel" && count == 3)))
-					throw new FormatException($"{path}:{lineNumber}: expected '<ms> gps <lat> <lon> <accuracy> [speed]' or '<ms> accel <x> <y> <z>'");
+				var bluetooth = kind switch { "announce" => 2, "gone" => 1, "notify" => 3, "rfcomm" => 2, _ => 0 };
+				if (!((kind == "gps" && (count == 3 || count == 4)) || (kind == "accel" && count == 3) || (bluetooth > 0 && count >= bluetooth)))
+					throw new FormatException($"{path}:{lineNumber}: expected '<ms> gps <lat> <lon> <accuracy> [speed]', '<ms> accel <x> <y> <z>', " +
+						"'<ms> announce <address> <name> [<service>/<characteristic> ...]', '<ms> gone <address>', " +
+						"'<ms> notify <address> <characteristic> <hex bytes>' or '<ms> rfcomm <address> <hex bytes>'");
 
-				var row = new Row { Kind = kind, Values = new double[count] };
+				var row = new Row { Kind = kind, Values = new double[bluetooth > 0 ? 0 : count] };
 				bool ok = int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var time);
 				row.Time = time;
-				for (int i = 0; i < count; i++)
+				for (int i = 0; i < row.Values.Length; i++)
 					ok &= double.TryParse(parts[i + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out row.Values[i]);
+				if (kind == "notify" || kind == "rfcomm")
+				{
+					row.Args = parts.Skip(2).Take(bluetooth - 1).ToArray();
+					try { row.Bytes = Convert.FromHexString(string.Concat(parts.Skip(bluetooth + 1))); }
+					catch (FormatException) { ok = false; }
+				}
+				else if (bluetooth > 0)
+				{
+					row.Args = parts.Skip(2).ToArray();
+					ok &= row.Args.Skip(2).All(service => Regex.IsMatch(service, "^[0-9a-fA-F-]+/[0-9a-fA-F-]+$"));
+				}
 				if (!ok)
-					throw new FormatException($"{path}:{lineNumber}: not a number in '{text}'");
+					throw new FormatException($"{path}:{lineNumber}: not a number, hex bytes or service in '{text}'");
 				if (rows.Count > 0 && row.Time < rows[rows.Count - 1].Time)
 					throw new FormatException($"{path}:{lineNumber}: rows must be in time order");
 				rows.Add(row);
@@ -102,10 +137,20 @@ namespace Device
 			return rows;
 		}
 
-		/// <summary>Hands one row to the phone's GPS receiver or accelerometer, now.</summary>
+		/// <summary>Hands one row to the phone's GPS receiver, accelerometer or Bluetooth radio, now.</summary>
 		public static void Deliver(Row row)
 		{
-			if (row.Kind == "gps")
+			var radio = BluetoothAdapter.DefaultAdapter;
+			var a = row.Args;
+			if (row.Kind == "announce")
+				radio.Announce(a[0], a[1], a.Skip(2).ToArray());
+			else if (row.Kind == "gone")
+				radio.Gone(a[0]);
+			else if (row.Kind == "notify")
+				radio.Notify(a[0], a[1], row.Bytes);
+			else if (row.Kind == "rfcomm")
+				radio.Send(a[0], row.Bytes);
+			else if (row.Kind == "gps")
 			{
 				var fix = new Location(LocationManager.GpsProvider)
 				{

@@ -1,10 +1,13 @@
-// Stand-in for Android.Bluetooth: the phone's Bluetooth radio. Its radio is on; no device is in
-// range until the device stand-in announces one, so scans find nothing and GATT connections stay
-// pending, as they would on a phone with nothing nearby.
+// Stand-in for Android.Bluetooth: the phone's Bluetooth radio, LE scans, GATT clients and classic
+// RFCOMM sockets. The devices nearby are the device stand-in's (Radio.cs): a GATT connection waits
+// until its device is switched on nearby, and the app's callbacks arrive on the radio's binder
+// thread, as on a phone.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Java.Util;
 
 namespace Android.Bluetooth
@@ -47,31 +50,43 @@ namespace Android.Bluetooth
 	{
 		public const string ActionRequestEnable = "android.bluetooth.adapter.action.REQUEST_ENABLE";
 
-		readonly List<ILeScanCallback> scans = new List<ILeScanCallback>();
-
 		internal BluetoothAdapter() { }
 
 		public static BluetoothAdapter DefaultAdapter => BluetoothManager.Default.Adapter;
 
-		public bool IsEnabled { get; set; } = true;
+		public bool IsEnabled { get; private set; } = true;
 
-		public ICollection<BluetoothDevice> BondedDevices { get; } = new List<BluetoothDevice>();
+		/// <summary>New peers on each read, as on a phone; none while the radio is off.</summary>
+		public ICollection<BluetoothDevice> BondedDevices
+		{
+			get
+			{
+				lock (peers)
+					return peers.Values.Where(p => p.Bonded && IsEnabled).Select(p => new BluetoothDevice(p.Address)).ToList();
+			}
+		}
 
 		public BluetoothDevice GetRemoteDevice(byte[] address) =>
 			new BluetoothDevice(string.Join(":", address.Select(b => b.ToString("X2", CultureInfo.InvariantCulture))));
 
+		/// <summary>Devices nearby that advertise one of the services are reported, those already on first.</summary>
 		public bool StartLeScan(UUID[] serviceUuids, ILeScanCallback callback)
 		{
-			if (!IsEnabled)
-				return false;
-			lock (scans)
-				scans.Add(callback);
+			List<Peer> near;
+			lock (peers)
+			{
+				if (!IsEnabled)
+					return false;
+				scans[callback] = serviceUuids;
+				near = peers.Values.Where(p => p.InRange).ToList();
+			}
+			Post(() => near.ForEach(p => Advertise(p, callback)));
 			return true;
 		}
 
 		public void StopLeScan(ILeScanCallback callback)
 		{
-			lock (scans)
+			lock (peers)
 				scans.Remove(callback);
 		}
 
@@ -87,14 +102,23 @@ namespace Android.Bluetooth
 
 		public string Address { get; }
 
-		/// <summary>Null until the device has been seen, as on a phone.</summary>
-		public string Name { get; internal set; }
+		/// <summary>Null until the phone has seen the device, as on a phone.</summary>
+		public string Name => BluetoothAdapter.DefaultAdapter.NameOf(Address);
 
+		/// <summary>Every caller asks for autoConnect: the connection is made once the device is nearby.</summary>
 		public BluetoothGatt ConnectGatt(Android.Content.Context context, bool autoConnect, BluetoothGattCallback callback) =>
-			new BluetoothGatt(this, callback);
+			BluetoothAdapter.DefaultAdapter.Connect(new BluetoothGatt(this, callback));
 
 		public BluetoothGatt ConnectGatt(Android.Content.Context context, bool autoConnect, BluetoothGattCallback callback, BluetoothTransports transport) =>
-			new BluetoothGatt(this, callback);
+			BluetoothAdapter.DefaultAdapter.Connect(new BluetoothGatt(this, callback));
+
+		/// <summary>Asks the device for its services; GetUuids answers from what the phone knows.</summary>
+		public bool FetchUuidsWithSdp() => BluetoothAdapter.DefaultAdapter.IsEnabled;
+
+		public Android.OS.ParcelUuid[] GetUuids() => BluetoothAdapter.DefaultAdapter.UuidsOf(Address);
+
+		/// <summary>The hidden createRfcommSocket(int), which the app reaches through JNIEnv.</summary>
+		internal BluetoothSocket CreateRfcommSocket(int channel) => new BluetoothSocket(this);
 	}
 
 	public sealed partial class BluetoothGatt : Java.Lang.Object
@@ -108,18 +132,29 @@ namespace Android.Bluetooth
 		internal BluetoothDevice Device { get; }
 		internal BluetoothGattCallback Callback { get; }
 
-		public IList<BluetoothGattService> Services { get; } = new List<BluetoothGattService>();
+		// Under the adapter's lock: linked, and still wanting a link (until Disconnect or Close).
+		internal bool connected, wanted = true;
 
-		/// <summary>False while not connected.</summary>
-		public bool DiscoverServices() => false;
+		public IList<BluetoothGattService> Services { get; internal set; } = new List<BluetoothGattService>();
 
-		public bool SetCharacteristicNotification(BluetoothGattCharacteristic characteristic, bool enable) => characteristic != null;
+		/// <summary>False while not connected; otherwise OnServicesDiscovered follows.</summary>
+		public bool DiscoverServices() => BluetoothAdapter.DefaultAdapter.Discover(this);
 
-		public bool WriteDescriptor(BluetoothGattDescriptor descriptor) => false;
+		public bool SetCharacteristicNotification(BluetoothGattCharacteristic characteristic, bool enable)
+		{
+			if (characteristic == null)
+				return false;
+			characteristic.notifying = enable;
+			return true;
+		}
 
-		public void Disconnect() { }
+		/// <summary>Writing a characteristic's configuration descriptor turns its notifications on or off.</summary>
+		public bool WriteDescriptor(BluetoothGattDescriptor descriptor) => BluetoothAdapter.DefaultAdapter.Write(this, descriptor);
 
-		public void Close() { }
+		public void Disconnect() => BluetoothAdapter.DefaultAdapter.Disconnect(this);
+
+		/// <summary>No callback follows.</summary>
+		public void Close() => BluetoothAdapter.DefaultAdapter.Close(this);
 	}
 
 	public abstract class BluetoothGattCallback : Java.Lang.Object
@@ -131,23 +166,34 @@ namespace Android.Bluetooth
 
 	public class BluetoothGattService : Java.Lang.Object
 	{
-		public BluetoothGattService(UUID uuid) { Uuid = uuid; }
+		internal BluetoothGattService(UUID uuid) { Uuid = uuid; }
 		public virtual UUID Uuid { get; }
 		public virtual IList<BluetoothGattCharacteristic> Characteristics { get; } = new List<BluetoothGattCharacteristic>();
 	}
 
 	public class BluetoothGattCharacteristic : Java.Lang.Object
 	{
-		readonly List<BluetoothGattDescriptor> descriptors = new List<BluetoothGattDescriptor>();
+		static readonly UUID ClientCharacteristicConfig = UUID.FromString("00002902-0000-1000-8000-00805f9b34fb");
 
-		public BluetoothGattCharacteristic(UUID uuid) { Uuid = uuid; }
+		readonly BluetoothGattDescriptor config;
+
+		/// <summary>A characteristic that notifies, with the descriptor that turns that on.</summary>
+		internal BluetoothGattCharacteristic(UUID uuid)
+		{
+			Uuid = uuid;
+			config = new BluetoothGattDescriptor(ClientCharacteristicConfig) { Characteristic = this };
+		}
 
 		public virtual UUID Uuid { get; }
 
 		/// <summary>The bytes of the last notification.</summary>
-		public byte[] Value { get; set; } = new byte[0];
+		public byte[] Value { get; internal set; } = new byte[0];
 
-		public virtual BluetoothGattDescriptor GetDescriptor(UUID uuid) => descriptors.FirstOrDefault(d => d.Uuid.CompareTo(uuid) == 0);
+		// A notification reaches the callback once both are set: the app's local subscription, and
+		// the device's, by the configuration descriptor's write.
+		internal bool notifying, subscribed;
+
+		public virtual BluetoothGattDescriptor GetDescriptor(UUID uuid) => config.Uuid.CompareTo(uuid) == 0 ? config : null;
 
 		/// <summary>Little-endian, as GATT sends it; null past the end of the value.</summary>
 		public virtual Java.Lang.Integer GetIntValue(GattFormat formatType, int offset)
@@ -161,9 +207,11 @@ namespace Android.Bluetooth
 
 	public class BluetoothGattDescriptor : Java.Lang.Object
 	{
-		public BluetoothGattDescriptor(UUID uuid) { Uuid = uuid; }
+		internal BluetoothGattDescriptor(UUID uuid) { Uuid = uuid; }
 
 		public UUID Uuid { get; }
+
+		internal BluetoothGattCharacteristic Characteristic { get; init; }
 
 		public static IList<byte> EnableNotificationValue => new byte[] { 1, 0 };
 
@@ -174,5 +222,104 @@ namespace Android.Bluetooth
 			Value = value;
 			return true;
 		}
+	}
+
+	/// <summary>A classic RFCOMM link. Reads wait for the device's bytes, and fail once the link is down.</summary>
+	public sealed class BluetoothSocket : Java.Lang.Object
+	{
+		readonly Queue<byte> received = new Queue<byte>();
+		bool closed;
+
+		internal BluetoothSocket(BluetoothDevice device)
+		{
+			Device = device;
+			InputStream = new SocketStream(this);
+		}
+
+		internal BluetoothDevice Device { get; }
+
+		public bool IsConnected { get; private set; }
+
+		public Stream InputStream { get; }
+
+		/// <summary>Throws Java.IO.IOException when Bluetooth is off or the device is not nearby.</summary>
+		public void Connect()
+		{
+			BluetoothAdapter.DefaultAdapter.Open(this);
+			IsConnected = true;
+		}
+
+		public void Close()
+		{
+			BluetoothAdapter.DefaultAdapter.Closed(this);
+			lock (received)
+			{
+				IsConnected = false;
+				closed = true;
+				Monitor.PulseAll(received);
+			}
+		}
+
+		internal void Receive(byte[] bytes)
+		{
+			lock (received)
+			{
+				foreach (var b in bytes)
+					received.Enqueue(b);
+				Monitor.PulseAll(received);
+			}
+		}
+
+		int Read(byte[] buffer, int offset, int count)
+		{
+			lock (received)
+			{
+				while (received.Count == 0)
+				{
+					if (closed)
+						throw new IOException("bt socket closed, read return: -1");
+					Monitor.Wait(received);
+				}
+				int n = 0;
+				while (n < count && received.Count > 0)
+					buffer[offset + n++] = received.Dequeue();
+				return n;
+			}
+		}
+
+		sealed class SocketStream : Stream
+		{
+			readonly BluetoothSocket socket;
+
+			public SocketStream(BluetoothSocket socket) { this.socket = socket; }
+
+			public override bool CanRead => true;
+			public override bool CanSeek => false;
+			public override bool CanWrite => false;
+			public override long Length => throw new NotSupportedException();
+			public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+			public override int Read(byte[] buffer, int offset, int count) => socket.Read(buffer, offset, count);
+			public override void Flush() { }
+			public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+			public override void SetLength(long value) => throw new NotSupportedException();
+			public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+		}
+	}
+}
+
+namespace Android.OS
+{
+	public sealed class ParcelUuid : Java.Lang.Object
+	{
+		public ParcelUuid(UUID uuid) { Uuid = uuid; }
+		public UUID Uuid { get; }
+	}
+}
+
+namespace Java.IO
+{
+	public class IOException : Java.Lang.Exception
+	{
+		public IOException(string message) : base(message) { }
 	}
 }

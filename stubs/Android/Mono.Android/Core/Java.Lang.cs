@@ -1,6 +1,8 @@
 // Stand-in for Mono.Android's Java.Lang and Java.Interop peers: plain .NET objects, no JNI.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace Java.Interop
 {
@@ -26,21 +28,47 @@ namespace Java.Lang
 
 		public Object(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) { }
 
-		public IntPtr Handle => IntPtr.Zero;
+		// The handle JNIEnv and GetObject turn back into this object; zero once disposed, as a
+		// peer's is on a phone.
+		static readonly object handles = new object();
+		GCHandle handle;
+		bool disposed;
 
-		public Class Class => new Class(GetType());
+		public IntPtr Handle
+		{
+			get
+			{
+				lock (handles)
+				{
+					if (disposed)
+						return IntPtr.Zero;
+					if (!handle.IsAllocated)
+						handle = GCHandle.Alloc(this);
+					return GCHandle.ToIntPtr(handle);
+				}
+			}
+		}
+
+		public Class Class => Class.Of(GetType());
 
 		public object Value => value;
 
 		public void Dispose()
 		{
 			Dispose(true);
+			lock (handles)
+			{
+				if (handle.IsAllocated)
+					handle.Free();
+				disposed = true;
+			}
 			GC.SuppressFinalize(this);
 		}
 
 		protected virtual void Dispose(bool disposing) { }
 
-		public static T GetObject<T>(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) where T : class => null;
+		public static T GetObject<T>(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) where T : class =>
+			handle == IntPtr.Zero ? null : (T)GCHandle.FromIntPtr(handle).Target;
 
 		public override string ToString() => value?.ToString() ?? base.ToString();
 
@@ -56,7 +84,13 @@ namespace Java.Lang
 
 	public sealed class Class : Object
 	{
+		static readonly ConcurrentDictionary<Type, Class> classes = new ConcurrentDictionary<Type, Class>();
+
 		public Class(Type type) { Type = type; }
+
+		/// <summary>One per type, as a class is in Java, so its handle stays valid.</summary>
+		internal static Class Of(Type type) => classes.GetOrAdd(type, t => new Class(t));
+
 		public Type Type { get; }
 		public string Name => Type.FullName;
 		public override string ToString() => "class " + Name;
