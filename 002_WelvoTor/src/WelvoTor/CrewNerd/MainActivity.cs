@@ -102,6 +102,12 @@ namespace WelvoTor.CrewNerd
             return base.OnOptionsItemSelected(item);
         }
 
+        protected override void OnDestroy()
+        {
+            Model.Instance.Stop();
+            base.OnDestroy();
+        }
+
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
             Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
