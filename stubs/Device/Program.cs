@@ -47,6 +47,9 @@ while ((line = Console.ReadLine()) != null)
 					throw new ArgumentException("usage: pref <name> <value>");
 				Phone.SetPreference(parts[0], parts[1]);
 				break;
+			case "start":
+				Phone.Launch(arg);
+				break;
 			case "restart":
 				Phone.Start();
 				break;
@@ -59,7 +62,7 @@ while ((line = Console.ReadLine()) != null)
 				Phone.Settle();
 				break;
 			default:
-				Console.WriteLine("unknown command: " + command + " (screen, tap, dialog, back, pref, restart, wait, replay, quit)");
+				Console.WriteLine("unknown command: " + command + " (screen, tap, dialog, back, pref, start, restart, wait, replay, quit)");
 				break;
 		}
 	}

@@ -29,6 +29,7 @@ namespace AndroidX.AppCompat.App
 		public const int NavigationModeStandard = 0;
 		public const int NavigationModeTabs = 2;
 		public const int DisplayShowHome = 2;
+		public const int DisplayHomeAsUp = 4;
 		public const int DisplayShowTitle = 8;
 
 		internal int displayOptions = DisplayShowHome | DisplayShowTitle;
@@ -43,6 +44,8 @@ namespace AndroidX.AppCompat.App
 		public virtual void SetDisplayOptions(int options, int mask) => displayOptions = (displayOptions & ~mask) | (options & mask);
 
 		public virtual void SetBackgroundDrawable(Drawable d) => background = d;
+
+		public virtual void SetDisplayHomeAsUpEnabled(bool showHomeAsUp) => SetDisplayOptions(showHomeAsUp ? DisplayHomeAsUp : 0, DisplayHomeAsUp);
 	}
 
 	public class AppCompatDialog : Android.App.Dialog
@@ -93,6 +96,12 @@ namespace AndroidX.AppCompat.App
 			}
 
 			public virtual AlertDialog Create() => dialog;
+
+			public virtual AlertDialog Show()
+			{
+				dialog.Show();
+				return dialog;
+			}
 		}
 	}
 }

@@ -141,6 +141,9 @@ namespace Android.App
 
 		public virtual void OnBackPressed() => Finish();
 
+		/// <summary>The up button; no activity here declares a parent to go up to.</summary>
+		public virtual bool OnNavigateUp() => false;
+
 		public virtual void SetContentView(int layoutResID) => SetContentView(LayoutInflater.Inflate(layoutResID, null));
 
 		public virtual void SetContentView(View view) => content = view;

@@ -1,7 +1,9 @@
 // Stand-in for the parts of Android.Content, Android.Content.PM and Android.OS that activities
-// use: intents with their extras, starting activities, dialog clicks and permissions.
+// use: intents with their extras, starting activities, dialog clicks, permissions and the package
+// manager's view of the app.
 using System;
 using System.Collections.Generic;
+using System.Xml.Linq;
 
 namespace Android.Content
 {
@@ -10,6 +12,8 @@ namespace Android.Content
 		public virtual void StartActivity(Intent intent) => Android.StandIn.Activities.Start(intent, this as Android.App.Activity, -1);
 
 		public void StartActivity(Type type) => StartActivity(new Intent(this, type));
+
+		public virtual Android.Content.PM.PackageManager PackageManager => new Android.Content.PM.PackageManager();
 	}
 
 	public partial class Intent
@@ -53,5 +57,31 @@ namespace Android.Content.PM
 	public enum ScreenOrientation
 	{
 		Portrait = 1,
+	}
+
+	[Flags]
+	public enum PackageInfoFlags
+	{
+	}
+
+	public class PackageInfo : Java.Lang.Object
+	{
+		public string VersionName { get; set; }
+	}
+
+	public class PackageManager : Java.Lang.Object
+	{
+		internal PackageManager() { }
+
+		/// <summary>The installed package, as the AndroidManifest.xml beside the app declares it.</summary>
+		public virtual PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
+		{
+			var folder = System.IO.Path.GetDirectoryName(Android.StandIn.AppResources.App.Location);
+			var manifest = XDocument.Load(System.IO.Path.Combine(folder, "AndroidManifest.xml")).Root;
+			if ((string)manifest.Attribute("package") != packageName)
+				throw new ArgumentException("package not installed: " + packageName);
+			XNamespace android = "http://schemas.android.com/apk/res/android";
+			return new PackageInfo { VersionName = (string)manifest.Attribute(android + "versionName") };
+		}
 	}
 }

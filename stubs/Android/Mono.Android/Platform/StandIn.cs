@@ -5,11 +5,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Android.StandIn
 {
@@ -22,12 +24,13 @@ namespace Android.StandIn
 		static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
 		static readonly List<Exception> crashes = new List<Exception>();
 		static readonly Thread thread;
-		static long posted, done;
+		static long posted, done, requests;
 
 		static UiThread()
 		{
 			thread = new Thread(Loop) { IsBackground = true, Name = "main" };
 			thread.Start();
+			DiagnosticListener.AllListeners.Subscribe(new HttpRequests());
 		}
 
 		public static bool IsCurrent => Thread.CurrentThread == thread;
@@ -79,8 +82,20 @@ namespace Android.StandIn
 		}
 
 		/// <summary>
-		/// Waits until the UI thread has had nothing to do for quietMs, or until timeoutMs has
-		/// passed (a running practice keeps it busy for good).
+		/// Counts a stand-in's network call as a request on its way from the moment it is made
+		/// (HttpClient may report a request's start a moment later).
+		/// </summary>
+		internal static async Task<T> Busy<T>(Task<T> work)
+		{
+			Interlocked.Increment(ref requests);
+			try { return await work; }
+			finally { Interlocked.Decrement(ref requests); }
+		}
+
+		/// <summary>
+		/// Waits until the UI thread has had nothing to do for quietMs, and no HTTP request is on
+		/// its way (the app awaits them), or until timeoutMs has passed (a running practice keeps
+		/// it busy for good).
 		/// </summary>
 		public static void WaitIdle(int quietMs = 50, int timeoutMs = 5000)
 		{
@@ -88,15 +103,37 @@ namespace Android.StandIn
 			while (Environment.TickCount64 < deadline)
 			{
 				var before = Interlocked.Read(ref posted);
-				if (Interlocked.Read(ref done) == before)
+				if (Interlocked.Read(ref done) == before && Interlocked.Read(ref requests) == 0)
 				{
 					Thread.Sleep(quietMs);
-					if (Interlocked.Read(ref posted) == before && Interlocked.Read(ref done) == before)
+					if (Interlocked.Read(ref posted) == before && Interlocked.Read(ref done) == before && Interlocked.Read(ref requests) == 0)
 						return;
 				}
 				else
 					Thread.Sleep(2);
 			}
+		}
+
+		/// <summary>Counts the HTTP requests (HttpClient, WebRequest, WebClient) on their way.</summary>
+		sealed class HttpRequests : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
+		{
+			public void OnNext(DiagnosticListener listener)
+			{
+				if (listener.Name == "HttpHandlerDiagnosticListener")
+					listener.Subscribe(this);
+			}
+
+			public void OnNext(KeyValuePair<string, object> e)
+			{
+				if (e.Key == "System.Net.Http.HttpRequestOut.Start")
+					Interlocked.Increment(ref requests);
+				else if (e.Key == "System.Net.Http.HttpRequestOut.Stop")
+					Interlocked.Decrement(ref requests);
+			}
+
+			public void OnCompleted() { }
+
+			public void OnError(Exception error) { }
 		}
 
 		sealed class Context : SynchronizationContext
