@@ -27,6 +27,7 @@ namespace AndroidX.AppCompat.App
 		public const int NavigationModeStandard = 0;
 		public const int NavigationModeTabs = 2;
 		public const int DisplayShowHome = 2;
+		public const int DisplayHomeAsUp = 4;
 		public const int DisplayShowTitle = 8;
 
 		internal int displayOptions = DisplayShowHome | DisplayShowTitle;

@@ -1,7 +1,9 @@
 // Stand-in for the parts of Android.Content, Android.Content.PM and Android.OS that activities
-// use: intents with their extras, starting activities, dialog clicks and permissions.
+// use: intents with their extras, starting activities, dialog clicks, permissions and the package
+// manager's view of the app.
 using System;
 using System.Collections.Generic;
+using System.Xml.Linq;
 
 namespace Android.Content
 {
