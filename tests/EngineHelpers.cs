@@ -34,8 +34,8 @@ namespace WelvoTor.Tests
 		/// </summary>
 		public static void UseFreshDeviceFolder()
 		{
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DEVICE_DATA")))
-				Environment.SetEnvironmentVariable("DEVICE_DATA", Path.Combine(Path.GetTempPath(), "welvotor-tests-" + Guid.NewGuid().ToString("N")));
+			if (string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("DEVICE_DATA")))
+				System.Environment.SetEnvironmentVariable("DEVICE_DATA", Path.Combine(Path.GetTempPath(), "welvotor-tests-" + Guid.NewGuid().ToString("N")));
 		}
 
 		protected static Model Model => Model.Instance;

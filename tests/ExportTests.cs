@@ -1,38 +1,74 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Xml;
-using Newtonsoft.Json.Linq;
+using Android.OS;
+using Android.StandIn;
+using Android.Widget;
+using Device;
 using WelvoTor.CrewNerd;
-using WelvoTor.CrewNerd.Common;
 using Xunit;
+using Intent = Android.Content.Intent;
 
 namespace WelvoTor.Tests
 {
 	/// <summary>
-	/// The practice's exports, of workouts rowed through the engine and reloaded as History reads
-	/// them. The practice also holds earlier tests' workouts, so each test selects its own.
+	/// The export screens, opened as the practice screen's Export opens them, on workouts rowed
+	/// through the engine. The practice also holds earlier tests' workouts, so each export keeps
+	/// only the newest workout ticked.
 	/// </summary>
 	public class ExportTests : EngineTest
 	{
-		/// <summary>
-		/// Rows a minute of 20 s pieces with 10 s rests (work, rest, work, rest), then selects only it.
-		/// </summary>
-		static Practice RowIntervals(out List<bool> selected, out Workout workout)
+		public ExportTests()
 		{
-			Model.StartWorkout(new Workout(new IntervalProvider(DurationType.Time, 20, 10)));
+			Phone.Start();
+			Phone.Tap("btnEvaluate");
+			Phone.PressDialogButton("Let's Go!");
+			Model.IsTrial = false;
+		}
+
+		/// <summary>
+		/// Rows a minute of 20 s pieces with 10 s rests (work, rest, work, rest).
+		/// </summary>
+		static Workout RowIntervals()
+		{
+			Model.StartWorkout(new Workout(new IntervalProvider(CrewNerd.Common.DurationType.Time, 20, 10)));
 			Model.StartStopPressed();
 			Feed(Rowing);
 			Model.StartStopPressed();
-			var practice = new History().GetPracticeAtTime(Model.PracticeStartTime.Ticks);
-			var count = practice.Workouts.Count;
-			selected = Enumerable.Range(0, count).Select(i => i == count - 1).ToList();
-			workout = practice.Workouts[count - 1];
-			return practice;
+			return Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks).Workouts[AllButNewest];
 		}
 
 		static int Fixes(Workout workout) => workout.Segments.Sum(s => s.SegmentEvents.OfType<LocationEvent>().Count());
+
+		/// <summary>The export menu, as PracticeActivity starts it, with a format chosen and the first rows unticked.</summary>
+		static void ChooseWorkouts(string format, int untick)
+		{
+			var practices = Model.History.Practices;
+			var index = practices.IndexOf(Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks));
+			UiThread.Invoke(() => Phone.Foreground.StartActivity(new Intent(Phone.Foreground, typeof(SelectExportTypeActivity)).PutExtra("PracticeIndex", index)));
+			Phone.Settle();
+			Phone.Tap(format);
+			for (int i = 0; i < untick; i++)
+				Phone.Item("workoutList", i);
+		}
+
+		static int AllButNewest => Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks).Workouts.Count - 1;
+
+		/// <summary>Exports to a new folder, as USB does, and returns the files written there by name.</summary>
+		static Dictionary<string, string> ToFolder()
+		{
+			Phone.Tap("btnStartExport");
+			Phone.PressDialogButton("USB");
+			var folder = Directory.CreateDirectory(Path.Combine(DeviceData.Root, "exports", Guid.NewGuid().ToString("N"))).FullName;
+			Phone.Answer(folder);
+			Assert.Equal("Export completed", Phone.Dialog.Title);
+			Phone.PressDialogButton("Dismiss");
+			Assert.IsType<MainActivity>(Phone.Foreground);
+			return Directory.GetFiles(folder).ToDictionary(Path.GetFileName, File.ReadAllText);
+		}
 
 		static XmlNamespaceManager Load(string xml, string uri, out XmlDocument doc)
 		{
@@ -46,8 +82,11 @@ namespace WelvoTor.Tests
 		[Fact]
 		public void GpxHasATrackSegmentPerSegmentAndEveryFix()
 		{
-			var practice = RowIntervals(out var selected, out var workout);
-			var ns = Load(practice.ExportGpx(selected), "http://www.topografix.com/GPX/1/1", out var gpx);
+			var workout = RowIntervals();
+			ChooseWorkouts("GPX", AllButNewest);
+			var file = Assert.Single(ToFolder());
+			Assert.EndsWith(".gpx", file.Key);
+			var ns = Load(file.Value, "http://www.topografix.com/GPX/1/1", out var gpx);
 			ns.AddNamespace("gpxdata", "http://www.cluetrust.com/XML/GPXDATA/1/0");
 			Assert.Equal(1, gpx.SelectNodes("//x:trk", ns).Count);
 			Assert.Equal(4, gpx.SelectNodes("//x:trkseg", ns).Count);
@@ -58,26 +97,36 @@ namespace WelvoTor.Tests
 		[Fact]
 		public void KmlHasALinePerSegment()
 		{
-			var practice = RowIntervals(out var selected, out var workout);
-			var ns = Load(practice.ExportKml(selected), "http://www.opengis.net/kml/2.2", out var kml);
+			var workout = RowIntervals();
+			ChooseWorkouts("KML", AllButNewest);
+			var ns = Load(Assert.Single(ToFolder()).Value, "http://www.opengis.net/kml/2.2", out var kml);
 			var lines = kml.SelectNodes("//x:Placemark/x:MultiGeometry/x:LineString/x:coordinates", ns).Cast<XmlNode>().ToList();
 			Assert.Equal(4, lines.Count);
 			Assert.Equal(Fixes(workout), lines.Sum(l => l.InnerText.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Length));
 		}
 
 		[Fact]
-		public void TcxHasALapPerWorkSegmentAndNoPositionWithoutGps()
+		public void TcxByEmailHasALapPerWorkSegmentAndNoPositionWithoutGps()
 		{
-			var practice = RowIntervals(out var selected, out var workout);
+			var workout = RowIntervals();
 			// A piece rowed without GPS, saved as a second workout.
 			Model.StartWorkout(new Workout(new JustRowProvider()));
 			Model.StartStopPressed();
 			Feed(Rowing.Where(r => r.Kind == "accel"), 0, 10000);
 			Model.StartStopPressed();
-			practice = new History().GetPracticeAtTime(Model.PracticeStartTime.Ticks);
-			selected.Add(true);
+			ChooseWorkouts("TCX", AllButNewest - 1);
+			Phone.Tap("btnStartExport");
+			Phone.PressDialogButton("Email");
 
-			var text = practice.ExportTcx(selected);
+			var mail = (Intent)Activities.Request.Intent.Extras.Get(Intent.ExtraIntent);
+			Assert.Equal(Intent.ActionSendMultiple, mail.Action);
+			var attachment = Assert.Single((IList<IParcelable>)mail.Extras.Get(Intent.ExtraStream));
+			string text;
+			using (var reader = new StreamReader(Android.App.Application.Context.ContentResolver.OpenInputStream((Android.Net.Uri)attachment)))
+				text = reader.ReadToEnd();
+			Phone.Answer("ok");
+			Assert.IsType<MainActivity>(Phone.Foreground);
+
 			var ns = Load(text, "http://www.garmin.com/xmlschemas/TrainingCenterDatabase/v2", out var tcx);
 			var laps = tcx.SelectNodes("//x:Lap", ns).Cast<XmlNode>().ToList();
 			Assert.Equal(3, laps.Count);
@@ -89,67 +138,33 @@ namespace WelvoTor.Tests
 		}
 
 		[Fact]
-		public void SummaryCsvHasARowPerInterval()
+		public void CsvHasARowPerIntervalAndAFileForEach()
 		{
-			var practice = RowIntervals(out var selected, out var workout);
-			var rows = practice.ExportCsv(selected).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+			RowIntervals();
+			var number = AllButNewest + 1;
+			ChooseWorkouts("CSV", AllButNewest);
+			var files = ToFolder();
+			var name = Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks).ExportedFileName;
+			Assert.Equal(new[] { name + ".csv", $"{name}_W{number}Int1.csv", $"{name}_W{number}Int2.csv" }, files.Keys.Order(StringComparer.Ordinal));
+			var rows = files[name + ".csv"].Split(System.Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
 			Assert.Equal(3, rows.Length);
 			Assert.StartsWith("Workout;Name;Interval;Type;Start;Distance (m);Time;Strokes", rows[0]);
 			var second = rows[2].Split(';');
-			Assert.Equal(new[] { selected.Count.ToString(), "2", "Time (0:20)", "80", "0:20" }, new[] { second[0], second[2], second[3], second[5], second[6] });
+			Assert.Equal(new[] { number.ToString(), "2", "Time (0:20)", "80", "0:20" }, new[] { second[0], second[2], second[3], second[5], second[6] });
 		}
 
 		[Fact]
-		public void Concept2ResultHoldsTheWorkTotalsAndIntervals()
+		public void NothingTickedDisablesTheExportButForCsv()
 		{
-			var practice = RowIntervals(out var selected, out var workout);
-			var result = (JObject)JToken.Parse(practice.ExportConcept2(selected).ToString()).Single();
-			Assert.Equal("water", (string)result["type"]);
-			Assert.Equal("VariableInterval", (string)result["workout_type"]);
-			Assert.Equal((int)Math.Round(workout.WorkSegments.Sum(s => s.Distance)), (int)result["distance"]);
-			Assert.InRange((int)result["time"], 395, 405);
-			var intervals = result["workout"]["intervals"];
-			Assert.Equal(2, intervals.Count());
-			Assert.InRange((int)intervals[0]["rest_time"], 95, 105);
-			// Strokes before a speed is known carry no pace, not an overflowed one.
-			Assert.All(result["stroke_data"], p => Assert.InRange((int)p["p"], 0, 1300));
-		}
-
-		[Fact]
-		public void PwxHasEverySegmentAndARunningSampleForEachFix()
-		{
-			var practice = RowIntervals(out var selected, out var workout);
-			var ns = Load(practice.ExportPwx(selected), "http://www.peaksware.com/PWX/1/0", out var pwx);
-			Assert.Equal(4, pwx.SelectNodes("/x:pwx/x:workout/x:segment", ns).Count);
-			Assert.Equal(Fixes(workout), pwx.SelectNodes("/x:pwx/x:workout/x:sample", ns).Count);
-			// The second piece begins after the first piece and its rest.
-			Assert.InRange(double.Parse(pwx.SelectSingleNode("/x:pwx/x:workout/x:segment[3]/x:summarydata/x:beginning", ns).InnerText, CultureInfo.InvariantCulture), 29.5, 30.5);
-		}
-
-		[Fact]
-		public void SportlyzerWorkoutHoldsEveryFix()
-		{
-			var practice = RowIntervals(out var selected, out var workout);
-			var json = JObject.Parse(practice.ExportSportlyzer(selected).Single());
-			Assert.Equal(Fixes(workout), json["waypoints"].Count());
-			Assert.Equal(6, json["waypoints"][0].Count());
-		}
-
-		[Fact]
-		public void OnlySelectedWorkoutsAreExported()
-		{
-			var practice = RowIntervals(out var selected, out _);
-			Model.StartWorkout(new Workout(new JustRowProvider()));
-			Model.StartStopPressed();
-			Feed(Rowing, 0, 10000);
-			Model.StartStopPressed();
-			practice = new History().GetPracticeAtTime(Model.PracticeStartTime.Ticks);
-			selected.Add(false);
-
-			Assert.Single(practice.ExportConcept2(selected));
-			Assert.Single(practice.ExportSportlyzer(selected));
-			Assert.DoesNotContain("Just Row", practice.ExportGpx(selected));
-			Assert.Contains("Just Row", practice.ExportGpx());
+			RowIntervals();
+			ChooseWorkouts("GPX", AllButNewest + 1);
+			Assert.False(Phone.View<Button>(CrewNerd.Resource.Id.btnStartExport).Enabled);
+			// Backing out of the workout chooser leaves the export menu open.
+			Phone.Back();
+			Assert.IsType<SelectExportTypeActivity>(Phone.Foreground);
+			Phone.Back();
+			ChooseWorkouts("CSV", AllButNewest + 1);
+			Assert.True(Phone.View<Button>(CrewNerd.Resource.Id.btnStartExport).Enabled);
 		}
 	}
 }

@@ -11,7 +11,6 @@ using Android.OS;
 using Android.Content;
 using Android.Runtime;
 using Android.Widget;
-using Android.Provider;
 using Android.Graphics;
 using Java.Text;
 using Android.Net;

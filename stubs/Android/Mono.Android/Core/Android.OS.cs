@@ -12,7 +12,7 @@ namespace Android.OS
 		{
 			get
 			{
-				var root = Environment.GetEnvironmentVariable("DEVICE_DATA");
+				var root = System.Environment.GetEnvironmentVariable("DEVICE_DATA");
 				return Path.GetFullPath(string.IsNullOrEmpty(root) ? "device-data" : root);
 			}
 		}
@@ -69,6 +69,9 @@ namespace Java.IO
 			using (new FileStream(path, FileMode.CreateNew)) { }
 			return new File(path);
 		}
+
+		/// <summary>Only the read permission of the owner, or of everyone, which this phone doesn't tell apart.</summary>
+		public bool SetReadable(bool readable, bool ownerOnly) => Exists();
 
 		public void DeleteOnExit() => AppDomain.CurrentDomain.ProcessExit += (s, e) => System.IO.File.Delete(AbsolutePath);
 

@@ -1,7 +1,25 @@
-// Stand-in for Android.Content.PM.PackageManager: the app's package as its AndroidManifest.xml,
-// beside the app's Resources folder, declares it.
+// Stand-in for Android.Content.PM.PackageManager and Android.Manifest: the app's package and
+// permissions as its AndroidManifest.xml, beside the app's Resources folder, declares them.
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
+
+namespace Android
+{
+	public sealed class Manifest : Java.Lang.Object
+	{
+		public static class Permission
+		{
+			public const string WriteExternalStorage = "android.permission.WRITE_EXTERNAL_STORAGE";
+		}
+
+		internal static XElement Root =>
+			XDocument.Load(Path.Combine(Path.GetDirectoryName(Android.StandIn.AppResources.Folder("Resources")), "AndroidManifest.xml")).Root;
+
+		internal static bool Declares(string permission) =>
+			Root.Elements("uses-permission").Any(e => (string)e.Attribute(XNamespace.Get("http://schemas.android.com/apk/res/android") + "name") == permission);
+	}
+}
 
 namespace Android.Content
 {
@@ -32,8 +50,7 @@ namespace Android.Content.PM
 		{
 			public override PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
 			{
-				var file = Path.Combine(Path.GetDirectoryName(Android.StandIn.AppResources.Folder("Resources")), "AndroidManifest.xml");
-				var manifest = XDocument.Load(file).Root;
+				var manifest = Android.Manifest.Root;
 				if ((string)manifest.Attribute("package") != packageName)
 					throw new NameNotFoundException(packageName);
 				return new PackageInfo { VersionName = (string)manifest.Attribute(XNamespace.Get("http://schemas.android.com/apk/res/android") + "versionName") };

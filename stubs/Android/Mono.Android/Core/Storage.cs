@@ -1,5 +1,6 @@
 // Stand-in for Android's ContentResolver (streams of file:// addresses and of the app's
-// FileProvider content:// addresses) and AssetManager (the files in Assets/ beside the app).
+// FileProvider content:// addresses), AssetManager (the files in Assets/ beside the app) and
+// Environment's shared storage (always mounted, under the device data folder).
 using System.IO;
 
 namespace Android.Content
@@ -31,5 +32,18 @@ namespace Android.Content.Res
 		internal static readonly AssetManager Default = new AssetManager();
 
 		public Stream Open(string fileName) => File.OpenRead(Path.Combine(Android.StandIn.AppResources.Folder("Assets"), fileName));
+	}
+}
+
+namespace Android.OS
+{
+	public static class Environment
+	{
+		public const string MediaMounted = "mounted";
+
+		public static string ExternalStorageState => MediaMounted;
+
+		public static Java.IO.File GetExternalStoragePublicDirectory(string type) =>
+			new Java.IO.File(Path.Combine(DeviceData.Root, "external", "public", type));
 	}
 }

@@ -9,6 +9,17 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 
+namespace Android
+{
+	public sealed partial class Resource
+	{
+		public static partial class Drawable
+		{
+			public const int IcDialogAlert = 17301543;
+		}
+	}
+}
+
 namespace Android.App
 {
 	public enum Result
@@ -20,6 +31,7 @@ namespace Android.App
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class ActivityAttribute : Attribute
 	{
+		public ConfigChanges ConfigurationChanges { get; set; }
 		public bool Exported { get; set; }
 		public string Icon { get; set; }
 		public string Label { get; set; }
@@ -308,6 +320,32 @@ namespace Android.App
 		{
 			CancelEvent?.Invoke(this, EventArgs.Empty);
 			Dismiss();
+		}
+	}
+
+	/// <summary>The platform's own alert dialog, beside AppCompat's.</summary>
+	public class AlertDialog : Dialog
+	{
+		internal string message;
+		internal int icon;
+		internal readonly Dictionary<int, (string text, EventHandler<DialogClickEventArgs> handler)> buttons =
+			new Dictionary<int, (string, EventHandler<DialogClickEventArgs>)>();
+
+		protected AlertDialog(Context context) : base(context) { }
+
+		public void SetMessage(string message) => this.message = message;
+
+		public void SetIcon(int resId) => icon = resId;
+
+		public void SetButton(int whichButton, string text, EventHandler<DialogClickEventArgs> handler) => buttons[whichButton] = (text, handler);
+
+		public class Builder : Java.Lang.Object
+		{
+			readonly Context context;
+
+			public Builder(Context context) { this.context = context; }
+
+			public virtual AlertDialog Create() => new AlertDialog(context);
 		}
 	}
 }

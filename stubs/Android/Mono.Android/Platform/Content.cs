@@ -116,8 +116,16 @@ namespace Android.Content
 
 namespace Android.Content.PM
 {
+	[Flags]
+	public enum ConfigChanges
+	{
+		Orientation = 128,
+		ScreenSize = 1024,
+	}
+
 	public enum Permission
 	{
+		Denied = -1,
 		Granted = 0,
 	}
 

@@ -87,6 +87,7 @@ namespace Android.StandIn
 			{
 				text.AppendLine($"  ## chooser: {Quote(title)}");
 				intent = (Android.Content.Intent)intent.Extras.Get(Android.Content.Intent.ExtraIntent);
+				text.AppendLine($"     action: {intent.Action}");
 			}
 			else
 				text.AppendLine($"  ## system request: {intent.Action}{(title != null ? " \"" + Quote(title) + "\"" : "")}");
@@ -97,9 +98,22 @@ namespace Android.StandIn
 			foreach (var key in intent.Extras.values.Keys.Where(k => k != Android.Content.Intent.ExtraTitle))
 			{
 				var value = intent.Extras.values[key];
+				var name = key.Substring(key.LastIndexOf('.') + 1).ToLowerInvariant();
+				// Attachments one a line, each with the size of the file it stands for.
+				var uris = (value as IEnumerable<Android.OS.IParcelable>)?.OfType<Android.Net.Uri>().ToList();
+				if (uris?.Count > 0)
+				{
+					text.AppendLine($"     {name}: {uris.Count} file(s)");
+					foreach (var uri in uris)
+					{
+						var file = new System.IO.FileInfo(uri.Scheme == "content" ? AndroidX.Core.Content.FileProvider.PathOf(uri) : uri.Path);
+						text.AppendLine($"       {uri} ({(file.Exists ? file.Length + " bytes" : "missing")})");
+					}
+					continue;
+				}
 				var shown = value is string s ? s : value is System.Collections.IEnumerable items
 					? string.Join(", ", items.Cast<object>()) : value?.ToString();
-				text.AppendLine($"     {key.Substring(key.LastIndexOf('.') + 1).ToLowerInvariant()}: {Quote(shown)}");
+				text.AppendLine($"     {name}: {Quote(shown)}");
 			}
 			text.AppendLine("     (answer <path|ok|cancel>)");
 		}
