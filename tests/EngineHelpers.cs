@@ -24,8 +24,9 @@ namespace WelvoTor.Tests
 			SystemClock.Freeze();
 			Model.Start();
 			Model.IsTrial = false;
-			// Well apart from what earlier tests fed, so stroke and GPS queues start afresh.
-			SystemClock.Advance(TimeSpan.FromSeconds(60));
+			// Well apart from what earlier tests fed, so stroke and GPS queues start afresh; a
+			// practice started again (the video-sync notice) has set Model.Now back.
+			SystemClock.Advance(TimeSpan.FromMilliseconds(Math.Max(0, Model.StrokeMonitor.LastTimerCallback - Model.Now) + 60000));
 		}
 
 		/// <summary>

@@ -214,6 +214,10 @@ namespace WelvoTor.CrewNerd
 		public bool IsPortrait { get; set; } = true;
 		public bool HaveBluetoothPermission { get; set; }
 
+		// The Row tab's rows of data cells and the names of the cells they show, for analytics.
+		public IList<DataRow> DataRows { get; } = new List<DataRow>();
+		public IEnumerable<string> DataCellTypes => Array.Empty<string>();
+
 		public float PracticeTotalDistance { get; set; }
 
 		public Location Location { get; private set; }

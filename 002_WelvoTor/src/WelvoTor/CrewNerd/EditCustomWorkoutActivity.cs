@@ -13,7 +13,9 @@ using Java.Lang;
 using WelvoTor.CrewNerd.Common;
 using ZXing;
 using ZXing.Common;
+using Result = Android.App.Result;
 using Xam.Plugin.Mixpanel.Android;
+using MPMetrics = Xam.Plugin.Mixpanel.Android.MPMetrics;
 
 namespace WelvoTor.CrewNerd
 {

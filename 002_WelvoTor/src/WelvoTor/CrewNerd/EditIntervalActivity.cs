@@ -4,7 +4,6 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
-using Android.Provider;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
@@ -15,6 +14,7 @@ using RadioButton = Android.Widget.RadioButton;
 using ZXing;
 using Java.Lang;
 using ZXing.Common;
+using Result = Android.App.Result;
 using View = Android.Views.View;
 using AndroidX.AppCompat.App;
 

@@ -2,7 +2,6 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
-using Android.Provider;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
@@ -12,6 +11,7 @@ using Xamarin.Essentials;
 using RadioButton = Android.Widget.RadioButton;
 using ZXing;
 using ZXing.Common;
+using Result = Android.App.Result;
 using View = Android.Views.View;
 using AndroidX.AppCompat.App;
 

@@ -22,7 +22,10 @@ namespace WelvoTor.CrewNerd
         // The tabs in their order; the Workouts tab selects tab 0 to show a launched workout.
         private readonly (string Title, Func<Fragment> Create)[] tabs =
         {
+            ("Workouts", () => new Fragments.WorkoutsTabFragment()),
         };
+
+        private const int MENU_ADD_WORKOUT = 1;
 
         public LockableViewPager ViewPager { get; private set; }
 
@@ -61,6 +64,23 @@ namespace WelvoTor.CrewNerd
         {
             Fragment rowTab = SupportFragmentManager.FindFragmentByTag("android:switcher:" + ViewPager.Id + ":0");
             SupportFragmentManager.BeginTransaction().Detach(rowTab).Attach(rowTab).Commit();
+        }
+
+        public override bool OnCreateOptionsMenu(IMenu menu)
+        {
+            menu.Add(0, MENU_ADD_WORKOUT, 0, "Add workout");
+            return base.OnCreateOptionsMenu(menu);
+        }
+
+        public override bool OnOptionsItemSelected(IMenuItem item)
+        {
+            switch (item.ItemId)
+            {
+                case MENU_ADD_WORKOUT:
+                    StartActivity(new Intent(this, typeof(SelectWorkoutTypeActivity)));
+                    return true;
+            }
+            return base.OnOptionsItemSelected(item);
         }
 
         public override bool OnKeyDown([GeneratedEnum] Keycode keyCode, KeyEvent e)

@@ -9,7 +9,6 @@ using Android.Util;
 using Android.Views;
 using AndroidX.AppCompat.App;
 using Android.Widget;
-using Android.Views.Accessibility;
 using Android.Locations;
 
 using WelvoTor.CrewNerd.Common;

@@ -8,7 +8,6 @@ using Android.OS;
 using AndroidX.Fragment.App;
 using AndroidX.AppCompat.App;
 using static AndroidX.AppCompat.App.AlertDialog;
-using AndroidX.AppCompat.Widget;
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 
 namespace WelvoTor.CrewNerd.Fragments
