@@ -22,10 +22,11 @@ namespace WelvoTor.CrewNerd
         // The tabs in their order; the Workouts tab selects tab 0 to show a launched workout.
         private readonly (string Title, Func<Fragment> Create)[] tabs =
         {
+            ("Workouts", () => new Fragments.WorkoutsTabFragment()),
         };
 
         // Options-menu item ids.
-        private const int RestoreCommand = 1, SendLogsCommand = 2, HelpCommand = 3;
+        private const int RestoreCommand = 1, SendLogsCommand = 2, HelpCommand = 3, AddWorkoutCommand = 4;
 
         public LockableViewPager ViewPager { get; private set; }
 
@@ -79,6 +80,7 @@ namespace WelvoTor.CrewNerd
 
         public override bool OnCreateOptionsMenu(IMenu menu)
         {
+            menu.Add(0, AddWorkoutCommand, 0, "Add workout");
             menu.Add(0, RestoreCommand, 0, "Restore");
             menu.Add(0, SendLogsCommand, 0, "Send logs");
             menu.Add(0, HelpCommand, 0, "Help");
@@ -89,6 +91,9 @@ namespace WelvoTor.CrewNerd
         {
             switch (item.ItemId)
             {
+                case AddWorkoutCommand:
+                    StartActivity(typeof(SelectWorkoutTypeActivity));
+                    return true;
                 case RestoreCommand:
                     StartActivity(typeof(RestoreActivity));
                     return true;
