@@ -3,7 +3,10 @@ using System.Linq;
 using System.Threading;
 using Android.Bluetooth;
 using Android.OS;
+using Android.StandIn;
 using Android.Util;
+using Android.Widget;
+using Device;
 using WelvoTor.CrewNerd;
 using Xunit;
 
@@ -45,6 +48,37 @@ namespace WelvoTor.Tests
 				Model.Stop();
 				Model.Settings.BleHrmDeviceAddress = string.Empty;
 				Radio.Gone(strap);
+			}
+		}
+
+		[Fact]
+		public void StrapPickedInTheSettingsIsSavedAndUsedByTheMainScreen()
+		{
+			const string strap = "C0:FF:EE:00:00:01", other = "C0:FF:EE:00:00:04";
+			Radio.Announce(strap, "Polar H10 1A2B3C4D", "180d/2a37");
+			Radio.Announce(other, "TICKR 5E6F", "180d/2a37");
+			try
+			{
+				Phone.Start();
+				Phone.Tap("btnEvaluate");
+				Phone.PressDialogButton("Let's Go!");
+				Phone.Menu("Heart rate monitor");
+				Phone.Tap("buttonScan");
+				Until(() => Phone.Screen().Contains("TICKR 5E6F"));
+				Phone.Item("listDevices", 0);
+				Assert.Equal(strap, Model.Settings.BleHrmDeviceAddress);
+				Until(() => Phone.View<TextView>(Resource.Id.textDeviceStatus).Text == "Connected (Success)");
+
+				// Back on the main screen, the engine connects to the saved strap.
+				Phone.Back();
+				Until(() => Model.HeartRate == 140, () => Radio.Notify(strap, "2a37", new byte[] { 0, 140 }));
+			}
+			finally
+			{
+				Activities.CloseAll();
+				Model.Settings.BleHrmDeviceAddress = string.Empty;
+				Radio.Gone(strap);
+				Radio.Gone(other);
 			}
 		}
 

@@ -28,6 +28,8 @@ while ((line = Console.ReadLine()) != null)
 		switch (command)
 		{
 			case "quit":
+				// The app's task is removed, as at the end of input: the main screen's OnDestroy stops the sensors.
+				Android.StandIn.Activities.CloseAll();
 				return 0;
 			case "screen":
 				Console.Write(Phone.Screen());
@@ -134,4 +136,5 @@ while ((line = Console.ReadLine()) != null)
 		return 1;
 	}
 }
+Android.StandIn.Activities.CloseAll();
 return 0;

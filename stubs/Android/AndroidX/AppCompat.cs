@@ -119,6 +119,7 @@ namespace AndroidX.AppCompat.App
 		internal readonly List<string> items = new List<string>();
 		internal EventHandler<DialogClickEventArgs> itemHandler;
 		internal int checkedItem = -1;
+		internal bool singleChoice;
 		internal Android.Views.View view;
 		readonly Dictionary<int, Android.Widget.Button> buttonViews = new Dictionary<int, Android.Widget.Button>();
 
@@ -140,7 +141,7 @@ namespace AndroidX.AppCompat.App
 			if (position < 0 || position >= items.Count)
 				throw new InvalidOperationException("the dialog has no item " + position);
 			itemHandler?.Invoke(this, new DialogClickEventArgs(position));
-			if (checkedItem >= 0)
+			if (singleChoice)
 				checkedItem = position;
 			else
 				Dismiss();
@@ -215,7 +216,8 @@ namespace AndroidX.AppCompat.App
 			public virtual Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler)
 			{
 				SetItems(items, handler);
-				dialog.checkedItem = Math.Max(checkedItem, 0);
+				dialog.checkedItem = checkedItem;
+				dialog.singleChoice = true;
 				return this;
 			}
 

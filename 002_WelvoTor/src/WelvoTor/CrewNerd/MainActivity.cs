@@ -26,6 +26,7 @@ namespace WelvoTor.CrewNerd
 
         // Options-menu item ids.
         private const int RestoreCommand = 1, SendLogsCommand = 2, HelpCommand = 3;
+        private const int HeartRateMonitorCommand = 20, VaakaSensorCommand = 21;
 
         public LockableViewPager ViewPager { get; private set; }
 
@@ -82,6 +83,8 @@ namespace WelvoTor.CrewNerd
             menu.Add(0, RestoreCommand, 0, "Restore");
             menu.Add(0, SendLogsCommand, 0, "Send logs");
             menu.Add(0, HelpCommand, 0, "Help");
+            menu.Add(0, HeartRateMonitorCommand, 0, "Heart rate monitor");
+            menu.Add(0, VaakaSensorCommand, 0, "Vaaka sensor");
             return true;
         }
 
@@ -98,8 +101,21 @@ namespace WelvoTor.CrewNerd
                 case HelpCommand:
                     HtmlHelp.HtmlHelpActivity.Activate(this, "help.html", Model.Instance.Settings.HideStatus);
                     return true;
+                case HeartRateMonitorCommand:
+                    StartActivity(typeof(BleSettingsActivity));
+                    return true;
+                case VaakaSensorCommand:
+                    StartActivity(typeof(VaakaSettingsActivity));
+                    return true;
             }
             return base.OnOptionsItemSelected(item);
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            // A strap or Vaaka paired in the settings screens is taken up on return.
+            Model.Instance.Start();
         }
 
         protected override void OnDestroy()

@@ -49,6 +49,12 @@ namespace Android.Bluetooth
 					Interlocked.Decrement(ref pending);
 				}
 			}) { IsBackground = true, Name = "Binder:bluetooth" }.Start();
+			// The phone's enable prompt: "ok" switches the radio on before the app hears the answer.
+			Android.StandIn.Activities.Answered += (intent, result) =>
+			{
+				if (intent.Action == ActionRequestEnable && result == Android.App.Result.Ok)
+					DefaultAdapter.Enable();
+			};
 		}
 
 		static void Post(Action action)

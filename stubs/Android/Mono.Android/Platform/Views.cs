@@ -30,6 +30,7 @@ namespace Android.Views
 		Auto = 0,
 		Yes = 1,
 		No = 2,
+		NoHideDescendants = 4,
 	}
 
 	public partial class View : Java.Lang.Object
