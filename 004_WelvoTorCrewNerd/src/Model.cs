@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.Serialization;
 using System.Threading;
 using Android.App;
 using Android.Locations;
@@ -50,6 +52,7 @@ namespace WelvoTor.CrewNerd
 		long clockBase;
 		Workout currentWorkout;
 		List<GeographicProvider> customCourses;
+		string dataRowsPath;
 		bool playWarningSound;
 		bool playStopSound;
 
@@ -73,12 +76,12 @@ namespace WelvoTor.CrewNerd
 			WorkoutLibraryPath = Path.Combine(filesDir, "WorkoutLibrary.xml");
 			PracticeDirectoryPath = Path.Combine(filesDir, "Practices");
 			WorkoutDirectoryPath = Path.Combine(filesDir, "Workouts");
+			dataRowsPath = Path.Combine(filesDir, "DataRows.xml");
 			Directory.CreateDirectory(PracticeDirectoryPath);
 			Directory.CreateDirectory(WorkoutDirectoryPath);
 
 			SpeechManager = new SpeechManager();
 			History = new History();
-			StrokeQueue = new StrokeQueue();
 			WorkoutLibrary = WorkoutLibrary.Load(WorkoutLibraryPath);
 			StartPractice();
 			lastWorkoutName = WorkoutName;
@@ -97,12 +100,22 @@ namespace WelvoTor.CrewNerd
 				clockBase = SystemClock.ElapsedRealtime() - 1;
 				PracticeStartTime = new DateTimeOffset(DateTime.UtcNow.Ticks, TimeSpan.Zero);
 				currentWorkout = new Workout(WorkoutLibrary.WorkoutList[0].Clone());
+				// Strokes and timer ticks timed on the old clock would hold back the timer
+				// callbacks until the new clock caught up with them.
+				StrokeQueue = new StrokeQueue();
+				if (StrokeMonitor != null)
+				{
+					StrokeMonitor.Stop();
+					StrokeMonitor = new StrokeMonitor(StrokeDetected, TimerTick);
+					StrokeMonitor.Start();
+				}
 			}
 		}
 
 		/// <summary>
-		/// Starts the sensors that feed the running workout. The main screen calls it when it
-		/// starts, on the UI thread, whose context then carries PropertyChanged.
+		/// Starts the sensors that feed the running workout and reads the row settings back. The
+		/// main screen calls it when it starts, on the UI thread, whose context then carries
+		/// PropertyChanged.
 		/// </summary>
 		public void Start()
 		{
@@ -116,6 +129,9 @@ namespace WelvoTor.CrewNerd
 					StrokeMonitor.Start();
 					LocationMonitor.Start();
 				}
+				DataRows = LoadDataRows();
+				RefreshRows();
+				RaisePropertyChanged(nameof(DataRows));
 			}
 		}
 
@@ -193,6 +209,71 @@ namespace WelvoTor.CrewNerd
 		/// Why courses.kml could not be read, or null.
 		/// </summary>
 		public Exception CustomCoursesException { get; private set; }
+
+		/// <summary>
+		/// The Row tab's rows, at most 5, kept in DataRows.xml.
+		/// </summary>
+		public IList<DataRow> DataRows { get; private set; }
+
+		/// <summary>
+		/// The rows as saved, or the default rows when there is no readable file.
+		/// </summary>
+		List<DataRow> LoadDataRows()
+		{
+			if (File.Exists(dataRowsPath))
+			{
+				try
+				{
+					using (FileStream stream = File.Open(dataRowsPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+					{
+						return (List<DataRow>)new DataContractSerializer(typeof(List<DataRow>)).ReadObject(stream);
+					}
+				}
+				catch (Exception e)
+				{
+					Log.Warn(TAG, "Unreadable row settings, using the default rows: " + e.Message);
+				}
+			}
+			return new List<DataRow>
+			{
+				new DataRow(CellContents.ElapsedTime),
+				new DataRow(CellContents.Velocity),
+				new DataRow(CellContents.StrokeRate, CellContents.Distance),
+				new DataRow(CellContents.StrokeCount, CellContents.GpsSignalStrength),
+			};
+		}
+
+		public void SaveRowSettings()
+		{
+			lock (engineLock)
+			{
+				using (FileStream stream = File.Open(dataRowsPath, FileMode.Create, FileAccess.Write))
+				{
+					new DataContractSerializer(typeof(List<DataRow>)).WriteObject(stream, DataRows);
+				}
+				RefreshRows();
+			}
+		}
+
+		/// <summary>The contents of every shown cell, for analytics.</summary>
+		public IEnumerable<string> DataCellTypes =>
+			DataRows.SelectMany(r => r.TwoColumn ? new[] { r.LeftContents, r.RightContents } : new[] { r.LeftContents }).Select(c => c.ToString());
+
+		/// <summary>
+		/// While the timer of a piece that has run is not running, its totals stay as they were;
+		/// the cells that show them are drawn in the freeze colour.
+		/// </summary>
+		public bool IsInFreezeMode => TimerState != TimerState.Running && CurrentWorkout.CurrentSegment.Timer.ElapsedTime > TimeSpan.Zero;
+
+		public static bool ContentFreezes(CellContents contents) =>
+			contents == CellContents.ElapsedTime || contents == CellContents.Distance || contents == CellContents.StrokeCount
+			|| contents == CellContents.AverageVelocity || contents == CellContents.AverageStrokeRate;
+
+		void RefreshRows()
+		{
+			foreach (var row in DataRows)
+				row.Refresh(this);
+		}
 
 		#endregion
 
@@ -425,6 +506,8 @@ namespace WelvoTor.CrewNerd
 				lastIntervalNumber = IntervalNumber;
 				RaisePropertyChanged(nameof(IntervalNumber));
 			}
+
+			RefreshRows();
 		}
 
 		/// <summary>
@@ -450,11 +533,17 @@ namespace WelvoTor.CrewNerd
 		void RaisePropertyChanged([CallerMemberName] string name = null)
 		{
 			var args = new PropertyChangedEventArgs(name);
+			Post(() => PropertyChanged?.Invoke(this, args));
+		}
+
+		/// <summary>Runs the action on the UI thread, or at once before the main screen has started.</summary>
+		internal void Post(Action action)
+		{
 			var context = uiContext;
 			if (context == null)
-				PropertyChanged?.Invoke(this, args);
+				action();
 			else
-				context.Post(_ => PropertyChanged?.Invoke(this, args), null);
+				context.Post(_ => action(), null);
 		}
 
 		#endregion

@@ -100,7 +100,7 @@ namespace AndroidX.Fragment.App
 		public FragmentTransaction BeginTransaction() => new FragmentTransaction(host);
 	}
 
-	/// <summary>Adds fragments to a container view, or rebuilds their views (detach then attach), on Commit.</summary>
+	/// <summary>Adds fragments to a container view, or rebuilds their views (detach pauses, attach builds and resumes), on Commit.</summary>
 	public class FragmentTransaction : Java.Lang.Object
 	{
 		readonly FragmentActivity host;
@@ -114,11 +114,21 @@ namespace AndroidX.Fragment.App
 			return this;
 		}
 
-		public virtual FragmentTransaction Detach(Fragment fragment) => this;
+		public virtual FragmentTransaction Detach(Fragment fragment)
+		{
+			steps.Add(fragment.PerformPause);
+			return this;
+		}
 
+		/// <summary>The fragment builds its view again, and resumes when its activity is resumed.</summary>
 		public virtual FragmentTransaction Attach(Fragment fragment)
 		{
-			steps.Add(fragment.CreateView);
+			steps.Add(() =>
+			{
+				fragment.CreateView();
+				if (host.resumed)
+					fragment.PerformResume();
+			});
 			return this;
 		}
 

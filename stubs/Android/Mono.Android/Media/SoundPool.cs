@@ -2,8 +2,6 @@
 // and keeps what it played for the screen print and tests.
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 
 namespace Android.Media
 {
@@ -21,7 +19,7 @@ namespace Android.Media
 		/// <summary>The sound's id is its place in this pool, counted from 1 as on a phone.</summary>
 		public virtual int Load(Android.Content.Context context, int resId, int priority)
 		{
-			loaded.Add(RawName(resId));
+			loaded.Add(Android.StandIn.AppResources.Name("Raw", resId));
 			return loaded.Count;
 		}
 
@@ -34,19 +32,6 @@ namespace Android.Media
 				played.Add(name);
 			Console.WriteLine("sound: " + name);
 			return played.Count;
-		}
-
-		// The name of a raw resource id, read from the app's Resource.Raw class.
-		static string RawName(int resId)
-		{
-			foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-			{
-				var raw = assembly.GetType("WelvoTor.CrewNerd.Resource+Raw", false);
-				var field = raw?.GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(f => f.GetValue(null) is int id && id == resId);
-				if (field != null)
-					return field.Name;
-			}
-			return "0x" + resId.ToString("x");
 		}
 
 		public class Builder : Java.Lang.Object

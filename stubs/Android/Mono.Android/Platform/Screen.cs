@@ -52,6 +52,8 @@ namespace Android.StandIn
 				text.Append($" = \"{Quote(picker.Shown)}\"");
 			if (view is ImageView image && image.ImageResource != 0)
 				text.Append(" image=" + (AppResources.Name("Drawable", image.ImageResource) ?? image.ImageResource.ToString()));
+			if (view.Background is Android.Graphics.Drawables.ColorDrawable background)
+				text.Append(" background=" + background.Color);
 			if (!view.Enabled)
 				text.Append(" [disabled]");
 			text.AppendLine();

@@ -2,6 +2,7 @@
 // Android.Graphics colours, paint and drawables they are given.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Android.Content;
 using Android.Runtime;
 using Android.Util;
@@ -274,7 +275,13 @@ namespace Android.Graphics
 
 		public int ToArgb() => argb;
 
-		public override string ToString() => "#" + argb.ToString("X8");
+		/// <summary>The colour's name when it has one here, else #AARRGGBB.</summary>
+		public override string ToString()
+		{
+			var self = this;
+			return typeof(Color).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+				.FirstOrDefault(p => ((Color)p.GetValue(null)).argb == self.argb)?.Name ?? "#" + argb.ToString("X8");
+		}
 	}
 }
 

@@ -1,8 +1,6 @@
 using System;
 using Android.App;
-using Android.Database;
 using Android.Graphics;
-using Android.OpenGL;
 using Android.Views;
 using Android.Widget;
 using Android.Runtime;

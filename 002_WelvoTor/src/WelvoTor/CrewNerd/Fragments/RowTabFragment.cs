@@ -6,7 +6,6 @@ using AndroidX.Fragment.App;
 using Android.Views;
 using AndroidX.LocalBroadcastManager.Content;
 using Xam.Plugin.Mixpanel.Android;
-using AndroidX.AppCompat.Widget;
 using Android.Media;
 using Android.Graphics.Drawables;
 
