@@ -22,6 +22,7 @@ namespace WelvoTor.CrewNerd
         // The tabs in their order; the Workouts tab selects tab 0 to show a launched workout.
         private readonly (string Title, Func<Fragment> Create)[] tabs =
         {
+            ("Row", () => new Fragments.RowTabFragment()),
             ("Workouts", () => new Fragments.WorkoutsTabFragment()),
         };
 
@@ -120,7 +121,7 @@ namespace WelvoTor.CrewNerd
         {
             base.OnResume();
             // A strap or Vaaka paired in the settings screens is taken up on return.
-            Model.Instance.Start();
+            Model.Instance.StartSensors();
         }
 
         protected override void OnDestroy()

@@ -54,6 +54,8 @@ namespace Android.StandIn
 				text.Append(" html: \"").Append(Quote(web.html)).Append('"');
 			if (view is ImageView image && image.ImageResource != 0)
 				text.Append(" image=" + (AppResources.Name("Drawable", image.ImageResource) ?? image.ImageResource.ToString()));
+			if (view.Background is Android.Graphics.Drawables.ColorDrawable background)
+				text.Append(" background=" + background.Color);
 			if (!view.Enabled)
 				text.Append(" [disabled]");
 			text.AppendLine();
