@@ -486,6 +486,9 @@ namespace WelvoTor.CrewNerd {
 			// aapt resource value: 0x7f030082
 			public const int workoutName = 2130903170;
 			
+			// aapt resource value: 0x7f030083
+			public const int listPractices = 2130903171;
+			
 			static Id() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -582,6 +585,12 @@ namespace WelvoTor.CrewNerd {
 			
 			// aapt resource value: 0x7f04001c
 			public const int WorkoutsTab = 2130968604;
+			
+			// aapt resource value: 0x7f04001d
+			public const int HistoryTab = 2130968605;
+			
+			// aapt resource value: 0x7f04001e
+			public const int IntervalsActivity = 2130968606;
 			
 			static Layout() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();

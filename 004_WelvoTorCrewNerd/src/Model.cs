@@ -96,7 +96,16 @@ namespace WelvoTor.CrewNerd
 				// The practice clock starts at 1 ms, because the segment timer reads 0 as "not set".
 				clockBase = SystemClock.ElapsedRealtime() - 1;
 				PracticeStartTime = new DateTimeOffset(DateTime.UtcNow.Ticks, TimeSpan.Zero);
+				PracticeTotalDistance = 0;
 				currentWorkout = new Workout(WorkoutLibrary.WorkoutList[0].Clone());
+				// Strokes, fixes and timer ticks taken so far are on the earlier practice's clock.
+				StrokeQueue = new StrokeQueue();
+				if (StrokeMonitor != null)
+				{
+					StrokeMonitor.Stop();
+					LocationMonitor.Stop();
+					StartMonitors();
+				}
 			}
 		}
 
@@ -110,13 +119,16 @@ namespace WelvoTor.CrewNerd
 			{
 				uiContext = SynchronizationContext.Current;
 				if (StrokeMonitor == null)
-				{
-					StrokeMonitor = new StrokeMonitor(StrokeDetected, TimerTick);
-					LocationMonitor = new LocationMonitor { LocationCallback = LocationChanged };
-					StrokeMonitor.Start();
-					LocationMonitor.Start();
-				}
+					StartMonitors();
 			}
+		}
+
+		void StartMonitors()
+		{
+			StrokeMonitor = new StrokeMonitor(StrokeDetected, TimerTick);
+			LocationMonitor = new LocationMonitor { LocationCallback = LocationChanged };
+			StrokeMonitor.Start();
+			LocationMonitor.Start();
 		}
 
 		public event PropertyChangedEventHandler PropertyChanged;

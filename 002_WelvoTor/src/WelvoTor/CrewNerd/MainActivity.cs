@@ -22,6 +22,7 @@ namespace WelvoTor.CrewNerd
         // The tabs in their order; the Workouts tab selects tab 0 to show a launched workout.
         private readonly (string Title, Func<Fragment> Create)[] tabs =
         {
+            ("History", () => new Fragments.HistoryTabFragment()),
         };
 
         public LockableViewPager ViewPager { get; private set; }

@@ -20,6 +20,7 @@ namespace Android.App
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class ActivityAttribute : Attribute
 	{
+		public ConfigChanges ConfigurationChanges { get; set; }
 		public bool Exported { get; set; }
 		public string Icon { get; set; }
 		public string Label { get; set; }

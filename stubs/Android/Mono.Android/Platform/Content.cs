@@ -129,6 +129,13 @@ namespace Android.Content.PM
 		Nosensor = 5,
 		ReverseLandscape = 8,
 	}
+
+	[System.Flags]
+	public enum ConfigChanges
+	{
+		Orientation = 128,
+		ScreenSize = 1024,
+	}
 }
 
 namespace Android.Content

@@ -50,6 +50,20 @@ namespace Android.Views
 	}
 }
 
+namespace Android
+{
+	public sealed partial class Resource
+	{
+		// The platform's menu icons; a menu item's icon is not shown on this screen.
+		public static partial class Drawable
+		{
+			public const int IcMenuDelete = 17301564;
+			public const int IcMenuMapmode = 17301572;
+			public const int IcMenuSave = 17301582;
+		}
+	}
+}
+
 namespace Android.StandIn
 {
 	using Android.Views;

@@ -55,6 +55,8 @@ namespace Android.StandIn
 			if (!view.Enabled)
 				text.Append(" [disabled]");
 			text.AppendLine();
+			foreach (var line in view.Details)
+				text.Append(new string(' ', depth * 2 + 2)).AppendLine(Quote(line));
 			var rows = view is ListView list ? list.Rows : null;
 			var position = 0;
 			foreach (var child in rows ?? view.Children)

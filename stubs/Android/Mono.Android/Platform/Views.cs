@@ -30,6 +30,7 @@ namespace Android.Views
 		Auto = 0,
 		Yes = 1,
 		No = 2,
+		NoHideDescendants = 4,
 	}
 
 	public partial class View : Java.Lang.Object
@@ -171,6 +172,9 @@ namespace Android.Views
 		internal virtual View FindViewTraversal(int id) => id == Id ? this : null;
 
 		internal virtual IEnumerable<View> Children => Enumerable.Empty<View>();
+
+		/// <summary>What a view draws that is not a child view (a map's overlays), one line each, for the screen print.</summary>
+		internal virtual IEnumerable<string> Details => Enumerable.Empty<string>();
 
 		public class AccessibilityDelegate : Java.Lang.Object
 		{
