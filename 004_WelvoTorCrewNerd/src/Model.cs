@@ -102,15 +102,15 @@ namespace WelvoTor.CrewNerd
 				// The practice clock starts at 1 ms, because the segment timer reads 0 as "not set".
 				clockBase = SystemClock.ElapsedRealtime() - 1;
 				PracticeStartTime = new DateTimeOffset(DateTime.UtcNow.Ticks, TimeSpan.Zero);
+				PracticeTotalDistance = 0;
 				currentWorkout = new Workout(WorkoutLibrary.WorkoutList[0].Clone());
-				// Strokes and timer ticks timed on the old clock would hold back the timer
-				// callbacks until the new clock caught up with them.
+				// Strokes, fixes and timer ticks taken so far are on the earlier practice's clock.
 				StrokeQueue = new StrokeQueue();
 				if (StrokeMonitor != null)
 				{
 					StrokeMonitor.Stop();
-					StrokeMonitor = new StrokeMonitor(StrokeDetected, TimerTick);
-					StrokeMonitor.Start();
+					LocationMonitor.Stop();
+					StartMonitors();
 				}
 			}
 		}
@@ -126,12 +126,7 @@ namespace WelvoTor.CrewNerd
 			{
 				uiContext = SynchronizationContext.Current;
 				if (StrokeMonitor == null)
-				{
-					StrokeMonitor = new StrokeMonitor(StrokeDetected, TimerTick);
-					LocationMonitor = new LocationMonitor { LocationCallback = LocationChanged };
-					StrokeMonitor.Start();
-					LocationMonitor.Start();
-				}
+					StartMonitors();
 				StartSensors();
 				DataRows = LoadDataRows();
 				RefreshRows();
@@ -187,6 +182,14 @@ namespace WelvoTor.CrewNerd
 			if (BluetoothAdapter.DefaultAdapter?.BondedDevices.Any(d => d.Name?.StartsWith("HXM") == true) == true)
 				return new HeartRateSensorZephyr();
 			return null;
+		}
+
+		void StartMonitors()
+		{
+			StrokeMonitor = new StrokeMonitor(StrokeDetected, TimerTick);
+			LocationMonitor = new LocationMonitor { LocationCallback = LocationChanged };
+			StrokeMonitor.Start();
+			LocationMonitor.Start();
 		}
 
 		public event PropertyChangedEventHandler PropertyChanged;

@@ -24,6 +24,7 @@ namespace WelvoTor.CrewNerd
         {
             ("Row", () => new Fragments.RowTabFragment()),
             ("Workouts", () => new Fragments.WorkoutsTabFragment()),
+            ("History", () => new Fragments.HistoryTabFragment()),
         };
 
         // Options-menu item ids.

@@ -173,6 +173,9 @@ namespace Android.Views
 
 		internal virtual IEnumerable<View> Children => Enumerable.Empty<View>();
 
+		/// <summary>What a view draws that is not a child view (a map's overlays), one line each, for the screen print.</summary>
+		internal virtual IEnumerable<string> Details => Enumerable.Empty<string>();
+
 		public class AccessibilityDelegate : Java.Lang.Object
 		{
 		}
