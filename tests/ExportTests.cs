@@ -48,8 +48,9 @@ namespace WelvoTor.Tests
 		{
 			var practices = Model.History.Practices;
 			var index = practices.IndexOf(Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks));
-			UiThread.Invoke(() => Phone.Foreground.StartActivity(new Intent(Phone.Foreground, typeof(SelectExportTypeActivity)).PutExtra("PracticeIndex", index)));
-			Phone.Settle();
+			Phone.Tap("History");
+			Phone.Item("listPractices", index);
+			Phone.Menu("Export");
 			Phone.Tap(format);
 			for (int i = 0; i < untick; i++)
 				Phone.Item("workoutList", i);
@@ -66,7 +67,7 @@ namespace WelvoTor.Tests
 			Phone.Answer(folder);
 			Assert.Equal("Export completed", Phone.Dialog.Title);
 			Phone.PressDialogButton("Dismiss");
-			Assert.IsType<MainActivity>(Phone.Foreground);
+			Assert.IsType<PracticeActivity>(Phone.Foreground);
 			return Directory.GetFiles(folder).ToDictionary(Path.GetFileName, File.ReadAllText);
 		}
 
@@ -125,7 +126,7 @@ namespace WelvoTor.Tests
 			using (var reader = new StreamReader(Android.App.Application.Context.ContentResolver.OpenInputStream((Android.Net.Uri)attachment)))
 				text = reader.ReadToEnd();
 			Phone.Answer("ok");
-			Assert.IsType<MainActivity>(Phone.Foreground);
+			Assert.IsType<PracticeActivity>(Phone.Foreground);
 
 			var ns = Load(text, "http://www.garmin.com/xmlschemas/TrainingCenterDatabase/v2", out var tcx);
 			var laps = tcx.SelectNodes("//x:Lap", ns).Cast<XmlNode>().ToList();
@@ -162,6 +163,7 @@ namespace WelvoTor.Tests
 			// Backing out of the workout chooser leaves the export menu open.
 			Phone.Back();
 			Assert.IsType<SelectExportTypeActivity>(Phone.Foreground);
+			Phone.Back();
 			Phone.Back();
 			ChooseWorkouts("CSV", AllButNewest + 1);
 			Assert.True(Phone.View<Button>(CrewNerd.Resource.Id.btnStartExport).Enabled);

@@ -57,8 +57,8 @@ namespace WelvoTor.Tests
 
 			Assert.Equal("500 m", Model.WorkoutName);
 			Assert.Equal("Start...", Model.IntervalNumber);
-			// The Row tab's Start.
-			Model.StartStopPressed();
+			Assert.Equal("Row", ((AndroidX.AppCompat.App.AppCompatActivity)Phone.Foreground).SupportActionBar.SelectedTab.Text);
+			Phone.Tap("button_start");
 			Still(TimeSpan.FromSeconds(16));
 			Assert.Equal("1", Model.IntervalNumber);
 			Assert.Equal(TimerState.Running, Model.TimerState);
@@ -108,7 +108,7 @@ namespace WelvoTor.Tests
 			Assert.Null(Phone.Dialog);
 			Assert.Equal("Lake 200", Model.WorkoutName);
 
-			Model.StartStopPressed();
+			Phone.Tap("button_start");
 			Assert.Equal(TimerState.Paused, Model.TimerState);
 			Feed(Rowing);
 
