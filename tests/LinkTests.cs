@@ -12,17 +12,31 @@ using Xunit;
 
 namespace WelvoTor.Tests
 {
+	/// <summary>
+	/// The services, run in this process: started on first use, which must come before the
+	/// process's first https request, as UseFromThisProcess needs.
+	/// </summary>
+	static class LocalServices
+	{
+		public static readonly Server Server;
+
+		static LocalServices()
+		{
+			EngineTest.UseFreshDeviceFolder();
+			Server = Server.Start(Path.Combine(Android.OS.DeviceData.Root, "services"));
+			Server.UseFromThisProcess();
+		}
+	}
+
 	/// <summary>Links the app to the training logs through the services, run in this process.</summary>
 	public class LinkTests
 	{
 		static readonly Server services;
 
-		// Before the test's first https request, as UseFromThisProcess needs.
+		// Before the test's first https request.
 		static LinkTests()
 		{
-			EngineTest.UseFreshDeviceFolder();
-			services = Server.Start(Path.Combine(Android.OS.DeviceData.Root, "services"));
-			services.UseFromThisProcess();
+			services = LocalServices.Server;
 		}
 
 		static void LinkConcept2()

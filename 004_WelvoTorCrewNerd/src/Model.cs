@@ -56,6 +56,9 @@ namespace WelvoTor.CrewNerd
 		bool playStopSound;
 		IHeartRateSensor heartRateSensor;
 		VaakaCadenceSensor vaakaSensor;
+		bool liveTrackingEnabled;
+		bool iCrewTrackingEnabled;
+		bool trackingSession;
 
 		// What the screens were last told, so that only changes are raised.
 		TimerState lastTimerState = TimerState.Stopped;
@@ -133,8 +136,20 @@ namespace WelvoTor.CrewNerd
 					vaakaSensor = new VaakaCadenceSensor(VaakaStrokeRateChanged, VaakaConnectionChanged);
 					vaakaSensor.Start();
 				}
+
+				// Live tracking is asked for in the settings and runs while the allowance lasts; a
+				// session under way keeps its client.
+				if (!trackingSession)
+				{
+					bool tracking = Settings.LiveTrackingEnabled && Settings.TrackingHours > 0;
+					WebSocketClient = tracking ? new AzureClient(Settings.TrackingUnitName, Settings.TrackingGroupName, Settings.TrackingPrivateId, TrackingFailed) : null;
+					LiveTrackingEnabled = tracking;
+				}
 			}
 		}
+
+		/// <summary>A record did not reach the table; rowing goes on without it.</summary>
+		void TrackingFailed() => Log.Warn(TAG, "Live tracking: a record was not sent");
 
 		/// <summary>
 		/// Stops the Bluetooth sensors that Start started; the main screen calls it when it goes away.
@@ -410,8 +425,19 @@ namespace WelvoTor.CrewNerd
 			}
 		}
 
-		public bool LiveTrackingEnabled { get; set; }
-		public bool ICrewTrackingEnabled { get; set; }
+		public bool LiveTrackingEnabled
+		{
+			get { return liveTrackingEnabled; }
+			set { if (value != liveTrackingEnabled) { liveTrackingEnabled = value; RaisePropertyChanged(); } }
+		}
+
+		/// <summary>The other tracking service's flag; nothing in the app turns it on.</summary>
+		public bool ICrewTrackingEnabled
+		{
+			get { return iCrewTrackingEnabled; }
+			set { if (value != iCrewTrackingEnabled) { iCrewTrackingEnabled = value; RaisePropertyChanged(); } }
+		}
+
 		public AzureClient WebSocketClient { get; set; }
 
 		/// <summary>
@@ -439,7 +465,16 @@ namespace WelvoTor.CrewNerd
 					if (IsTrial && TrialUseExpired)
 						Log.Info(TAG, "Evaluation time used up: the timer stays stopped until the app is started again");
 					else if (!segment.HasFinished)
+					{
+						// A tracking session runs from Start until the timer stops.
+						if (LiveTrackingEnabled)
+						{
+							WebSocketClient.StartSession();
+							WebSocketClient.SelectWorkout(WorkoutName);
+							trackingSession = true;
+						}
 						segment.TimerEnabled = true;
+					}
 				}
 				else
 				{
@@ -490,7 +525,16 @@ namespace WelvoTor.CrewNerd
 			if (timerState != lastTimerState)
 			{
 				if (timerState == TimerState.Stopped)
+				{
 					SaveWorkout(currentWorkout);
+					// The session's time comes off the allowance; tracking ends when it is used up.
+					if (trackingSession)
+					{
+						trackingSession = false;
+						if (WebSocketClient.EndSession())
+							LiveTrackingEnabled = false;
+					}
+				}
 				lastTimerState = timerState;
 				RaisePropertyChanged(nameof(TimerState));
 			}

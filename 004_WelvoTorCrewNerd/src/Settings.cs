@@ -33,6 +33,7 @@ namespace WelvoTor.CrewNerd
 		public ExportFormats ExportFormats { get => (ExportFormats)GetInt((int)(ExportFormats.GPX | ExportFormats.SummaryCSV)); set => SetInt((int)value); }
 		public bool HideStatus { get => GetBool(false); set => SetBool(value); }
 		public long LastReviewTime { get => GetLong(0); set => SetLong(value); }
+		public bool LiveTrackingEnabled { get => GetBool(false); set => SetBool(value); }
 		public LockOrientation LockOrientation { get => (LockOrientation)GetInt((int)LockOrientation.Never); set => SetInt((int)value); }
 		public bool LockScreenEnabled { get => GetBool(false); set => SetBool(value); }
 		public string PendingPurchaseToken { get => GetString(string.Empty); set => SetString(value); }
@@ -47,7 +48,11 @@ namespace WelvoTor.CrewNerd
 		public float StrokeThreshold { get => GetFloat(1.0f); set => SetFloat(value); }
 		public long SubscriptionExpirationInTicks { get => GetLong(0); set => SetLong(value); }
 		public bool SunlightDisplay { get => GetBool(false); set => SetBool(value); }
-		public float TrackingHours { get => GetFloat(0.0f); set => SetFloat(value); }
+		// Evaluation mode grants an hour and nothing grants more, so no saved value passes that.
+		public float TrackingHours { get => Math.Min(GetFloat(0.0f), 1.0f); set => SetFloat(value); }
+		public string TrackingGroupName { get => GetString(string.Empty); set => SetString(value); }
+		public string TrackingPrivateId { get => GetString(string.Empty); set => SetString(value); }
+		public string TrackingUnitName { get => GetString(string.Empty); set => SetString(value); }
 		public Units Units { get => (Units)GetInt((int)Units.Meters); set => SetInt((int)value); }
 		public bool UnlockWithVolumeButtons { get => GetBool(false); set => SetBool(value); }
 		public bool UseDevCloud { get => GetBool(false); set => SetBool(value); }
