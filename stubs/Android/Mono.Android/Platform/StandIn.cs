@@ -93,8 +93,8 @@ namespace Android.StandIn
 		}
 
 		/// <summary>
-		/// Waits until the UI thread has had nothing to do for quietMs, and no HTTP request is on
-		/// its way (the app awaits them), or until timeoutMs has passed (a running practice keeps
+		/// Waits until the UI thread has had nothing to do for quietMs, and no HTTP request or async
+		/// handler is on its way (the app awaits them), or until timeoutMs has passed (a running practice keeps
 		/// it busy for good).
 		/// </summary>
 		public static void WaitIdle(int quietMs = 50, int timeoutMs = 5000)
@@ -143,6 +143,12 @@ namespace Android.StandIn
 			public override void Send(SendOrPostCallback d, object state) => Invoke(() => d(state));
 
 			public override SynchronizationContext CreateCopy() => this;
+
+			// An async void method on the UI thread (an event handler) counts as work on its way
+			// until it returns, as its awaits may leave the UI thread quiet for a while.
+			public override void OperationStarted() => Interlocked.Increment(ref requests);
+
+			public override void OperationCompleted() => Interlocked.Decrement(ref requests);
 		}
 	}
 
