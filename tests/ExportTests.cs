@@ -32,7 +32,7 @@ namespace WelvoTor.Tests
 		/// <summary>
 		/// Rows a minute of 20 s pieces with 10 s rests (work, rest, work, rest).
 		/// </summary>
-		static Workout RowIntervals()
+		internal static Workout RowIntervals()
 		{
 			Model.StartWorkout(new Workout(new IntervalProvider(CrewNerd.Common.DurationType.Time, 20, 10)));
 			Model.StartStopPressed();
@@ -41,21 +41,27 @@ namespace WelvoTor.Tests
 			return Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks).Workouts[AllButNewest];
 		}
 
-		static int Fixes(Workout workout) => workout.Segments.Sum(s => s.SegmentEvents.OfType<LocationEvent>().Count());
+		internal static int Fixes(Workout workout) => workout.Segments.Sum(s => s.SegmentEvents.OfType<LocationEvent>().Count());
 
-		/// <summary>The export menu, as PracticeActivity starts it, with a format chosen and the first rows unticked.</summary>
-		static void ChooseWorkouts(string format, int untick)
+		/// <summary>The export menu, as PracticeActivity starts it.</summary>
+		internal static void OpenExportMenu()
 		{
 			var practices = Model.History.Practices;
 			var index = practices.IndexOf(Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks));
 			UiThread.Invoke(() => Phone.Foreground.StartActivity(new Intent(Phone.Foreground, typeof(SelectExportTypeActivity)).PutExtra("PracticeIndex", index)));
 			Phone.Settle();
+		}
+
+		/// <summary>The export menu with a format chosen and the first rows unticked.</summary>
+		internal static void ChooseWorkouts(string format, int untick)
+		{
+			OpenExportMenu();
 			Phone.Tap(format);
 			for (int i = 0; i < untick; i++)
 				Phone.Item("workoutList", i);
 		}
 
-		static int AllButNewest => Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks).Workouts.Count - 1;
+		internal static int AllButNewest => Model.History.GetPracticeAtTime(Model.PracticeStartTime.Ticks).Workouts.Count - 1;
 
 		/// <summary>Exports to a new folder, as USB does, and returns the files written there by name.</summary>
 		static Dictionary<string, string> ToFolder()
@@ -70,7 +76,7 @@ namespace WelvoTor.Tests
 			return Directory.GetFiles(folder).ToDictionary(Path.GetFileName, File.ReadAllText);
 		}
 
-		static XmlNamespaceManager Load(string xml, string uri, out XmlDocument doc)
+		internal static XmlNamespaceManager Load(string xml, string uri, out XmlDocument doc)
 		{
 			doc = new XmlDocument();
 			doc.LoadXml(xml);

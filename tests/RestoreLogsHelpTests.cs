@@ -64,6 +64,9 @@ namespace WelvoTor.Tests
 			Assert.Equal("Restore from backup", Phone.Dialog.Title);
 			Phone.PressDialogButton("Continue");
 			Phone.Answer(zip);
+			// The files are written by awaited writes, which the phone's settling does not wait for.
+			for (var until = DateTime.Now.AddSeconds(10); Phone.Dialog.Message.StartsWith("Restoring file") && DateTime.Now < until;)
+				Phone.Settle();
 			var message = Phone.Dialog.Message;
 			Phone.PressDialogButton("Dismiss");
 			Assert.IsType<MainActivity>(Phone.Foreground);

@@ -221,10 +221,13 @@ namespace WelvoTor.CrewNerd
 
 		public string ExportTcx() => ExportTcx(AllWorkouts);
 
+		public string ExportTcx(List<bool> selectedWorkouts) => ExportTcx(selectedWorkouts, false);
+
 		/// <summary>
 		/// One activity, with a lap per work segment of the selected workouts; rests are left out.
+		/// Strava's variant has trackpoints without the extensions.
 		/// </summary>
-		public string ExportTcx(List<bool> selectedWorkouts)
+		public string ExportTcx(List<bool> selectedWorkouts, bool isForStrava)
 		{
 			var culture = CultureInfo.InvariantCulture;
 			var first = Workouts.GetFirstSegment(selectedWorkouts);
@@ -258,7 +261,7 @@ namespace WelvoTor.CrewNerd
 					tcx.AppendLine();
 					tcx.AppendLine("        <TriggerMethod>Manual</TriggerMethod>");
 					tcx.AppendLine("        <Track>");
-					segment.ExportTcxTrackpoints(tcx, false);
+					segment.ExportTcxTrackpoints(tcx, isForStrava);
 					tcx.AppendLine("        </Track>");
 					tcx.AppendLine("      </Lap>");
 				}

@@ -531,7 +531,9 @@ namespace WelvoTor.CrewNerd
             {
                 ProcessStroke(sample);
             }
-            else if (sample.Timestamp - LastTimerCallback > kMaxTimerCallbackInterval)
+            // The practice clock starts again from zero when the video-sync notice starts the
+            // practice, so a time before the last callback calls back too.
+            else if (sample.Timestamp - LastTimerCallback > kMaxTimerCallbackInterval || sample.Timestamp < LastTimerCallback)
             {
                 timerCallback(sample.Timestamp);
                 LastTimerCallback = sample.Timestamp;

@@ -44,15 +44,6 @@ namespace Device
 			Settle();
 		}
 
-		/// <summary>Starts the app's activity of that class name on top, as adb's am start does.</summary>
-		public static void Launch(string activity)
-		{
-			var type = AppAssembly.GetTypes().FirstOrDefault(t => t.Name == activity && typeof(Activity).IsAssignableFrom(t))
-				?? throw new ArgumentException("no such activity: " + activity);
-			Activities.Launch(type);
-			Settle();
-		}
-
 		public static Activity Foreground => Activities.Foreground;
 
 		public static string Screen() => Android.StandIn.Screen.Describe();

@@ -94,9 +94,6 @@ while ((line = Console.ReadLine()) != null)
 					throw new ArgumentException("usage: pref <name> <value>");
 				Phone.SetPreference(parts[0], parts[1]);
 				break;
-			case "start":
-				Phone.Launch(arg);
-				break;
 			case "restart":
 				Phone.Start();
 				break;
@@ -122,7 +119,7 @@ while ((line = Console.ReadLine()) != null)
 				Phone.Settle();
 				break;
 			default:
-				Console.WriteLine("unknown command: " + command + " (screen, tap, longtap, check, item, longitem, menu, context, type, pick, pinch, volume, up, answer, dialog, back, pref, start, restart, wait, replay, bluetooth, quit)");
+				Console.WriteLine("unknown command: " + command + " (screen, tap, longtap, check, item, longitem, menu, context, type, pick, pinch, volume, up, answer, dialog, back, pref, restart, wait, replay, bluetooth, quit)");
 				break;
 		}
 	}

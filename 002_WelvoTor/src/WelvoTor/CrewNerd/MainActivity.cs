@@ -26,6 +26,7 @@ namespace WelvoTor.CrewNerd
 
         // Options-menu item ids.
         private const int RestoreCommand = 1, SendLogsCommand = 2, HelpCommand = 3;
+        private const int Concept2Command = 10, StravaCommand = 11, TrainingPeaksCommand = 12;
 
         public LockableViewPager ViewPager { get; private set; }
 
@@ -82,6 +83,10 @@ namespace WelvoTor.CrewNerd
             menu.Add(0, RestoreCommand, 0, "Restore");
             menu.Add(0, SendLogsCommand, 0, "Send logs");
             menu.Add(0, HelpCommand, 0, "Help");
+            // Each link screen unlinks its account when opened while linked.
+            menu.Add(0, Concept2Command, 0, "Concept2 Logbook");
+            menu.Add(0, StravaCommand, 0, "Strava");
+            menu.Add(0, TrainingPeaksCommand, 0, "TrainingPeaks");
             return true;
         }
 
@@ -97,6 +102,15 @@ namespace WelvoTor.CrewNerd
                     return true;
                 case HelpCommand:
                     HtmlHelp.HtmlHelpActivity.Activate(this, "help.html", Model.Instance.Settings.HideStatus);
+                    return true;
+                case Concept2Command:
+                    StartActivity(typeof(Concept2Auth));
+                    return true;
+                case StravaCommand:
+                    StartActivity(typeof(StravaAuth));
+                    return true;
+                case TrainingPeaksCommand:
+                    StartActivity(typeof(TrainingPeaksAuth));
                     return true;
             }
             return base.OnOptionsItemSelected(item);
