@@ -30,6 +30,7 @@ namespace WelvoTor.CrewNerd
         // Options-menu item ids.
         private const int RestoreCommand = 1, SendLogsCommand = 2, HelpCommand = 3, AddWorkoutCommand = 4;
         private const int HeartRateMonitorCommand = 20, VaakaSensorCommand = 21;
+        private const int Concept2Command = 10, StravaCommand = 11, TrainingPeaksCommand = 12;
 
         public LockableViewPager ViewPager { get; private set; }
 
@@ -89,6 +90,10 @@ namespace WelvoTor.CrewNerd
             menu.Add(0, HelpCommand, 0, "Help");
             menu.Add(0, HeartRateMonitorCommand, 0, "Heart rate monitor");
             menu.Add(0, VaakaSensorCommand, 0, "Vaaka sensor");
+            // Each link screen unlinks its account when opened while linked.
+            menu.Add(0, Concept2Command, 0, "Concept2 Logbook");
+            menu.Add(0, StravaCommand, 0, "Strava");
+            menu.Add(0, TrainingPeaksCommand, 0, "TrainingPeaks");
             return true;
         }
 
@@ -113,6 +118,15 @@ namespace WelvoTor.CrewNerd
                     return true;
                 case VaakaSensorCommand:
                     StartActivity(typeof(VaakaSettingsActivity));
+                    return true;
+                case Concept2Command:
+                    StartActivity(typeof(Concept2Auth));
+                    return true;
+                case StravaCommand:
+                    StartActivity(typeof(StravaAuth));
+                    return true;
+                case TrainingPeaksCommand:
+                    StartActivity(typeof(TrainingPeaksAuth));
                     return true;
             }
             return base.OnOptionsItemSelected(item);
