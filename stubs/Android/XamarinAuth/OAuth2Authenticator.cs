@@ -121,7 +121,7 @@ namespace Xamarin.Auth
 		internal override async Task<Account> SignInAsync()
 		{
 			using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-			using var page = await UiThread.Busy(http.GetAsync(AuthorizeUrlShown));
+			using var page = await http.GetAsync(AuthorizeUrlShown);
 			var back = page.Headers.Location;
 			if (back == null || !back.AbsoluteUri.StartsWith(redirectUrl.AbsoluteUri))
 				throw new AuthException($"The authorize page did not return to {redirectUrl} ({(int)page.StatusCode})");
@@ -139,7 +139,7 @@ namespace Xamarin.Auth
 			};
 			if (clientSecret != null)
 				form["client_secret"] = clientSecret;
-			using var reply = await UiThread.Busy(http.PostAsync(accessTokenUrl, new FormUrlEncodedContent(form)));
+			using var reply = await http.PostAsync(accessTokenUrl, new FormUrlEncodedContent(form));
 			var data = JsonDocument.Parse(await reply.Content.ReadAsStringAsync()).RootElement.EnumerateObject()
 				.ToDictionary(p => p.Name, p => p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : p.Value.GetRawText());
 			if (data.TryGetValue("error", out error))

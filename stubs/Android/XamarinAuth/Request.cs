@@ -120,7 +120,7 @@ namespace Xamarin.Auth
 			return prepared;
 		}
 
-		public virtual async Task<Response> GetResponseAsync() => new Response(await Android.StandIn.UiThread.Busy(http.SendAsync(GetPreparedWebRequest())));
+		public virtual async Task<Response> GetResponseAsync() => new Response(await http.SendAsync(GetPreparedWebRequest()));
 	}
 
 	public class OAuth2Request : Request

@@ -77,12 +77,7 @@ namespace Android.StandIn
 			{
 				var below = stack.Last();
 				if (activity.requestCode >= 0 && activity.caller == below)
-				{
-					if (activity.callerFragment != null)
-						activity.callerFragment.OnActivityResult(activity.requestCode, (int)activity.resultCode, activity.resultData);
-					else
-						below.DeliverResult(activity.requestCode, activity.resultCode, activity.resultData);
-				}
+					Deliver(below, activity.callerFragment, activity.requestCode, activity.resultCode, activity.resultData);
 				below.PerformStart(true);
 				below.PerformResume();
 			}
@@ -106,13 +101,18 @@ namespace Android.StandIn
 			if (answer != "cancel" && answer != "ok")
 				data = new Intent { Data = Android.Net.Uri.FromFile(new Java.IO.File(answer)) };
 			Answered?.Invoke(request.Intent, result);
-			if (request.RequestCode < 0 || request.Caller == null || !stack.Contains(request.Caller))
-				return;
-			if (request.Fragment != null)
-				request.Fragment.OnActivityResult(request.RequestCode, (int)result, data);
-			else
-				request.Caller.DeliverResult(request.RequestCode, result, data);
+			if (request.RequestCode >= 0 && request.Caller != null && stack.Contains(request.Caller))
+				Deliver(request.Caller, request.Fragment, request.RequestCode, result, data);
 		});
+
+		/// <summary>A result for the activity that asked, or for its fragment when a fragment asked.</summary>
+		static void Deliver(Activity caller, AndroidX.Fragment.App.Fragment fragment, int requestCode, Result result, Intent data)
+		{
+			if (fragment != null)
+				fragment.OnActivityResult(requestCode, (int)result, data);
+			else
+				caller.DeliverResult(requestCode, result, data);
+		}
 
 		/// <summary>Tells the stand-ins that a system action was answered (before the app hears of it).</summary>
 		public static event Action<Intent, Result> Answered;

@@ -50,8 +50,6 @@ namespace Android.StandIn
 				text.Append(ctv.Checked ? " [checked]" : " [unchecked]");
 			if (view is NumberPicker picker)
 				text.Append($" = \"{Quote(picker.Shown)}\"");
-			if (view is Android.Webkit.WebView web && web.html != null)
-				text.Append(" html: \"").Append(Quote(web.html)).Append('"');
 			if (view is ImageView image && image.ImageResource != 0)
 				text.Append(" image=" + (AppResources.Name("Drawable", image.ImageResource) ?? image.ImageResource.ToString()));
 			if (view.Background is Android.Graphics.Drawables.ColorDrawable background)

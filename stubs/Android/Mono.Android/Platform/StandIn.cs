@@ -11,7 +11,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace Android.StandIn
 {
@@ -79,17 +78,6 @@ namespace Android.StandIn
 			finished.Wait();
 			error?.Throw();
 			return result;
-		}
-
-		/// <summary>
-		/// Counts a stand-in's network call as a request on its way from the moment it is made
-		/// (HttpClient may report a request's start a moment later).
-		/// </summary>
-		internal static async Task<T> Busy<T>(Task<T> work)
-		{
-			Interlocked.Increment(ref requests);
-			try { return await work; }
-			finally { Interlocked.Decrement(ref requests); }
 		}
 
 		/// <summary>
