@@ -498,7 +498,7 @@ namespace WelvoTor.CrewNerd
                     strokeThreshold = .1;
                     break;
             }
-            // This applies a fixed 10% reduction to the threshold. For example, Outdoor goes from
+            // This applies a fixed 10% reduction to the threshold. For example, Row goes from
             // 0.19 to 0.171.
             strokeThreshold *= 0.9f;
 
@@ -643,7 +643,7 @@ namespace WelvoTor.CrewNerd
                 {
                     return averageOverStrokes; // Something else set it
                 }
-                // The default window is 2 strokes for Outdoor with phone strokes, and 1 otherwise.
+                // The default window is 2 strokes for Row with phone strokes, and 1 otherwise.
                 // Any positive value that is set overrides this default.
                 return (Model.Instance.Settings.ActivityType == ActivityType.Row) ? (LastStrokeFromVaaka ? 1 : 2) : 1;
             }

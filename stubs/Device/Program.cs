@@ -6,6 +6,8 @@ using Device;
 
 var echo = Console.IsInputRedirected;
 Phone.Start();
+// A phone's accelerometer reports also while it lies still: at rest, 50 times a second, whenever no replay feeds it.
+new Thread(() => { for (;; Thread.Sleep(20)) if (Volatile.Read(ref Replay.Playing) == 0) Android.Hardware.SensorManager.Default.Deliver(0, 0, 9.81f); }) { IsBackground = true, Name = "Accelerometer" }.Start();
 Console.Write(Phone.Screen());
 if (Android.StandIn.UiThread.Crashes.Count > 0)
 {

@@ -64,6 +64,9 @@ namespace Device
 			public byte[] Bytes { get; set; }
 		}
 
+		/// <summary>How many replays are playing; the console's resting accelerometer waits for none.</summary>
+		public static int Playing;
+
 		public static void Run(string path)
 		{
 			List<Row> rows;
@@ -78,6 +81,7 @@ namespace Device
 			}
 
 			Console.WriteLine($"replay: {rows.Count} rows over {(rows.Count == 0 ? 0 : rows[rows.Count - 1].Time) / 1000.0:F1} s");
+			Interlocked.Increment(ref Playing);
 			new Thread(() =>
 			{
 				var clock = Stopwatch.StartNew();
@@ -88,6 +92,7 @@ namespace Device
 						Thread.Sleep((int)wait);
 					Deliver(row);
 				}
+				Interlocked.Decrement(ref Playing);
 				Console.WriteLine("replay: done");
 			}) { IsBackground = true, Name = "Replay" }.Start();
 		}

@@ -35,7 +35,7 @@ namespace WelvoTor.CrewNerd.Converters
 	{
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			// Every state other than Stopped shows "Stop", so Warning counts as running.
+			// Every state other than Stopped shows "Stop", so Paused counts as running.
 			return (TimerState)value == TimerState.Stopped ? "Start" : "Stop";
 		}
 

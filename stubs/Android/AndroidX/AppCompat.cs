@@ -27,7 +27,6 @@ namespace AndroidX.AppCompat.App
 		public const int NavigationModeStandard = 0;
 		public const int NavigationModeTabs = 2;
 		public const int DisplayShowHome = 2;
-		public const int DisplayHomeAsUp = 4;
 		public const int DisplayShowTitle = 8;
 
 		internal int displayOptions = DisplayShowHome | DisplayShowTitle;
@@ -69,8 +68,6 @@ namespace AndroidX.AppCompat.App
 		}
 
 		public virtual Tab GetTabAt(int index) => tabs[index];
-
-		public virtual int TabCount => tabs.Count;
 
 		public virtual void SelectTab(Tab tab)
 		{

@@ -143,7 +143,7 @@ namespace WelvoTor.CrewNerd
                 case DurationType.Distance:
                     tvDurationTitle.Text = "Distance";
                     tvDurationUnits.Text = Settings.DistanceUnits;
-                    // The decimal marker is hidden for English units. Either way the digits still
+                    // The decimal marker is hidden for meters. Either way the digits still
                     // combine into a plain integer.
                     tvDecimal.Visibility = Model.Instance.Settings.Units == WelvoTor.CrewNerd.Common.Units.Meters ? ViewStates.Gone : ViewStates.Visible;
                     break;

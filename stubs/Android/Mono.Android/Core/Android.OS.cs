@@ -33,8 +33,6 @@ namespace Android.OS
 		/// <summary>Milliseconds since boot, monotonic, including deep sleep.</summary>
 		public static long ElapsedRealtime() => clock.ElapsedMilliseconds + System.Threading.Interlocked.Read(ref offset);
 
-		public static long UptimeMillis() => ElapsedRealtime();
-
 		/// <summary>
 		/// Moves the clock on without waiting. Only tests call this, so that a rule measured in
 		/// minutes need not take minutes.

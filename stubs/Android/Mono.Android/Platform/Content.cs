@@ -18,8 +18,6 @@ namespace Android.Content
 	public partial class Intent
 	{
 		public const string ActionOpenDocument = "android.intent.action.OPEN_DOCUMENT";
-		public const string ActionOpenDocumentTree = "android.intent.action.OPEN_DOCUMENT_TREE";
-		public const string ActionSend = "android.intent.action.SEND";
 		public const string ActionSendMultiple = "android.intent.action.SEND_MULTIPLE";
 		public const string ActionView = "android.intent.action.VIEW";
 		public const string ActionChooser = "android.intent.action.CHOOSER";
@@ -75,8 +73,6 @@ namespace Android.Content
 		}
 
 		public virtual int GetIntExtra(string name, int defaultValue) => Extras.GetInt(name, defaultValue);
-
-		public virtual string GetStringExtra(string name) => Extras.GetString(name);
 
 		public static Intent CreateChooser(Intent target, string title) =>
 			new Intent(ActionChooser).Put(ExtraIntent, target).Put(ExtraTitle, title);

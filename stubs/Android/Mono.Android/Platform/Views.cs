@@ -347,8 +347,6 @@ namespace Android.Views
 		public virtual void AddFlags([GeneratedEnum] WindowManagerFlags flags) => this.flags |= flags;
 
 		public virtual void ClearFlags([GeneratedEnum] WindowManagerFlags flags) => this.flags &= ~flags;
-
-		public bool HasFlags(WindowManagerFlags flags) => (this.flags & flags) == flags;
 	}
 }
 

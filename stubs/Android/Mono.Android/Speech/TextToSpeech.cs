@@ -40,8 +40,6 @@ namespace Android.Speech.Tts
 			return OperationResult.Success;
 		}
 
-		public void Shutdown() { }
-
 		public interface IOnInitListener : Android.Runtime.IJavaObject
 		{
 			void OnInit(OperationResult status);
