@@ -41,6 +41,21 @@ namespace WelvoTor.Tests
 		}
 
 		[Fact]
+		public void StrokesCountAfterThePhoneLayStillAtTheStart()
+		{
+			// A new practice starts the accelerometer afresh, and the phone lies flat for 30 s
+			// before the rowing, at 50 Hz as it reports.
+			Model.StartPractice();
+			Feed(Enumerable.Range(0, 1500).Select(i => new Device.Replay.Row { Time = i * 20, Kind = "accel", Values = new[] { 0, 0, 9.81 } }));
+			Model.StartWorkout(new Workout(new JustRowProvider()));
+			Model.StartStopPressed();
+
+			Feed(Rowing);
+
+			Assert.InRange(Model.CurrentWorkout.CurrentSegment.StrokeCount, 29, 31);
+		}
+
+		[Fact]
 		public void StoppedWorkoutReloadsThroughHistory()
 		{
 			Model.StartWorkout(new Workout(new JustRowProvider()));
@@ -82,6 +97,18 @@ namespace WelvoTor.Tests
 			Model.StartStopPressed();
 			Still(TimeSpan.FromSeconds(1));
 			Assert.Equal(TimerState.Stopped, Model.TimerState);
+		}
+
+		[Fact]
+		public void TimerResumedAfterItsEndCountsOnlyTheGapAsPaused()
+		{
+			var timer = new SegmentTimer();
+			timer.StartAt(1000);
+			timer.EndAt(5000);
+			timer.StartAt(7000);
+			timer.StopAt(10000);
+			// 4 s before the end and 3 s after the resume.
+			Assert.Equal(TimeSpan.FromSeconds(7), timer.ElapsedTime);
 		}
 	}
 }

@@ -88,9 +88,15 @@ namespace WelvoTor.Tests
 <Placemark><name>finish</name><Polygon><coordinates>-0.1205,51.5017 -0.1195,51.5017 -0.1195,51.5020 -0.1205,51.5020 -0.1205,51.5017</coordinates></Polygon></Placemark>
 </Folder></kml>";
 
-		static void OpenCourses(string startPolygon)
+		const string StartGate = "-0.1205,51.4999 -0.1195,51.4999 -0.1195,51.5001 -0.1205,51.5001 -0.1205,51.4999";
+
+		static void OpenCourses(string startPolygon, string outerFolder = null)
 		{
-			File.WriteAllText(GeographicProvider.CoursesPath, string.Format(CourseKml, startPolygon));
+			var kml = string.Format(CourseKml, startPolygon);
+			// Map tools often export the courses inside a folder of their own.
+			if (outerFolder != null)
+				kml = kml.Replace("<kml>", "<kml><Folder><name>" + outerFolder + "</name>").Replace("</kml>", "</Folder></kml>");
+			File.WriteAllText(GeographicProvider.CoursesPath, kml);
 			GeographicProvider.LoadedCoursesStale = true;
 			OpenWorkoutsTab();
 			Phone.Tap("btnLoadCourses");
@@ -102,7 +108,7 @@ namespace WelvoTor.Tests
 		public void CourseTimesItselfBetweenTheGates()
 		{
 			// The start gate lies around the replay's first fixes, the finish about 190 m north.
-			OpenCourses("-0.1205,51.4999 -0.1195,51.4999 -0.1195,51.5001 -0.1205,51.5001 -0.1205,51.4999");
+			OpenCourses(StartGate);
 			Assert.Equal("Select a custom course", Phone.Dialog.Title);
 			Phone.Item("lstCourses", 0);
 			Assert.Null(Phone.Dialog);
@@ -114,6 +120,14 @@ namespace WelvoTor.Tests
 
 			Assert.True(Model.CurrentWorkout.CurrentSegment.HasFinished);
 			Assert.InRange(Model.CurrentWorkout.CurrentSegment.Timer.ElapsedTime.TotalSeconds, 47, 49);
+		}
+
+		[Fact]
+		public void CoursesInsideAnOuterFolderAreListed()
+		{
+			OpenCourses(StartGate, "My courses");
+			Assert.Equal("Select a custom course", Phone.Dialog.Title);
+			Assert.Equal("Lake 200", Assert.Single(Model.CustomCourses).Name);
 		}
 
 		[Fact]

@@ -8,7 +8,7 @@ using System.Globalization;
 namespace WelvoTor.CrewNerd
 {
 	/// <summary>
-	/// Reads KML text into courses; each top-level Folder with a non-empty name becomes one course
+	/// Reads KML text into courses; each innermost Folder with a non-empty name becomes one course
 	/// with one 'start' and one 'finish' polygon.
 	/// </summary>
 	public class CoursesParser
@@ -83,6 +83,11 @@ namespace WelvoTor.CrewNerd
 								if (reader.Name == "Folder")
 								{
 									--folders;
+									// A Folder that held the courses as Folders of its own adds nothing.
+									if (courseName == null)
+									{
+										break;
+									}
 									// A Folder with an empty name skips validation but is still
 									// added as a course, possibly with null point lists.
 									if (courseName.Length > 0)
@@ -186,12 +191,10 @@ namespace WelvoTor.CrewNerd
 										var points = reader.Value.Trim().Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 										foreach (var ptStr in points)
 										{
-											// A tuple without a comma makes coords[1] throw
-											// IndexOutOfRangeException, which is not converted to
-											// InvalidDataException.
+											// A tuple without a comma has no latitude.
 											var coords = ptStr.Split(',');
 											double lat;
-											if (!double.TryParse(coords[1], NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat, out lat))
+											if (coords.Length < 2 || !double.TryParse(coords[1], NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat, out lat))
 											{
 												throw new InvalidDataException(String.Format("Can't parse latitude value in course '{0}' on or near line {1}", courseName, reader.LineNumber));
 											}

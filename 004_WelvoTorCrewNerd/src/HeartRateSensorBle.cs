@@ -39,6 +39,11 @@ namespace WelvoTor.CrewNerd
 		/// disposes deviceGatt and hrmDevice instead of leaving them for autoConnect to reuse.
 		/// </summary>
 		private bool isClosing = false;
+		/// <summary>
+		/// Set when the callback closes the GATT object of an attempt, so the retry thread stops
+		/// waiting on it.
+		/// </summary>
+		private bool isGattClosed;
 		private System.Threading.Thread retryBluetoothThread;
 		private Action<HeartRateChangedEventData> onHeartRateChanged;
 		private bool isConnected;
@@ -144,6 +149,11 @@ namespace WelvoTor.CrewNerd
 				// Must be set before Disconnect so CloseConnection sees it in the resulting
 				// callback.
 				this.isClosing = true;
+				// A connection still pending gets no callback, so its GATT object is closed here.
+				if (!this.IsConnected)
+				{
+					this.deviceGatt.Close();
+				}
 				this.deviceGatt.Disconnect();
 			}
 		}
@@ -189,6 +199,7 @@ namespace WelvoTor.CrewNerd
 						// throws FormatException, which the generic catch retries after 5 s.
 						byte[] addr = bleAddress.Split(':').Select(s => byte.Parse(s, System.Globalization.NumberStyles.HexNumber)).ToArray();
 						this.hrmDevice = btAdapter.GetRemoteDevice(addr);
+						this.isGattClosed = false;
 
 						// API 23 added the transport overload; forcing LE stops dual-mode devices
 						// from connecting over classic Bluetooth.
@@ -205,8 +216,9 @@ namespace WelvoTor.CrewNerd
 
 						Android.Util.Log.Info(TAG, "listener started");
 
-						// idle until we lose the connection
-						while (!this.IsConnected)
+						// idle until we lose the connection, or the attempt's GATT object is closed
+						// without one
+						while (!this.IsConnected && !this.isGattClosed)
 						{
 							System.Threading.Thread.Sleep(2000);
 						}
@@ -294,9 +306,11 @@ namespace WelvoTor.CrewNerd
 						}
 						else
 						{
-							// A failure that isn't a disconnect still closes this GATT object; the
-							// retry thread keeps waiting until IsConnected changes.
+							// A failure that isn't a disconnect still closes this GATT object, and
+							// the retry thread reconnects.
+							this.parent.IsConnected = false;
 							gatt.Close();
+							this.parent.isGattClosed = true;
 						}
 					}
 				}
@@ -312,6 +326,7 @@ namespace WelvoTor.CrewNerd
 				// been interrupted.
 				this.parent.IsConnected = false;
 				gatt.Close();
+				this.parent.isGattClosed = true;
 
 				if (this.parent.isClosing)
 				{

@@ -20,7 +20,7 @@ namespace WelvoTor.CrewNerd
 		private Thread readerThread = null;
 		private Action<HeartRateChangedEventData> onHeartRateChanged;
 
-		public int HeartRate { get; private set;  }
+		public int HeartRate { get { return this.lastHeartRate; } }
 
 		public void Stop()
 		{

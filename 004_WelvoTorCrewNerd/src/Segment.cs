@@ -1594,10 +1594,12 @@ namespace WelvoTor.CrewNerd
                         // LineString, and a second TimerStart closes the open one first.
                         kml.AppendFormat(CultureInfo.InvariantCulture, "{0},{1}", locationEvent.Longitude, locationEvent.Latitude);
                         kml.AppendLine();
-                        // These out values are overwritten at every running point, so they end up
-                        // holding the last point written, or 0 if there was none.
-                        firstTimedLat = locationEvent.Latitude;
-                        firstTimedLong = locationEvent.Longitude;
+                        // The out values keep the first point written, or 0 if there was none.
+                        if (firstTimedLat == 0 && firstTimedLong == 0)
+                        {
+                            firstTimedLat = locationEvent.Latitude;
+                            firstTimedLong = locationEvent.Longitude;
+                        }
                     }
                 }
                 else if (trackEvent as ControlEvent is ControlEvent controlEvent)
@@ -1969,7 +1971,7 @@ namespace WelvoTor.CrewNerd
             pwx.AppendFormat(CultureInfo.InvariantCulture, "<dist>{0:F1}</dist>\n", Distance);
             if (AvgHR > 0)
             {
-                pwx.AppendFormat("<hr max=\"{0}\" min=\"0\" avg=\"{1}\" />\n", MaxHR, AvgHR);
+                pwx.AppendFormat("<hr max=\"{0}\" min=\"{1}\" avg=\"{2}\" />\n", MaxHR, MinHR, AvgHR);
             }
             pwx.AppendLine("</summarydata>");
             pwx.AppendLine("</segment>");

@@ -76,12 +76,12 @@ namespace WelvoTor.CrewNerd
 				Model.Instance.LocationMonitor.ClearLocationQueue();
 			}
 			// Only the first start sets StartTime; later starts add the paused gap since the last
-			// stop to PauseTime.
+			// stop to PauseTime, and a start while running adds nothing.
 			if (StartTime == 0)
 			{
 				StartTime = when;
 			}
-			else
+			else if (!IsRunning)
 			{
 				PauseTime += (when - TimeOfLastStateChange);
 			}
@@ -106,7 +106,7 @@ namespace WelvoTor.CrewNerd
 			// A prior StopAt already set EndTime, so ending after a stop keeps the stop time.
 			if (EndTime == 0)
 			{
-				EndTime = when;
+				EndTime = TimeOfLastStateChange = when;
 			}
 		}
 	}

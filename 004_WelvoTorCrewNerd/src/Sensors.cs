@@ -85,8 +85,8 @@ namespace WelvoTor.CrewNerd
         // data such that it is aligned with an imaginary level phone, meaning one that was level
         // with the earth. Another useful simile of what these do is that given accelerometer values
         // with the phone on a level surface, the output values would all be zero after being
-        // derotated.
-        private double cosCompensationAngle = 0;
+        // derotated. They start at an angle of 0, as the quantised slope and angle do.
+        private double cosCompensationAngle = 1;
         private double sinCompensationAngle = 0;
 
         #endregion
@@ -540,6 +540,16 @@ namespace WelvoTor.CrewNerd
 
         private void ProcessStroke(AccelerometerSample sample)
         {
+            // Reset quality averaging if we've been paused for a while
+            if (sample.Timestamp > lastPeakTime + 6000)
+            {
+                nextQualityIndex = 0;
+                for (int i = 0; i < NumQualityStrokes; i++)
+                {
+                   horizontalQualityPast[i] = verticalQualityPast[i] = -1;
+                }
+            }
+
             // This is the sample variance of recovery X, qi/(n-1). With fewer than two recovery
             // samples the divisor is 0 or negative.
             float recoveryVariance = qi / (numRecoverySamples - 1);
@@ -591,16 +601,6 @@ namespace WelvoTor.CrewNerd
             numStrokeSamples = 0;
             // This writes into a ring buffer of NumQualityStrokes = 5 slots.
             nextQualityIndex = (nextQualityIndex + 1)%NumQualityStrokes;
-
-            // Reset quality averaging if we've been paused for a while
-            if (sample.Timestamp > lastPeakTime + 6000)
-            {
-                nextQualityIndex = 0;
-                for (int i = 0; i < NumQualityStrokes; i++)
-                {
-                   horizontalQualityPast[i] = verticalQualityPast[i] = -1;
-                }
-            }
 
             lastPeakTime = sample.Timestamp;
         }
@@ -773,6 +773,9 @@ namespace WelvoTor.CrewNerd
         private BluetoothDevice cadenceDevice;
         private BluetoothGatt deviceGatt;
         private bool isClosing = false;
+        // Set when the callback closes the gatt of an attempt, so that the retry thread stops
+        // waiting on it.
+        private bool isGattClosed;
         private System.Threading.Thread retryBluetoothThread;
         private readonly Action<float> strokeCallback;
         private readonly Action<bool> connectionCallback;
@@ -796,7 +799,8 @@ namespace WelvoTor.CrewNerd
 
             private const float TicksPerSecond = 1024.0f;
 
-            private int lastStrokeCount;
+            // -1 until the connection's first notification gives the baseline.
+            private int lastStrokeCount = -1;
             private int lastStrokeTime;
 
             public override void OnCharacteristicChanged(BluetoothGatt gatt,
@@ -823,14 +827,19 @@ namespace WelvoTor.CrewNerd
                         offset += 2;
                         // A repeated count is ignored, so duplicate notifications do not
                         // re-report. Both counters wrap at 65536, which the differences handle.
-                        // For example, a count going from 65535 to 1 is 2 strokes.
-                        if (strokeCount != lastStrokeCount)
+                        // For example, a count going from 65535 to 1 is 2 strokes. The first
+                        // notification only sets the baseline, as the counts before it are unknown.
+                        if (lastStrokeCount < 0)
+                        {
+                            lastStrokeCount = strokeCount;
+                            lastStrokeTime = strokeTime;
+                        }
+                        else if (strokeCount != lastStrokeCount)
                         {
                             var strokes = strokeCount > lastStrokeCount ? strokeCount - lastStrokeCount : strokeCount + 65536 - lastStrokeCount;
                             var totalTime = strokeTime > lastStrokeTime ? strokeTime - lastStrokeTime : strokeTime + 65536 - lastStrokeTime;
                             // For example, 2048 ticks over 2 strokes gives 1 s per stroke, which
-                            // is 60 spm. On the very first notification the baseline is 0, so the
-                            // reported rate spans everything since that counter reset.
+                            // is 60 spm.
                             var secondsPerStroke = totalTime/TicksPerSecond/strokes;
                             var spm = 60/secondsPerStroke;
                             lastStrokeCount = strokeCount;
@@ -869,9 +878,11 @@ namespace WelvoTor.CrewNerd
                         {
                             CloseConnection(gatt);
                         }
-                        // On a failed status the gatt is always closed, even when the state is not
-                        // Disconnected.
+                        // On a failed status the connection is always closed, even when the state
+                        // is not Disconnected, and the retry loop reconnects.
                         gatt.Close();
+                        parent.IsConnected = false;
+                        parent.isGattClosed = true;
                     }
                 }
                 catch (ObjectDisposedException)
@@ -884,6 +895,7 @@ namespace WelvoTor.CrewNerd
             {
                 parent.IsConnected = false;
                 gatt.Close();
+                parent.isGattClosed = true;
                 // The parent's gatt and device are released only when Stop or Dispose requested
                 // the close. On an unrequested disconnect they are kept, and the retry loop
                 // reconnects.
@@ -967,6 +979,7 @@ namespace WelvoTor.CrewNerd
                             // part throws, which falls through to the retry catch.
                             var addressParts = address.Split(':').Select(s => Byte.Parse(s, System.Globalization.NumberStyles.HexNumber)).ToArray();
                             cadenceDevice = adapter.GetRemoteDevice(addressParts);
+                            isGattClosed = false;
                             // The transport argument is only passed on API 23 and later, where it
                             // forces an LE connection.
                             if ((int) Build.VERSION.SdkInt >= 23)
@@ -981,10 +994,10 @@ namespace WelvoTor.CrewNerd
                             }
                             Log.Info(TAG, "VaakaCadenceSensor: listener started");
 
-                            // This blocks until the callback reports a connection and then until
-                            // it reports a loss. Polling every 2 s means a loss is noticed up to 2
-                            // s late before reconnecting.
-                            while (!IsConnected)
+                            // This blocks until the callback reports a connection, or closes the
+                            // gatt without one, and then until it reports a loss. Polling every 2 s
+                            // means a loss is noticed up to 2 s late before reconnecting.
+                            while (!IsConnected && !isGattClosed)
                             {
                                 System.Threading.Thread.Sleep(2000);
                             }
@@ -1073,6 +1086,11 @@ namespace WelvoTor.CrewNerd
                 // isClosing must be set before Disconnect, so that the resulting callback releases
                 // the gatt and the device instead of leaving them for a retry.
                 isClosing = true;
+                // A connection still pending gets no callback, so its gatt is closed here.
+                if (!IsConnected)
+                {
+                    deviceGatt.Close();
+                }
                 deviceGatt.Disconnect();
             }
         }

@@ -99,6 +99,7 @@ namespace WelvoTor.CrewNerd
                 File.Delete(path);
             }
             // The time is removed after the file, because the name is built from this entry.
+            loadedWorkouts.Remove(parent.WorkoutTimes[i]);
             parent.WorkoutTimes.RemoveAt(i);
         }
 
