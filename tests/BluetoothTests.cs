@@ -83,6 +83,68 @@ namespace WelvoTor.Tests
 		}
 
 		[Fact]
+		public void SensorTappedAgainInTheSettingsStaysPickedAndConnected()
+		{
+			var sensors = new[] { ("Heart rate monitor", "C0:FF:EE:00:00:01", "Polar H10 1A2B3C4D", "180d/2a37"), ("Vaaka sensor", "C0:FF:EE:00:00:02", "Vaaka 2A3B", "1816/2a5b") };
+			try
+			{
+				Phone.Start();
+				Phone.Tap("btnEvaluate");
+				Phone.PressDialogButton("Let's Go!");
+				foreach (var (screen, address, name, service) in sensors)
+				{
+					Radio.Announce(address, name, service);
+					Phone.Menu(screen);
+					Phone.Tap("buttonScan");
+					Until(() => Phone.Screen().Contains(name));
+					Phone.Item("listDevices", 0);
+					Until(() => Phone.View<TextView>(Resource.Id.textDeviceStatus).Text.StartsWith("Connected (Success)"));
+					Phone.Item("listDevices", 0);
+					Assert.Equal(address, Phone.View<TextView>(Resource.Id.textDeviceAddress).Text);
+					Assert.Contains(name, Phone.Screen());
+					Until(() => Phone.View<TextView>(Resource.Id.textDeviceStatus).Text.StartsWith("Connected (Success)"));
+					Phone.Back();
+				}
+			}
+			finally
+			{
+				Activities.CloseAll();
+				Model.Settings.BleHrmDeviceAddress = Model.Settings.VaakaDeviceAddress = string.Empty;
+				foreach (var sensor in sensors)
+					Radio.Gone(sensor.Item2);
+			}
+		}
+
+		[Fact]
+		public void LeavingTheSettingsScreensStopsTheirScans()
+		{
+			const string strap = "C0:FF:EE:00:00:05", vaaka = "C0:FF:EE:00:00:06";
+			try
+			{
+				Phone.Start();
+				Phone.Tap("btnEvaluate");
+				Phone.PressDialogButton("Let's Go!");
+				foreach (var screen in new[] { "Heart rate monitor", "Vaaka sensor" })
+				{
+					Phone.Menu(screen);
+					Phone.Tap("buttonScan");
+					Phone.Back();
+				}
+
+				// Switched on once both screens are gone: no scan of theirs sees them.
+				Radio.Announce(strap, "TICKR 7A8B", "180d/2a37");
+				Radio.Announce(vaaka, "Vaaka 7C8D", "1816/2a5b");
+				Assert.DoesNotContain(Log.Lines, l => l.EndsWith("addr=" + strap) || l.EndsWith("addr=" + vaaka));
+			}
+			finally
+			{
+				Activities.CloseAll();
+				Radio.Gone(strap);
+				Radio.Gone(vaaka);
+			}
+		}
+
+		[Fact]
 		public void PairedHxmStrapGivesTheHeartRateAndABadPacketZero()
 		{
 			const string hxm = "00:07:80:00:00:03";
@@ -124,7 +186,9 @@ namespace WelvoTor.Tests
 				Assert.Equal("spm (Vaaka)", Settings.StrokeRateUnits);
 
 				// A stroke every 2 s. Crank data: flags 0x02, then the stroke count and the time of
-				// the last stroke in 1/1024 s.
+				// the last stroke in 1/1024 s. The first notification, before any stroke, is the
+				// baseline.
+				Radio.Notify(vaaka, "2a5b", new byte[] { 2, 0, 0, 0, 0 });
 				for (int stroke = 1; stroke <= 10; stroke++)
 				{
 					SystemClock.Advance(TimeSpan.FromSeconds(2));
@@ -142,6 +206,84 @@ namespace WelvoTor.Tests
 				Model.Stop();
 				Model.Settings.VaakaDeviceAddress = string.Empty;
 				Radio.Gone(vaaka);
+			}
+		}
+
+		[Fact]
+		public void VaakaThatCountedBeforeTheConnectionGivesNoFalseRate()
+		{
+			const string vaaka = "C0:FF:EE:00:00:02";
+			Model.Settings.VaakaDeviceAddress = vaaka;
+			try
+			{
+				Radio.Announce(vaaka, "Vaaka 2A3B", "1816/2a5b");
+				Model.StartWorkout(new Workout(new JustRowProvider()));
+				Model.StartStopPressed();
+				Model.Start();
+				Until(() => Model.IsVaakaConnected);
+
+				// Switched on earlier, it has counted 200 strokes; then a stroke every 2 s.
+				for (int stroke = 200; stroke <= 210; stroke++)
+				{
+					SystemClock.Advance(TimeSpan.FromSeconds(2));
+					int ticks = 40000 + (stroke - 200) * 2048;
+					Radio.Notify(vaaka, "2a5b", new byte[] { 2, (byte)stroke, 0, (byte)ticks, (byte)(ticks >> 8) });
+				}
+				Assert.InRange(Model.CurrentWorkout.CurrentSegment.MaxStrokeRate, 29.5f, 30.5f);
+			}
+			finally
+			{
+				Model.Stop();
+				Model.Settings.VaakaDeviceAddress = string.Empty;
+				Radio.Gone(vaaka);
+			}
+		}
+
+		[Fact]
+		public void VaakaLinkLostAtOnceIsMadeAgain()
+		{
+			const string vaaka = "C0:FF:EE:00:00:02";
+			Model.Settings.VaakaDeviceAddress = vaaka;
+			int started = Count("VaakaCadenceSensor: listener started");
+			try
+			{
+				Model.Start();
+				Until(() => Count("VaakaCadenceSensor: listener started") > started);
+				// The link drops as soon as it is made, before the sensor's thread (it looks every
+				// 2 s) has seen it; the Vaaka is back at once.
+				Radio.Announce(vaaka, "Vaaka 2A3B", "1816/2a5b");
+				Radio.Gone(vaaka);
+				Radio.Announce(vaaka, "Vaaka 2A3B", "1816/2a5b");
+				Until(() => Model.IsVaakaConnected);
+			}
+			finally
+			{
+				Model.Stop();
+				Model.Settings.VaakaDeviceAddress = string.Empty;
+				Radio.Gone(vaaka);
+			}
+		}
+
+		[Fact]
+		public void BleStrapLinkLostAtOnceIsMadeAgain()
+		{
+			const string strap = "C0:FF:EE:00:00:01";
+			Model.Settings.BleHrmDeviceAddress = strap;
+			int started = Count("HeartRateSensorBle: listener started");
+			try
+			{
+				Model.Start();
+				Until(() => Count("HeartRateSensorBle: listener started") > started);
+				Radio.Announce(strap, "Polar H10 1A2B3C4D", "180d/2a37");
+				Radio.Gone(strap);
+				Radio.Announce(strap, "Polar H10 1A2B3C4D", "180d/2a37");
+				Until(() => Model.HeartRate == 140, () => Radio.Notify(strap, "2a37", new byte[] { 0, 140 }));
+			}
+			finally
+			{
+				Model.Stop();
+				Model.Settings.BleHrmDeviceAddress = string.Empty;
+				Radio.Gone(strap);
 			}
 		}
 

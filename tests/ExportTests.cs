@@ -161,6 +161,14 @@ namespace WelvoTor.Tests
 		}
 
 		[Fact]
+		public void WorkoutRowsAreThereForAScreenReader()
+		{
+			RowIntervals();
+			ChooseWorkouts("GPX", 0);
+			Assert.All(Phone.View<ListView>(CrewNerd.Resource.Id.workoutList).Rows, row => Assert.Equal(Android.Views.ImportantForAccessibility.Yes, row.ImportantForAccessibility));
+		}
+
+		[Fact]
 		public void NothingTickedDisablesTheExportButForCsv()
 		{
 			RowIntervals();

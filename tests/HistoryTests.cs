@@ -97,6 +97,11 @@ namespace WelvoTor.Tests
 			var ticks = RowPractice(new IntervalProvider(DurationType.Distance, 100, 10));
 			OpenPractice(ticks);
 
+			// The header and footer rows open nothing.
+			Phone.Item("ListView", 0);
+			Phone.Item("ListView", Find(ticks).Workouts.Count + 1);
+			Assert.IsType<PracticeActivity>(Phone.Foreground);
+
 			// Row 0 is the header, so row 1 is the first workout.
 			Phone.Item("ListView", 1);
 

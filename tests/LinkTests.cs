@@ -61,6 +61,8 @@ namespace WelvoTor.Tests
 				Phone.PressDialogButton("Dismiss");
 				Phone.Menu(service);
 			}
+			// The sign-in page is loaded over https.
+			Assert.Contains("\"https://", Phone.Screen());
 			Phone.Tap("Allow");
 			Assert.Equal("Login Suceeded", Phone.Dialog.Title);
 			Phone.PressDialogButton("Dismiss");
@@ -99,11 +101,19 @@ namespace WelvoTor.Tests
 			account.Properties["timestamp"] = DateTime.Now.AddHours(-2).Ticks.ToString();
 			AccountStore.Create(Application.Context).Save(account, "Concept2Logbook");
 
-			Assert.Equal("Upload Successful", Upload("Concept2 Logbook", out var workout));
+			// A comment typed on the practice screen, with letters beyond ASCII.
+			var workout = RowIntervals();
+			OpenExportMenu();
+			Phone.Back();
+			Phone.Type("Notes", "Café à l'aube");
+			Phone.Back();
+			ChooseWorkouts("Concept2 Logbook", AllButNewest);
+			Assert.Equal("Upload Successful", Upload());
 			Phone.PressDialogButton("Dismiss");
 			Assert.NotEqual(linked, Concept2Auth.GetAccount(Application.Context).Properties["access_token"]);
 			var result = JObject.Parse(Stored("concept2/results", ".json"));
 			Assert.Equal("water", (string)result["type"]);
+			Assert.Equal("Café à l'aube", (string)result["comments"]);
 			Assert.Equal("VariableInterval", (string)result["workout_type"]);
 			Assert.Equal((int)Math.Round(workout.WorkSegments.Sum(s => s.Distance)), (int)result["distance"]);
 			Assert.InRange((int)result["time"], 395, 405);

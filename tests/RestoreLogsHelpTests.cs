@@ -76,6 +76,9 @@ namespace WelvoTor.Tests
 			var start = new DateTimeOffset(2024, 5, 1, 9, 30, 0, TimeSpan.Zero);
 			Assert.Equal("The selected zip file is not a valid CrewNerd backup.", Restore(Backup("plain.zip", null, start)));
 			Assert.StartsWith("Backups created on an iPhone may not be restored on Android", Restore(Backup("iphone.zip", "CrewNerdBackup.iOS.txt", start)));
+			var text = Path.Combine(DeviceData.Root, "backups", "notes.zip");
+			File.WriteAllText(text, "not a zip");
+			Assert.Equal("The selected zip file is not a valid CrewNerd backup.", Restore(text));
 			Assert.DoesNotContain("Pyramid", Model.Instance.WorkoutLibrary.WorkoutListNames);
 
 			Phone.Menu("Restore");
@@ -113,6 +116,8 @@ namespace WelvoTor.Tests
 			Assert.IsType<HtmlHelpActivity>(Phone.Foreground);
 			var sections = (SectionListAdapter)Phone.View<ListView>(Resource.Id.list).Adapter;
 			Assert.Equal(new[] { "Restore", "Send logs", "Help" }, Enumerable.Range(0, sections.Count).Select(i => sections[i]));
+			// The rows are there for a screen reader.
+			Assert.All(Phone.View<ListView>(Resource.Id.list).Rows, row => Assert.Equal(Android.Views.ImportantForAccessibility.Yes, row.ImportantForAccessibility));
 
 			Phone.Item("list", 1);
 			Assert.IsType<ContentActivity>(Phone.Foreground);

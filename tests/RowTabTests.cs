@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.Graphics.Drawables;
 using Android.Media;
 using Android.OS;
@@ -87,6 +88,52 @@ namespace WelvoTor.Tests
 			{
 				File.Delete(Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "DataRows.xml"));
 			}
+		}
+
+		[Fact]
+		public void RowsOfAnEarlierRedrawStopFollowingTheirDataRow()
+		{
+			StartRowTab(new JustRowProvider());
+			try
+			{
+				var before = Phone.View<TableRow>(Resource.Id.tableRow2);
+				// A change of height redraws the tab with new rows.
+				Phone.LongTap("tableRow2");
+				Phone.Tap("radioButton_double");
+				Phone.PressDialogButton("Save");
+				Assert.NotSame(before, Phone.View<TableRow>(Resource.Id.tableRow2));
+				var subtitle = before.FindViewById<TextView>(Resource.Id.Subtitle).Text;
+
+				// A change of contents alone keeps the rows.
+				Phone.LongTap("tableRow2");
+				Phone.Pick("numberPicker_left", "Stroke Count");
+				Phone.PressDialogButton("Save");
+				Assert.Contains("\"strokes\"", SecondRowOnScreen);
+				Assert.Equal(subtitle, before.FindViewById<TextView>(Resource.Id.Subtitle).Text);
+			}
+			finally
+			{
+				File.Delete(Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "DataRows.xml"));
+			}
+		}
+
+		/// <summary>A data cell's title, fitted to a laid-out size as a size change fits it.</summary>
+		class FittedTitle : AutoSizeTest.AutoResizeTextView
+		{
+			public FittedTitle() : base(Android.App.Application.Context) { }
+
+			public bool Fit(string text, int height, int width) =>
+				Task.Run(() => RefitText(text, height, width)).Wait(TimeSpan.FromSeconds(10));
+		}
+
+		[Fact]
+		public void TitleFitEndsInALowCellAndAtTheMinimumSizeInANarrowOne()
+		{
+			var title = new FittedTitle();
+			Assert.True(title.Fit("1:23.4", 23, 400));
+			Assert.Equal(16f, title.TextSize);
+			Assert.True(title.Fit("1:23:45.6", 100, 40));
+			Assert.Equal(title.MinTextSize, title.TextSize);
 		}
 
 		[Fact]

@@ -35,7 +35,8 @@ namespace Services
 
 		string Issue(string kind, string client, string scope, string redirect, TimeSpan life)
 		{
-			var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
+			// Access tokens are as long as signed ones often are, so a token reply runs past 2 KB.
+			var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(kind == "access" ? 1024 : 20)).ToLowerInvariant();
 			grants[token] = new Grant { Kind = kind, Client = client, Scope = scope, Redirect = redirect, Expires = DateTime.UtcNow + life };
 			return token;
 		}

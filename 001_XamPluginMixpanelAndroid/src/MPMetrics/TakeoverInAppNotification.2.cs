@@ -157,11 +157,11 @@ namespace Xam.Plugin.Mixpanel.Android.MPMetrics
         }
 
         public override unsafe InAppNotification.Type NotificationType {
-        	[global::Android.Runtime.Register ("GetNotificationType", "()Lcom/mixpanel/android/mpmetrics/InAppNotification$Type;", "GetGetNotificationTypeHandler")]
+        	[global::Android.Runtime.Register ("getType", "()Lcom/mixpanel/android/mpmetrics/InAppNotification$Type;", "GetGetNotificationTypeHandler")]
         	get {
             // This method id must name the Java method exactly; a mismatch surfaces only as a
             // missing-method error when the property is first read.
-            const string __id = "GetNotificationType.()Lcom/mixpanel/android/mpmetrics/InAppNotification$Type;";
+            const string __id = "getType.()Lcom/mixpanel/android/mpmetrics/InAppNotification$Type;";
 			var __rm = _members.InstanceMethods.InvokeVirtualObjectMethod (__id, this, null);
 			// The null-forgiving operator assumes the Java method never returns null; a null
 			// result would reach callers as null despite the non-nullable type.

@@ -76,6 +76,7 @@ namespace AutoSizeTest
 
             this.textPaint.Set(this.Paint);
 
+            bool shrunk = false;
             while (true)
             {
                 this.textPaint.TextSize = this.currentTextSize;
@@ -84,14 +85,15 @@ namespace AutoSizeTest
                 Android.Graphics.Paint.FontMetrics fontMetrics = this.textPaint.GetFontMetrics();
                 float textHeightActual = fontMetrics.Descent - fontMetrics.Ascent + fontMetrics.Leading;
 
-                // Shrinks by 4 px at a time while the text overflows, and grows by 50 px while
-                // more than 10% of both height and width is free. Stops when neither applies.
-                // MinTextSize is never applied here.
-                if (textHeightActual > targetHeight || textWidthActual > targetWidth)
+                // Shrinks by 4 px at a time while the text overflows, down to MinTextSize, and
+                // grows by 50 px while more than 10% of both height and width is free, until it
+                // has shrunk once. Stops when neither applies.
+                if ((textHeightActual > targetHeight || textWidthActual > targetWidth) && this.currentTextSize > this.MinTextSize)
                 {
-                    this.currentTextSize -= 4;
+                    this.currentTextSize = Math.Max(this.currentTextSize - 4, this.MinTextSize);
+                    shrunk = true;
                 }
-                else if (targetHeight - textHeightActual > targetHeight * .1f && targetWidth - textWidthActual > targetWidth * .1f)
+                else if (!shrunk && targetHeight - textHeightActual > targetHeight * .1f && targetWidth - textWidthActual > targetWidth * .1f)
                 {
                     this.currentTextSize += 50;
                 }

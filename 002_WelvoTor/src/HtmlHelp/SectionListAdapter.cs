@@ -54,8 +54,8 @@ namespace HtmlHelp
 			var view = convertView;
 			if (view == null) {
 				view = (Application.Context.GetSystemService(Context.LayoutInflaterService) as LayoutInflater).Inflate(global::Android.Resource.Layout.SimpleListItem1, null);
-				// Rows are hidden from accessibility services.
-				view.ImportantForAccessibility = ImportantForAccessibility.No;
+				// Rows are read out by accessibility services, so a section can be heard and chosen.
+				view.ImportantForAccessibility = ImportantForAccessibility.Yes;
 				view.SetAccessibilityDelegate( new View.AccessibilityDelegate( ) );
 			}
 

@@ -53,6 +53,13 @@ namespace Android.Gms.Maps
 		}
 
 		public void MoveCamera(CameraUpdate update) => camera = update.position;
+
+		/// <summary>Removes every marker and polyline; the camera stays.</summary>
+		public void Clear()
+		{
+			markers.Clear();
+			polylines.Clear();
+		}
 	}
 
 	public sealed class CameraUpdate : Java.Lang.Object

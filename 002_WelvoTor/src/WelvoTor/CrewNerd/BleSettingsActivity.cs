@@ -137,13 +137,19 @@ namespace WelvoTor.CrewNerd
             // resume. The pairing lasts across visits through settings, while the link lasts only
             // while the screen is visible.
             string btAddr = Model.Instance.Settings.BleHrmDeviceAddress;
-            if (!string.IsNullOrEmpty(btAddr))
+            if (!string.IsNullOrEmpty(btAddr) && (btAdapter != null))
             {
                 // The saved form is six colon-separated hex pairs. Each pair becomes one byte
                 // (e.g. "1A" -> 26), giving the 6-byte array GetRemoteDevice takes.
                 byte[] addrBytes = btAddr.Split(':').Select(s => byte.Parse(s, System.Globalization.NumberStyles.HexNumber)).ToArray();
                 selectedDevice = btAdapter.GetRemoteDevice(addrBytes);
                 ConnectToSelectedDevice();
+            }
+
+            // A scan that OnPause stopped goes on where it was.
+            if (isScanning)
+            {
+                btAdapter.StartLeScan(hrmUuid, this);
             }
 
             SetControlStates();
@@ -154,6 +160,12 @@ namespace WelvoTor.CrewNerd
             Android.Util.Log.Info(TAG, "BleSettingsActivity: OnPause");
 
             base.OnPause();
+
+            // The scan stops while the screen is hidden or gone, so no OnLeScan reaches it.
+            if (isScanning && (btAdapter != null))
+            {
+                btAdapter.StopLeScan(this);
+            }
 
             CloseConnection();
         }
@@ -236,7 +248,13 @@ namespace WelvoTor.CrewNerd
             // Only one GATT client exists at a time, so the previous connection and device are
             // released before the new pick. CloseConnection disposes selectedDevice, and if that
             // object came from this list, its entry is left with a zero Handle and is purged by
-            // RemoveUnavailableDevices.
+            // RemoveUnavailableDevices. A tap on the selected entry itself keeps that object, so
+            // it is connected again instead of purged.
+            if (selectedDevice == devices[e.Position])
+            {
+                selectedDevice = null;
+            }
+
             CloseConnection();
 
             selectedDevice = devices[e.Position];

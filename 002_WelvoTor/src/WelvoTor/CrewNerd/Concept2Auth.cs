@@ -82,7 +82,7 @@ namespace WelvoTor.CrewNerd
             requestBody.Append("client_secret=" + Uri.EscapeUriString(ClientSecret) + "&");
             // Requests the same scope as the sign-in in OnCreate.
             requestBody.Append("grant_type=refresh_token&scope=results:write&");
-            requestBody.Append("refresh_token=" + Uri.EscapeUriString(account.Properties[@"refresh_token"]));
+            requestBody.Append("refresh_token=" + Uri.EscapeDataString(account.Properties[@"refresh_token"]));
 
             var encoding = new ASCIIEncoding();
             byte[] postBytes = encoding.GetBytes(requestBody.ToString());
@@ -104,9 +104,9 @@ namespace WelvoTor.CrewNerd
                 {
                     using (var responseStream = response.GetResponseStream())
                     {
-                        var responseBytes = new byte[2048];
-                        var read = await responseStream.ReadAsync(responseBytes, 0, responseBytes.Length);
-                        var payload = JObject.Parse(Encoding.Default.GetString(responseBytes, 0, read));
+                        var responseBytes = new System.IO.MemoryStream();
+                        await responseStream.CopyToAsync(responseBytes);
+                        var payload = JObject.Parse(Encoding.Default.GetString(responseBytes.ToArray()));
                         account.Properties[@"access_token"] = payload.Value<string>("access_token");
                         account.Properties[@"expires_in"] = payload.Value<string>("expires_in");
                         // The refresh response supplies a new refresh token, which replaces the
@@ -123,7 +123,7 @@ namespace WelvoTor.CrewNerd
 
         public static async Task<string> UploadAsync(AppCompatActivity host, Context context, JArray workouts)
         {
-            var requestEncoding = new ASCIIEncoding();
+            var requestEncoding = new UTF8Encoding();
             var data = workouts.ToString();
             var rawBody = requestEncoding.GetBytes(data);
 

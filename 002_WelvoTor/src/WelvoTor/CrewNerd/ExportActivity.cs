@@ -52,7 +52,8 @@ namespace WelvoTor.CrewNerd
 		
 		/// <summary>
 		/// Holds the step to run once storage permission arrives. It is set only when a runtime
-		/// request is made. A second request before the answer replaces the first step.
+		/// request is made. A second request before the answer replaces the first step. An activity
+		/// recreated while the request was shown has no step, so the answer only grants the permission.
 		/// </summary>
 		Action doWhenStoragePermissionGranted;
 		#endregion
@@ -193,8 +194,6 @@ namespace WelvoTor.CrewNerd
 			{
 				case ExportTarget.Email:
 					DoEmailExport();
-					SetSupportProgressBarIndeterminateVisibility(false);
-					Finish();
 					break;
 				case ExportTarget.USB:
 					DoUsbExport();
@@ -277,7 +276,7 @@ namespace WelvoTor.CrewNerd
 				if ((grantResults.Length == 1) && (grantResults[0] == Permission.Granted))
 				{
 					Android.Util.Log.Info(TAG, "Permission to write to external storage was granted.");
-					doWhenStoragePermissionGranted();
+					doWhenStoragePermissionGranted?.Invoke();
 				}
 				else
 				{
@@ -336,6 +335,8 @@ namespace WelvoTor.CrewNerd
 			intent.PutExtra(Intent.ExtraText, sb.ToString());
 
 			StartActivity(Intent.CreateChooser(intent, "Select email account..."));
+			SetSupportProgressBarIndeterminateVisibility(false);
+			Finish();
 		}
 
 		/// <summary>

@@ -116,6 +116,9 @@ namespace WelvoTor.CrewNerd
 
         private void DrawPractice()
         {
+            // Each resume draws again, so what an earlier draw added is removed first.
+            map.Clear();
+
             // This holds a single point, the first valid position found, not an area.
             LatLng bounds = null;
 

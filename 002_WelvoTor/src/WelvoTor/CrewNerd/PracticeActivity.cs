@@ -304,12 +304,12 @@ namespace WelvoTor.CrewNerd
 
         /// <summary>
         /// Opens the intervals screen for the tapped workout. Position counts the header row, so
-        /// position 1 is workout 0.
+        /// position 1 is workout 0; the header and footer rows open nothing.
         /// </summary>
         void ListItemClick(object sender, Android.Widget.AdapterView.ItemClickEventArgs e)
         {
-            // Ignore taps on corrupted workouts
-            if (!practice.Workouts[e.Position - 1].IsCorrupted)
+            // Ignore taps on the header and footer rows and on corrupted workouts
+            if (e.Position >= 1 && e.Position <= practice.Workouts.Count && !practice.Workouts[e.Position - 1].IsCorrupted)
             {
                 var workout = practice.Workouts[e.Position - 1];
 

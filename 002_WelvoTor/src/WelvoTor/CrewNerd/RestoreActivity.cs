@@ -128,12 +128,23 @@ namespace WelvoTor.CrewNerd
 
         private async void FinishRestore(Stream zipStream)
         {
-            var zipArchive = new ZipArchive(zipStream, ZipArchiveMode.Read);
+            // The stream, and the archive read from it, are closed when the restore ends.
+            using var stream = zipStream;
+            ZipArchive zipArchive = null;
+            try
+            {
+                zipArchive = new ZipArchive(zipStream, ZipArchiveMode.Read);
+            }
+            catch (InvalidDataException)
+            {
+                // A file that is not a zip at all is refused below, as a zip without the marker is.
+            }
+            using var archive = zipArchive;
             // Markers are matched by entry Name, the last path segment, so they may sit in any
             // folder, and the match is case-sensitive. Any "CrewNerdBackup." entry makes the zip a
             // backup, but only one starting "CrewNerdBackup.Android." makes it restorable here.
             // Checking Android first would report every non-backup zip as an iPhone backup.
-            if (!IsCrewNerdBackup(zipArchive))
+            if ((zipArchive == null) || !IsCrewNerdBackup(zipArchive))
             {
                 Model.Instance.MixpanelAPI?.TrackMap("Restore", new Dictionary<string, Java.Lang.Object>() { { "Status", "Failed" }, { "Message", "Invalid zip file selected" } });
 
@@ -219,7 +230,7 @@ namespace WelvoTor.CrewNerd
                     }
 
                     progressDialog.SetMessage(string.Format("Restoring file {0} of {1}", numCurrentEntry, numEntries));
-                    var entryStream = entry.Open();
+                    using var entryStream = entry.Open();
                     // Length is the uncompressed size. ReadAsync may return fewer bytes than
                     // asked, so reading repeats until the buffer is full. A zero read ends early
                     // and leaves the rest of the buffer zero.

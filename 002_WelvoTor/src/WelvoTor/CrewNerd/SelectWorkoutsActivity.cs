@@ -334,9 +334,15 @@ namespace WelvoTor.CrewNerd
             // The caller's selection list is passed to every export function, so each format
             // covers only the checked workouts; the text is always written as UTF-8 regardless of
             // the MIME type.
-            var outputData = UTF8Encoding.UTF8.GetBytes(exportFunction(SelectedWorkouts));
-            outputStream.Write(outputData, 0, outputData.Length);
-            outputStream.Close();
+            try
+            {
+                var outputData = UTF8Encoding.UTF8.GetBytes(exportFunction(SelectedWorkouts));
+                outputStream.Write(outputData, 0, outputData.Length);
+            }
+            finally
+            {
+                outputStream.Close();
+            }
         }
 
         /// <summary>
@@ -377,9 +383,15 @@ namespace WelvoTor.CrewNerd
                         var outputFile = outputDir.CreateFile(mimeType, string.Format("{0}_W{1}Int{2}.csv", practice.ExportedFileName, i + 1, segment.IntervalNumber));
                         outputStream = ContentResolver.OpenOutputStream(outputFile.Uri, "w");
                     }
-                    var outputData = UTF8Encoding.UTF8.GetBytes(segment.ExportCsv(practice.PracticeStartTime));
-                    outputStream.Write(outputData, 0, outputData.Length);
-                    outputStream.Close();
+                    try
+                    {
+                        var outputData = UTF8Encoding.UTF8.GetBytes(segment.ExportCsv(practice.PracticeStartTime));
+                        outputStream.Write(outputData, 0, outputData.Length);
+                    }
+                    finally
+                    {
+                        outputStream.Close();
+                    }
                 }
             }
         }
@@ -407,8 +419,10 @@ namespace WelvoTor.CrewNerd
                 .SetIcon(Resource.Drawable.crewnerdicon)
                 .SetCancelable(false)
                 .Create();
-            // Clearing the field on dismiss is what the null check after the upload relies on.
-            activeDialog.DismissEvent += (s, e) => { activeDialog = null; };
+            // Clearing the field on dismiss is what the null check after the upload relies on. It
+            // is cleared only while it still holds this dialog: the listener can run after the
+            // result dialog has taken its place.
+            activeDialog.DismissEvent += (s, e) => { if (activeDialog == s) activeDialog = null; };
             activeDialog.Show();
 
             // The payload is built before awaiting, from the selection as it stands when the
@@ -450,7 +464,8 @@ namespace WelvoTor.CrewNerd
             .Create();
             activeDialog.DismissEvent += (s, e) =>
             {
-                activeDialog = null;
+                if (activeDialog == s)
+                    activeDialog = null;
             };
             activeDialog.Show();
 
@@ -489,7 +504,8 @@ namespace WelvoTor.CrewNerd
                 .Create();
             activeDialog.DismissEvent += (s, e) =>
             {
-                activeDialog = null;
+                if (activeDialog == s)
+                    activeDialog = null;
             };
             activeDialog.Show();
 
@@ -646,9 +662,9 @@ namespace WelvoTor.CrewNerd
             if (view == null) // otherwise create a new one
             {
                 view = context.LayoutInflater.Inflate(Android.Resource.Layout.SimpleListItemChecked, null);
-                // Hiding the row from accessibility services and giving it a plain delegate keeps
-                // the checked text from being read out twice.
-                view.ImportantForAccessibility = Android.Views.ImportantForAccessibility.No;
+                // The row is read out by accessibility services, with its checked state, so a
+                // workout can be heard and ticked.
+                view.ImportantForAccessibility = Android.Views.ImportantForAccessibility.Yes;
                 view.SetAccessibilityDelegate(new Android.Views.View.AccessibilityDelegate());
             }
             var item = items[position];

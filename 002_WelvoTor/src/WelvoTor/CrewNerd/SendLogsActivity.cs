@@ -198,9 +198,15 @@ namespace WelvoTor.CrewNerd
 
             var stream = ContentResolver.OpenOutputStream(uri, "w");
 
-            byte[] buffer = Encoding.UTF8.GetBytes(content);
-            stream.Write(buffer, 0, buffer.Length);
-            stream.Close();
+            try
+            {
+                byte[] buffer = Encoding.UTF8.GetBytes(content);
+                stream.Write(buffer, 0, buffer.Length);
+            }
+            finally
+            {
+                stream.Close();
+            }
 
             return uri;
         }

@@ -29,7 +29,7 @@ namespace WelvoTor.CrewNerd
 		private const string ClientId = "<STRAVA_CLIENT_ID>";
 		private const string ClientSecret = "<STRAVA_CLIENT_SECRET>";
 		private const string TimestampKey = "timestamp";
-		private const string AuthorizeUrl = "http://www.strava.com/oauth/mobile/authorize";
+		private const string AuthorizeUrl = "https://www.strava.com/oauth/mobile/authorize";
 		private const string AccessTokenUrl = "https://www.strava.com/oauth/token";
 		private const string UploadUrl = "https://www.strava.com/api/v3/uploads";
 		private Xamarin.Auth.OAuth2Authenticator authenticator;
@@ -59,7 +59,7 @@ namespace WelvoTor.CrewNerd
 			content.Append("client_id=" + System.Uri.EscapeUriString(ClientId) + "&");
 			content.Append("client_secret=" + System.Uri.EscapeUriString(ClientSecret) + "&");
 			content.Append("grant_type=refresh_token&");
-			content.Append("refresh_token=" + System.Uri.EscapeUriString(account.Properties["refresh_token"]));
+			content.Append("refresh_token=" + System.Uri.EscapeDataString(account.Properties["refresh_token"]));
 
 			byte[] postBytes = new System.Text.ASCIIEncoding().GetBytes(content.ToString());
 			var request = System.Net.WebRequest.CreateHttp(AccessTokenUrl);
@@ -74,10 +74,10 @@ namespace WelvoTor.CrewNerd
 			if (response.StatusCode == System.Net.HttpStatusCode.OK)
 			{
 				using Stream responseStream = response.GetResponseStream();
-				byte[] responseBytes = new byte[2048];
-				int bytesRead = await responseStream.ReadAsync(responseBytes, 0, responseBytes.Length);
+				using MemoryStream responseBytes = new();
+				await responseStream.CopyToAsync(responseBytes);
 
-				JObject dict = JObject.Parse(System.Text.Encoding.Default.GetString(responseBytes, 0, bytesRead));
+				JObject dict = JObject.Parse(System.Text.Encoding.Default.GetString(responseBytes.ToArray()));
 				account.Properties["access_token"] = dict.Value<string>("access_token");
 				account.Properties["expires_in"] = dict.Value<string>("expires_in");
 				account.Properties["refresh_token"] = dict.Value<string>("refresh_token");

@@ -59,7 +59,7 @@ namespace WelvoTor.CrewNerd
 			content.Append("client_id=" + System.Uri.EscapeUriString(ClientId) + "&");
 			content.Append("client_secret=" + System.Uri.EscapeUriString(ClientSecret) + "&");
 			content.Append("grant_type=refresh_token&");
-			content.Append("refresh_token=" + System.Uri.EscapeUriString(account.Properties["refresh_token"]));
+			content.Append("refresh_token=" + System.Uri.EscapeDataString(account.Properties["refresh_token"]));
 
 			byte[] postBytes = new System.Text.ASCIIEncoding().GetBytes(content.ToString());
 			var request = System.Net.WebRequest.CreateHttp(AccessTokenUrl);
@@ -74,10 +74,10 @@ namespace WelvoTor.CrewNerd
 			if (response.StatusCode == System.Net.HttpStatusCode.OK)
 			{
 				using Stream responseStream = response.GetResponseStream();
-				byte[] responseBytes = new byte[2048];
-				int bytesRead = await responseStream.ReadAsync(responseBytes, 0, responseBytes.Length);
+				using MemoryStream responseBytes = new();
+				await responseStream.CopyToAsync(responseBytes);
 
-				JObject dict = JObject.Parse(System.Text.Encoding.Default.GetString(responseBytes, 0, bytesRead));
+				JObject dict = JObject.Parse(System.Text.Encoding.Default.GetString(responseBytes.ToArray()));
 				account.Properties["access_token"] = dict.Value<string>("access_token");
 				account.Properties["expires_in"] = dict.Value<string>("expires_in");
 				account.Properties["refresh_token"] = dict.Value<string>("refresh_token");
@@ -144,7 +144,7 @@ namespace WelvoTor.CrewNerd
 
 		static byte[] PrepareBody(string pwx, string filename)
 		{
-			byte[] pwxBytes = new System.Text.ASCIIEncoding().GetBytes(pwx);
+			byte[] pwxBytes = new System.Text.UTF8Encoding().GetBytes(pwx);
 			using var gzipFromStream = new System.IO.MemoryStream();
 			var gzipStream = new GZipStream(gzipFromStream, CompressionMode.Compress);
 			gzipStream.Write(pwxBytes, 0, pwxBytes.Length);

@@ -140,7 +140,7 @@ namespace WelvoTor.CrewNerd
             }
 
             string addr = Model.Instance.Settings.VaakaDeviceAddress;
-            if (!String.IsNullOrEmpty(addr))
+            if (!String.IsNullOrEmpty(addr) && btAdapter != null)
             {
                 // The stored address is colon-separated hex octets, e.g. "0A:1B:2C:3D:4E:5F"
                 // becomes six bytes 0x0A…0x5F. A malformed octet makes byte.Parse throw.
@@ -151,6 +151,12 @@ namespace WelvoTor.CrewNerd
                 ConnectToSelectedDevice();
             }
 
+            // A scan that OnPause stopped goes on where it was.
+            if (isScanning)
+            {
+                btAdapter.StartLeScan(hrmUuid, this);
+            }
+
             SetControlStates();
         }
         protected override void OnPause()
@@ -158,6 +164,11 @@ namespace WelvoTor.CrewNerd
             Android.Util.Log.Info(TAG, $"VaakaSettingsActivity: OnPause");
 
             base.OnPause();
+            // The scan stops while the screen is hidden or gone, so no OnLeScan reaches it.
+            if (isScanning && btAdapter != null)
+            {
+                btAdapter.StopLeScan(this);
+            }
             CloseConnection();
         }
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [Android.Runtime.GeneratedEnum] Android.Content.PM.Permission[] grantResults)
@@ -238,7 +249,12 @@ namespace WelvoTor.CrewNerd
         private void ListDevices_ItemClick(object sender, AdapterView.ItemClickEventArgs e)
         {
             // If the previous selection came from this list, closing disposes that list entry,
-            // leaving it with a zero Handle until the next prune.
+            // leaving it with a zero Handle until the next prune. A tap on the selected entry
+            // itself keeps that object, so it is connected again instead of pruned.
+            if (selectedDevice == devices[e.Position])
+            {
+                selectedDevice = null;
+            }
             CloseConnection();
             selectedDevice = devices[e.Position];
             SetControlStates();

@@ -16,7 +16,7 @@ namespace WelvoTor.CrewNerd.Controls
     /// Binds one DataRow to a TableRow of one or two cells and keeps it up to date as the row's
     /// properties change.
     /// </summary>
-    public class DataRowBinder
+    public class DataRowBinder : IDisposable
     {
         private readonly int[] cellImages = new int[] { Resource.Drawable.recording_1_black, Resource.Drawable.recording_2_black, Resource.Drawable.recording_3_black, Resource.Drawable.recording_4_black, Resource.Drawable.recording_5_black, Resource.Drawable.recording_gold };
         private readonly int[] cellImagesReversed = new int[] { Resource.Drawable.recording_1_white, Resource.Drawable.recording_2_white, Resource.Drawable.recording_3_white, Resource.Drawable.recording_4_white, Resource.Drawable.recording_5_white, Resource.Drawable.recording_gold_white };
@@ -43,7 +43,8 @@ namespace WelvoTor.CrewNerd.Controls
             this.tableRow = tableRow;
             this.rowWeight = rowWeight;
 
-            // Subscribed before the views are built; the finalizer unsubscribes.
+            // Subscribed before the views are built; Dispose unsubscribes when the Row tab
+            // replaces the binder.
             dataRow.PropertyChanged += DataRow_PropertyChanged;
 
             ConfigureViews();
@@ -54,7 +55,7 @@ namespace WelvoTor.CrewNerd.Controls
             SetAllValues();
         }
 
-        ~DataRowBinder()
+        public void Dispose()
         {
             dataRow.PropertyChanged -= DataRow_PropertyChanged;
         }

@@ -184,6 +184,8 @@ namespace WelvoTor.CrewNerd.Fragments
 
             rows = new Android.Widget.TableRow[AbsoluteMaxRows];
             horizontalRules = new View[AbsoluteMaxRows];
+			// The binders of an earlier view stop following their rows before new ones are made.
+			rowBinders?.ForEach(rowBinder => rowBinder.Dispose());
 			rowBinders = new List<Controls.DataRowBinder>();
 			for (int i = 0; i < rows.Length; i++)
 			{
