@@ -240,50 +240,33 @@ namespace WelvoTor.Tests
 		}
 
 		[Fact]
-		public void VaakaLinkLostAtOnceIsMadeAgain()
+		public void SensorLinksLostAtOnceAreMadeAgain()
 		{
-			const string vaaka = "C0:FF:EE:00:00:02";
-			Model.Settings.VaakaDeviceAddress = vaaka;
-			int started = Count("VaakaCadenceSensor: listener started");
-			try
-			{
-				Model.Start();
-				Until(() => Count("VaakaCadenceSensor: listener started") > started);
-				// The link drops as soon as it is made, before the sensor's thread (it looks every
-				// 2 s) has seen it; the Vaaka is back at once.
-				Radio.Announce(vaaka, "Vaaka 2A3B", "1816/2a5b");
-				Radio.Gone(vaaka);
-				Radio.Announce(vaaka, "Vaaka 2A3B", "1816/2a5b");
-				Until(() => Model.IsVaakaConnected);
-			}
-			finally
-			{
-				Model.Stop();
-				Model.Settings.VaakaDeviceAddress = string.Empty;
-				Radio.Gone(vaaka);
-			}
-		}
-
-		[Fact]
-		public void BleStrapLinkLostAtOnceIsMadeAgain()
-		{
-			const string strap = "C0:FF:EE:00:00:01";
+			const string strap = "C0:FF:EE:00:00:01", vaaka = "C0:FF:EE:00:00:02";
 			Model.Settings.BleHrmDeviceAddress = strap;
-			int started = Count("HeartRateSensorBle: listener started");
+			Model.Settings.VaakaDeviceAddress = vaaka;
+			int strapStarted = Count("HeartRateSensorBle: listener started"), vaakaStarted = Count("VaakaCadenceSensor: listener started");
 			try
 			{
 				Model.Start();
-				Until(() => Count("HeartRateSensorBle: listener started") > started);
-				Radio.Announce(strap, "Polar H10 1A2B3C4D", "180d/2a37");
-				Radio.Gone(strap);
-				Radio.Announce(strap, "Polar H10 1A2B3C4D", "180d/2a37");
+				Until(() => Count("HeartRateSensorBle: listener started") > strapStarted && Count("VaakaCadenceSensor: listener started") > vaakaStarted);
+				// Each link drops as soon as it is made, before the sensor's thread (it looks every
+				// 2 s) has seen it; the device is back at once.
+				foreach (var (address, name, service) in new[] { (strap, "Polar H10 1A2B3C4D", "180d/2a37"), (vaaka, "Vaaka 2A3B", "1816/2a5b") })
+				{
+					Radio.Announce(address, name, service);
+					Radio.Gone(address);
+					Radio.Announce(address, name, service);
+				}
+				Until(() => Model.IsVaakaConnected);
 				Until(() => Model.HeartRate == 140, () => Radio.Notify(strap, "2a37", new byte[] { 0, 140 }));
 			}
 			finally
 			{
 				Model.Stop();
-				Model.Settings.BleHrmDeviceAddress = string.Empty;
+				Model.Settings.BleHrmDeviceAddress = Model.Settings.VaakaDeviceAddress = string.Empty;
 				Radio.Gone(strap);
+				Radio.Gone(vaaka);
 			}
 		}
 
