@@ -186,50 +186,21 @@ namespace WelvoTor.Tests
 				Assert.Equal("spm (Vaaka)", Settings.StrokeRateUnits);
 
 				// A stroke every 2 s. Crank data: flags 0x02, then the stroke count and the time of
-				// the last stroke in 1/1024 s. The first notification, before any stroke, is the
-				// baseline.
-				Radio.Notify(vaaka, "2a5b", new byte[] { 2, 0, 0, 0, 0 });
+				// the last stroke in 1/1024 s. Switched on earlier, it has counted 200 strokes: the
+				// first notification is only the baseline.
+				Radio.Notify(vaaka, "2a5b", new byte[] { 2, 200, 0, 0x40, 0x9c });
 				for (int stroke = 1; stroke <= 10; stroke++)
 				{
 					SystemClock.Advance(TimeSpan.FromSeconds(2));
-					int ticks = stroke * 2048;
-					Radio.Notify(vaaka, "2a5b", new byte[] { 2, (byte)stroke, 0, (byte)ticks, (byte)(ticks >> 8) });
+					int ticks = 40000 + stroke * 2048;
+					Radio.Notify(vaaka, "2a5b", new byte[] { 2, (byte)(200 + stroke), 0, (byte)ticks, (byte)(ticks >> 8) });
 				}
 				Assert.InRange(Model.StrokeRate, 29.5f, 30.5f);
+				Assert.InRange(Model.CurrentWorkout.CurrentSegment.MaxStrokeRate, 29.5f, 30.5f);
 				Assert.Equal(10, Model.CurrentWorkout.CurrentSegment.StrokeCount);
 
 				StopEndsThread("VaakaCadenceSensor: normal termination");
 				Assert.False(Model.IsVaakaConnected);
-			}
-			finally
-			{
-				Model.Stop();
-				Model.Settings.VaakaDeviceAddress = string.Empty;
-				Radio.Gone(vaaka);
-			}
-		}
-
-		[Fact]
-		public void VaakaThatCountedBeforeTheConnectionGivesNoFalseRate()
-		{
-			const string vaaka = "C0:FF:EE:00:00:02";
-			Model.Settings.VaakaDeviceAddress = vaaka;
-			try
-			{
-				Radio.Announce(vaaka, "Vaaka 2A3B", "1816/2a5b");
-				Model.StartWorkout(new Workout(new JustRowProvider()));
-				Model.StartStopPressed();
-				Model.Start();
-				Until(() => Model.IsVaakaConnected);
-
-				// Switched on earlier, it has counted 200 strokes; then a stroke every 2 s.
-				for (int stroke = 200; stroke <= 210; stroke++)
-				{
-					SystemClock.Advance(TimeSpan.FromSeconds(2));
-					int ticks = 40000 + (stroke - 200) * 2048;
-					Radio.Notify(vaaka, "2a5b", new byte[] { 2, (byte)stroke, 0, (byte)ticks, (byte)(ticks >> 8) });
-				}
-				Assert.InRange(Model.CurrentWorkout.CurrentSegment.MaxStrokeRate, 29.5f, 30.5f);
 			}
 			finally
 			{
