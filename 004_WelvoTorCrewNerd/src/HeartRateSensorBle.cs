@@ -267,10 +267,10 @@ namespace WelvoTor.CrewNerd
 					var format = ((int)characteristic.GetIntValue(GattFormat.Uint8, 0) & 0x01) != 0
 						? GattFormat.Uint16
 						: GattFormat.Uint8;
-					var hrm = (int)characteristic.GetIntValue(format, 1);
-					this.parent.HeartRate = hrm;
+					var heartRate = (int)characteristic.GetIntValue(format, 1);
+					this.parent.HeartRate = heartRate;
 
-					this.parent.onHeartRateChanged(new HeartRateChangedEventData() { HeartRate = hrm, Timestamp = (DateTimeOffset)DateTime.Now });
+					this.parent.onHeartRateChanged(new HeartRateChangedEventData() { HeartRate = heartRate, Timestamp = (DateTimeOffset)DateTime.Now });
 				}
 			}
 

@@ -41,7 +41,7 @@ namespace WelvoTor.CrewNerd
 
         // Minimum interval for calls to the timer callback (since timer callbacks are driven off of
         // the sensor event queue); stops the timer display updates from being too jumpy
-        private const int kMaxTimerCallbackInterval = 100;
+        private const int kMinTimerCallbackInterval = 100;
 
         // Sensor sampling period in microseconds (50Hz)
         private const int SamplingPeriodMicroseconds = 20000;
@@ -373,13 +373,13 @@ namespace WelvoTor.CrewNerd
             float delta = yLPF - sample.Acceleration.Y;
 
             // Take the absolute value
-            float oneDelta = (delta >= 0.0) ? delta : -delta;
+            float absDelta = (delta >= 0.0) ? delta : -delta;
 
             // Now compute the gating function:
-            if (oneDelta > 0.05)
+            if (absDelta > 0.05)
             {
-                oneDelta = (float)(oneDelta - 0.04);
-                verticalQualityAccumulator = verticalQualityAccumulator + (float)Math.Pow((double)oneDelta, 2.0);
+                absDelta = (float)(absDelta - 0.04);
+                verticalQualityAccumulator = verticalQualityAccumulator + (float)Math.Pow((double)absDelta, 2.0);
             }
 
             numStrokeSamples++;
@@ -531,7 +531,7 @@ namespace WelvoTor.CrewNerd
             {
                 ProcessStroke(sample);
             }
-            else if (sample.Timestamp - LastTimerCallback > kMaxTimerCallbackInterval)
+            else if (sample.Timestamp - LastTimerCallback > kMinTimerCallbackInterval)
             {
                 timerCallback(sample.Timestamp);
                 LastTimerCallback = sample.Timestamp;
@@ -559,19 +559,19 @@ namespace WelvoTor.CrewNerd
             horizontalQualityPast[nextQualityIndex] = recoveryVariance*2000/(float) Math.Sqrt(ei);
 
             // Add up the horizontal quality stroke metrics to create the HorizontalQuality value
-            float tempHorzQuality = 0;
-            int num = 0;
+            float horizontalQualitySum = 0;
+            int numStrokes = 0;
             // Slots holding -1 are empty and are skipped. The result is therefore the mean of the
             // up to five most recent strokes.
             for (int i = 0; i < NumQualityStrokes; i++)
             {
                 if (horizontalQualityPast[i] >= 0)
                 {
-                    num++;
-                    tempHorzQuality = tempHorzQuality + horizontalQualityPast[i];
+                    numStrokes++;
+                    horizontalQualitySum = horizontalQualitySum + horizontalQualityPast[i];
                 }
             }
-            HorizontalQuality = (int) Math.Round((tempHorzQuality/num));
+            HorizontalQuality = (int) Math.Round((horizontalQualitySum/numStrokes));
 
             // Clear some quality values related to the recovery segment
             numRecoverySamples = 0;
@@ -584,17 +584,17 @@ namespace WelvoTor.CrewNerd
                 (float) (Math.Sqrt(200000*verticalQualityAccumulator/numStrokeSamples));
 
             // Add up the vertical quality stroke metrics for the VerticalQuality value
-            float tempVertQuality = 0;
-            num = 0;
+            float verticalQualitySum = 0;
+            numStrokes = 0;
             for (int i = 0; i < NumQualityStrokes; i++)
             {
                 if (verticalQualityPast[i] >= 0)
                 {
-                    num++;
-                    tempVertQuality = tempVertQuality + verticalQualityPast[i];
+                    numStrokes++;
+                    verticalQualitySum = verticalQualitySum + verticalQualityPast[i];
                 }
             }
-            VerticalQuality = (int) Math.Round((tempVertQuality/num));
+            VerticalQuality = (int) Math.Round((verticalQualitySum/numStrokes));
 
             // Clear some quality values related to the recovery segment
             verticalQualityAccumulator = 0;
