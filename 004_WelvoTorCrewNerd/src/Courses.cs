@@ -341,9 +341,9 @@ namespace WelvoTor.CrewNerd
 		private bool InPolygon(Location loc, List<Location> polygon)
 		{
 			// Even-odd ray casting: each edge crossed by a ray from the point toward larger
-			// longitude toggles c; an odd count means inside.
+			// longitude toggles inside; an odd count leaves it true.
 			int i, j;
-			bool c = false;
+			bool inside = false;
 			var nvert = polygon.Count;
 			// j trails i by one, starting at the last vertex, so the closing edge from last to
 			// first point is included.
@@ -355,10 +355,10 @@ namespace WelvoTor.CrewNerd
 				// never has a zero denominator.
 				if (((pi.Latitude > loc.Latitude) != (pj.Latitude > loc.Latitude)) &&
 				 (loc.Longitude < (pj.Longitude - pi.Longitude) * (loc.Latitude - pi.Latitude) / (pj.Latitude - pi.Latitude) + pi.Longitude))
-					c = !c;
+					inside = !inside;
 			}
 
-			return c;
+			return inside;
 		}
 	}
 }

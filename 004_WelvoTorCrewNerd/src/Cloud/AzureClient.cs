@@ -124,7 +124,7 @@ namespace WelvoTor.CrewNerd.Cloud
         internal void IntervalData()
         {
             var model = Model.Instance;
-            var s = model.CurrentWorkout.CurrentSegment;
+            var segment = model.CurrentWorkout.CurrentSegment;
             // Throttles to about one record per second. lastUpdateTime is only advanced when a
             // record is actually built, so skipped calls do not delay the next send.
             if ((DateTime.Now - lastUpdateTime).TotalSeconds < 1)
@@ -140,11 +140,11 @@ namespace WelvoTor.CrewNerd.Cloud
                 MetersPerStroke = model.MetersPerStroke,
                 Latitude = location?.Latitude ?? double.NaN,
                 Longitude = location?.Longitude ?? double.NaN,
-                Distance = s.Distance,
-                ElapsedTime = (float)s.Timer.ElapsedTime.TotalSeconds,
-                DistanceTime = (float)s.DistanceTime.TotalSeconds,
-                StrokeCount = s.StrokeCount,
-                IsTimerRunning = s.IsTimerRunning
+                Distance = segment.Distance,
+                ElapsedTime = (float)segment.Timer.ElapsedTime.TotalSeconds,
+                DistanceTime = (float)segment.DistanceTime.TotalSeconds,
+                StrokeCount = segment.StrokeCount,
+                IsTimerRunning = segment.IsTimerRunning
             };
             lastUpdateTime = DateTime.Now;
             SendRecord(record);
@@ -153,7 +153,7 @@ namespace WelvoTor.CrewNerd.Cloud
         internal void IntervalEnd()
         {
             var model = Model.Instance;
-            var s = model.CurrentWorkout.CurrentSegment;
+            var segment = model.CurrentWorkout.CurrentSegment;
             var location = model.Location;
             var record = new IntervalEnd
             {
@@ -165,14 +165,14 @@ namespace WelvoTor.CrewNerd.Cloud
                 MetersPerStroke = model.MetersPerStroke,
                 Latitude = location?.Latitude ?? double.NaN,
                 Longitude = location?.Longitude ?? double.NaN,
-                Distance = s.Distance,
-                ElapsedTime = (float)s.Timer.ElapsedTime.TotalSeconds,
-                DistanceTime = (float)s.DistanceTime.TotalSeconds,
-                StrokeCount = s.StrokeCount,
-                AverageHeartRate = s.AvgHR,
-                MaxHeartRate = s.MaxHR,
-                AverageStrokeRate = s.AvgStrokeRate,
-                MaxStrokeRate = s.MaxStrokeRate
+                Distance = segment.Distance,
+                ElapsedTime = (float)segment.Timer.ElapsedTime.TotalSeconds,
+                DistanceTime = (float)segment.DistanceTime.TotalSeconds,
+                StrokeCount = segment.StrokeCount,
+                AverageHeartRate = segment.AvgHR,
+                MaxHeartRate = segment.MaxHR,
+                AverageStrokeRate = segment.AvgStrokeRate,
+                MaxStrokeRate = segment.MaxStrokeRate
             };
             SendRecord(record);
         }

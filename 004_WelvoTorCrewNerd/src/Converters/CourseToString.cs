@@ -6,19 +6,19 @@ using WelvoTor.CrewNerd.Common;
 namespace WelvoTor.CrewNerd.Converters
 {
 	/// <summary>
-	/// Despite its name, this formats an int as a stroke rate. Any negative value is shown as "--".
+	/// Formats an int course in degrees. Any negative value is shown as "--".
 	/// </summary>
 	public class CourseToString : IValueConverter
 	{
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			var strokeRate = (int)value;
+			var course = (int)value;
 
 			// Zero is shown as "0" here, while QualityToString shows "--" for zero.
-			if (strokeRate < 0)
+			if (course < 0)
 				return "--";
 
-			return string.Format(CultureInfo.CurrentCulture, "{0}", strokeRate);
+			return string.Format(CultureInfo.CurrentCulture, "{0}", course);
 		}
 
 		public object Convert(object value, Type targetType, object parameter, string language)

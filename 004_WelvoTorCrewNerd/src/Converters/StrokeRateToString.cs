@@ -16,25 +16,25 @@ namespace WelvoTor.CrewNerd.Converters
 		{
 			// The value must be a boxed float. Any other boxed type throws an InvalidCastException
 			// on unboxing.
-			var pace = (float)value;
+			var strokeRate = (float)value;
 
-			if (pace <= 0.0)
+			if (strokeRate <= 0.0)
 				return "--";
 
 			// Below 30 the rate is rounded to the nearest half, e.g. 24.3 → 48.6 → 49 → "24½".
 			// From 30 up to 60 it is rounded to a whole number, and from 60 up to the nearest even
 			// number, e.g. 63 → "64".
-			if (pace < 30)
+			if (strokeRate < 30)
 			{
-				var rounded = (int)Math.Round(pace * 2);
+				var rounded = (int)Math.Round(strokeRate * 2);
 				return string.Format(CultureInfo.CurrentCulture, "{0}{1}", rounded / 2, rounded % 2 > 0 ? "½" : string.Empty);
 			}
 
-			if (pace < 60)
-				return Math.Round(pace).ToString(CultureInfo.CurrentCulture);
+			if (strokeRate < 60)
+				return Math.Round(strokeRate).ToString(CultureInfo.CurrentCulture);
 
 			// Always golf tees...
-			return (2 * (int)Math.Round(pace / 2)).ToString(CultureInfo.CurrentCulture);
+			return (2 * (int)Math.Round(strokeRate / 2)).ToString(CultureInfo.CurrentCulture);
 		}
 
 		public object Convert(object value, Type targetType, object parameter, string language)
