@@ -111,8 +111,7 @@ namespace WelvoTor.CrewNerd
 											throw new InvalidDataException("Not enough points in the 'finish' polygon for course '" + courseName + "'");
 										}
 									}
-									var course = new GeographicProvider(courseName, courseComment, startLocations, finishLocations);
-									courses.Add(course);
+									courses.Add(new GeographicProvider(courseName, courseComment, startLocations, finishLocations));
 									// Clearing per-course state here lets the next Folder start
 									// fresh; the start/finish duplicate checks are per course.
 									courseName = null;

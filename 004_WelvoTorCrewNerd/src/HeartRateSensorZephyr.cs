@@ -96,7 +96,7 @@ namespace WelvoTor.CrewNerd
 							// Calls the hidden createRfcommSocket(int) by reflection so it
 							// connects on fixed channel 1 without an SDP lookup.
 							IntPtr createRfcommSocketMethod = JNIEnv.GetMethodID(hrmDevice.Class.Handle, "createRfcommSocket", "(I)Landroid/bluetooth/BluetoothSocket;");
-							btSocket = (BluetoothSocket)Java.Lang.Object.GetObject<BluetoothSocket>(JNIEnv.CallObjectMethod(hrmDevice.Handle, createRfcommSocketMethod, new JValue(1)), JniHandleOwnership.TransferLocalRef);
+							btSocket = Java.Lang.Object.GetObject<BluetoothSocket>(JNIEnv.CallObjectMethod(hrmDevice.Handle, createRfcommSocketMethod, new JValue(1)), JniHandleOwnership.TransferLocalRef);
 							btSocket.Connect();
 
 							Android.Util.Log.Info(TAG, "HeartRateSensorZephyr: Connected ({0})", btSocket.IsConnected);

@@ -667,7 +667,7 @@ namespace WelvoTor.CrewNerd
                 }
                 if (LastStrokeFromVaaka)
                 {
-                    return (float)(cadenceQueue.Sum() / Size);
+                    return cadenceQueue.Sum() / Size;
                 }
                 else
                 {
@@ -675,8 +675,7 @@ namespace WelvoTor.CrewNerd
                     // spanning 4000 ms give 2 s per stroke, which is 30 spm.
                     var elapsed = TimeSpan.FromMilliseconds(LastStrokeTime - FirstStrokeTime);
                     var strokeTimeSec = elapsed.TotalSeconds / (Size - 1);
-                    var strokeRate = (float) (60.0 / strokeTimeSec);
-                    return strokeRate;
+                    return (float) (60.0 / strokeTimeSec);
                 }
             }
         }
@@ -808,8 +807,7 @@ namespace WelvoTor.CrewNerd
             {
                 if (characteristic.Uuid.CompareTo(CadenceCharacteristic) == 0)
                 {
-                    int flag = 0;
-                    int offset = flag;
+                    int offset = 0;
                     // The first byte is the flags byte. Bit 0 means a 6-byte field is present, and
                     // it is skipped. Bit 1 means a uint16 count and a uint16 time in 1/1024 s
                     // follow.

@@ -88,8 +88,7 @@ namespace WelvoTor.CrewNerd.Cloud
                 resetDefaultActivity = true;
             }
             Model.Instance.Settings.TrackingHours = remainingTime;
-            var record = new SessionEnd();
-            SendRecord(record);
+            SendRecord(new SessionEnd());
             return resetDefaultActivity;
         }
 
@@ -99,14 +98,12 @@ namespace WelvoTor.CrewNerd.Cloud
         /// </summary>
         public Task EndSessionAsync()
         {
-            var endRecord = new SessionEnd();
-            return SendRecord(endRecord);
+            return SendRecord(new SessionEnd());
         }
 
         internal void SelectWorkout(string workoutName)
         {
-            var record = new WorkoutSelect {WorkoutName = workoutName};
-            SendRecord(record);
+            SendRecord(new WorkoutSelect {WorkoutName = workoutName});
         }
 
         internal void StartInterval(DurationType intervalType, int intervalDuration, bool isRest)
