@@ -150,9 +150,9 @@ namespace WelvoTor.CrewNerd
                     var messages = new List<string>();
                     // One entry per workout. Entries without status_code count as failures but add
                     // no message, so messages can be fewer than failedResults.
-                    foreach (var key in JArray.Parse(responseText))
+                    foreach (var entry in JArray.Parse(responseText))
                     {
-                        if (key is JObject item && item.ContainsKey("status_code"))
+                        if (entry is JObject item && item.ContainsKey("status_code"))
                         {
                             var statusCode = item.Value<int>("status_code");
                             if (statusCode == 201)

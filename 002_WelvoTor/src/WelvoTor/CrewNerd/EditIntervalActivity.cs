@@ -96,7 +96,7 @@ namespace WelvoTor.CrewNerd
             RadioButton rbDuration = FindViewById<RadioButton>(Resource.Id.rbDuration);
             RadioButton rbRest = FindViewById<RadioButton>(Resource.Id.rbRest);
             LinearLayout digitsLayout = FindViewById<LinearLayout>(Resource.Id.durationLayout);
-            LinearLayout restTimeLayout = FindViewById<LinearLayout>(Resource.Id.restTimeLayout);
+            LinearLayout workTimeLayout = FindViewById<LinearLayout>(Resource.Id.restTimeLayout);
             restLayout = FindViewById<LinearLayout>(Resource.Id.restLayout);
 
             // Intent.Extras must be present; every caller shown passes DurationType.
@@ -104,14 +104,14 @@ namespace WelvoTor.CrewNerd
             if (durationType == DurationType.Time)
             {
                 // Time is entered in minutes and 5 second steps
-                durationLayout = restTimeLayout;
+                durationLayout = workTimeLayout;
                 // For Time the digit pickers are hidden, and durationLayout points at the
                 // minute/second layout so the radio buttons toggle that layout.
                 digitsLayout.Visibility = ViewStates.Gone;
             }else
             {
                 durationLayout = digitsLayout;
-                restTimeLayout.Visibility = ViewStates.Gone;
+                workTimeLayout.Visibility = ViewStates.Gone;
             }
             // The screen opens on the duration panel. The rest panel appears only after the rest
             // radio button is chosen.

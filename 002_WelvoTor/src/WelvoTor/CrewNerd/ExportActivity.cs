@@ -46,7 +46,7 @@ namespace WelvoTor.CrewNerd
 		CheckBox cbSummaryCSV;
 		CheckBox cbDetailCSV;
 		Button btnExport;
-		ExportTarget exportType;
+		ExportTarget exportTarget;
 
 		List<InfoListItem> exportInfoList;
 		
@@ -93,7 +93,7 @@ namespace WelvoTor.CrewNerd
 			practiceIndex = Intent.GetIntExtra("PracticeIndex", -1);
 			// Only Email and USB are handled. Any other value leaves the default button text, and
 			// a click then only shows the progress indicator.
-			exportType = (ExportTarget)Intent.GetIntExtra("ExportType", -1);
+			exportTarget = (ExportTarget)Intent.GetIntExtra("ExportType", -1);
 
 			// Remember - this is the actual Practice, not a copy!
 			practice = Model.Instance.History.Practices[practiceIndex];
@@ -123,7 +123,7 @@ namespace WelvoTor.CrewNerd
 			cbSummaryCSV.CheckedChange += (s, e) => CheckBoxChanged();
 			cbDetailCSV.CheckedChange += (s, e) => CheckBoxChanged();
 
-			switch (exportType)
+			switch (exportTarget)
 			{
 				case ExportTarget.Email: btnExport.SetText("Compose email...", TextView.BufferType.Normal); break;
 				case ExportTarget.USB: btnExport.SetText("Save to public storage...", TextView.BufferType.Normal); break;
@@ -190,7 +190,7 @@ namespace WelvoTor.CrewNerd
 			SetSupportProgressBarIndeterminate(true);
 			SetSupportProgressBarIndeterminateVisibility(true);
 
-			switch (exportType)
+			switch (exportTarget)
 			{
 				case ExportTarget.Email:
 					DoEmailExport();

@@ -103,11 +103,11 @@ namespace WelvoTor.CrewNerd
                                        .SetTitle("Restore from backup")                                        
                                        .SetMessage("When CrewNerd restores from a backup, your custom workouts and custom courses are REPLACED by those in the backup. However, the workout history in the backup ADDS to any history already present on the phone where the restore is done." +
                                                    System.Environment.NewLine + System.Environment.NewLine + "Press \"continue\" to select the backup file to be restored, or \"cancel\" to stop now.")                                        
-                                       .SetPositiveButton("Continue", (e, s) =>
+                                       .SetPositiveButton("Continue", (s, e) =>
                                         {                                            
                                             StartLocationSelection();
                                         })
-                                        .SetNegativeButton("Cancel", (e, s) => { Finish(); })                                        
+                                        .SetNegativeButton("Cancel", (s, e) => { Finish(); })                                        
                                         .SetIcon(Resource.Drawable.crewnerdicon)
                                         .SetCancelable(false)
                                         .Create();            
@@ -281,15 +281,15 @@ namespace WelvoTor.CrewNerd
             // NumFiles is the same total shown in the progress dialog, skipped entries included.
             Model.Instance.MixpanelAPI?.TrackMap("Restore", new Dictionary<string, Java.Lang.Object>() { { "Status", "Complete" }, { "NumFiles", (zipArchive.Entries.Count - 1).ToString() } });
 
-            var alert2 = new AlertDialog.Builder(this)
+            var completedAlert = new AlertDialog.Builder(this)
                                         .SetTitle("Restoring backup")                                        
                                         .SetMessage("The restore operation completed successfully!")                                        
                                         .SetIcon(Resource.Drawable.crewnerdicon)
                                         .SetCancelable(false)
                                         .SetPositiveButton("Dismiss", (s, e) => { Finish(); })
                                         .Create();
-            alert2.RequestWindowFeature((int)WindowFeatures.Title);
-            alert2.Show();
+            completedAlert.RequestWindowFeature((int)WindowFeatures.Title);
+            completedAlert.Show();
         }
 
         private bool IsCrewNerdBackup(ZipArchive zipArchive)

@@ -66,10 +66,10 @@ namespace WelvoTor.CrewNerd
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
             var uploadHeading = FindViewById<TextView>(Resource.Id.titleTextView);
-            var fromTef2Heading = FindViewById<TextView>(Resource.Id.toTitleTextView);
+            var exportToFileHeading = FindViewById<TextView>(Resource.Id.toTitleTextView);
             var color = Android.Graphics.Color.Goldenrod;
             uploadHeading.SetTextColor(color);
-            fromTef2Heading.SetTextColor(color);
+            exportToFileHeading.SetTextColor(color);
 
             // upload buttons
             var concept2Button = FindViewById<Button>(Resource.Id.concept2Button);
@@ -77,7 +77,7 @@ namespace WelvoTor.CrewNerd
             var trainingPeaksButton = FindViewById<Button>(Resource.Id.trainingPeaksButton);
             var stravaButton = FindViewById<Button>(Resource.Id.stravaButton);
 
-            // Tef2 format buttons
+            // file format buttons
             var tcxButton = FindViewById<Button>(Resource.Id.toTcxButton);
             var kmlButton = FindViewById<Button>(Resource.Id.toKmlButton);
             var gpxButton = FindViewById<Button>(Resource.Id.toGpxButton);

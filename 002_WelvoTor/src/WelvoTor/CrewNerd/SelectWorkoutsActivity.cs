@@ -566,10 +566,10 @@ namespace WelvoTor.CrewNerd
                 foreach (var json_to_send in practice.ExportSportlyzer(SelectedWorkouts))
                 {
                     var uploadUrl = string.Format("https://api.sportlyzer.com/workout?partner=crewnerd&user={0}&agreement={1}", userId, agreementHash);
-                    var response2 = await httpClient.UploadDataTaskAsync(uploadUrl, "POST", encoding.GetBytes(json_to_send));
-                    var json2 = JObject.Parse(encoding.GetString(response2));
-                    if (string.CompareOrdinal(json2.Value<string>("status"), "ok") != 0)
-                        throw new WebException(json2.Value<string>("error"));
+                    var uploadResponse = await httpClient.UploadDataTaskAsync(uploadUrl, "POST", encoding.GetBytes(json_to_send));
+                    var uploadJson = JObject.Parse(encoding.GetString(uploadResponse));
+                    if (string.CompareOrdinal(uploadJson.Value<string>("status"), "ok") != 0)
+                        throw new WebException(uploadJson.Value<string>("error"));
                 }
 
                 if (activeDialog != null)

@@ -186,11 +186,11 @@ namespace WelvoTor.CrewNerd
             return WriteStringToLocalFile(sb.ToString(), "SystemInfo", ".txt");
         }
 
-        private Uri WriteStringToLocalFile(string content, string filename, string extension)
+        private Uri WriteStringToLocalFile(string content, string prefix, string extension)
         {
             // CreateTempFile puts a random number between prefix and suffix, so repeated sends
             // never overwrite earlier files; the prefix must be at least three characters.
-            var file = Java.IO.File.CreateTempFile(filename, extension, CacheDir);
+            var file = Java.IO.File.CreateTempFile(prefix, extension, CacheDir);
             file.DeleteOnExit();
             // The authority must match a FileProvider declared by the app, and the cache directory
             // must be among its shared paths, or GetUriForFile throws.
@@ -213,9 +213,9 @@ namespace WelvoTor.CrewNerd
 
         private string GetCommandOutput(string command)
         {
-            var output = Java.Lang.Runtime.GetRuntime().Exec(command);
+            var process = Java.Lang.Runtime.GetRuntime().Exec(command);
             var sb = new StringBuilder();
-            using (var reader = new StreamReader(output.InputStream))
+            using (var reader = new StreamReader(process.InputStream))
             {
                 string line;
                 do
@@ -226,7 +226,7 @@ namespace WelvoTor.CrewNerd
             }
             // Wait only after draining stdout: waiting first could stall if the command fills its
             // output pipe before it exits.
-            output.WaitFor();
+            process.WaitFor();
             return sb.ToString();
         }
     }

@@ -145,11 +145,11 @@ namespace WelvoTor.CrewNerd
 		static byte[] PrepareBody(string pwx, string filename)
 		{
 			byte[] pwxBytes = new System.Text.UTF8Encoding().GetBytes(pwx);
-			using var gzipFromStream = new System.IO.MemoryStream();
-			var gzipStream = new GZipStream(gzipFromStream, CompressionMode.Compress);
+			using var compressedStream = new System.IO.MemoryStream();
+			var gzipStream = new GZipStream(compressedStream, CompressionMode.Compress);
 			gzipStream.Write(pwxBytes, 0, pwxBytes.Length);
 			gzipStream.Close();
-			var bodyBytes = gzipFromStream.ToArray();
+			var bodyBytes = compressedStream.ToArray();
 			var bodyText = string.Format("{{ \"UploadClient\": \"CrewNerd\", \"Filename\": \"{0}\", \"Data\": \"{1}\" }}",
 				filename,
 				Convert.ToBase64String(bodyBytes));

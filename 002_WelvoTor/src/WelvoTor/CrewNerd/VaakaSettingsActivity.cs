@@ -30,7 +30,7 @@ namespace WelvoTor.CrewNerd
         /// <summary>
         /// Scan filter, so StartLeScan reports only devices advertising the cadence service.
         /// </summary>
-        private readonly Java.Util.UUID[] hrmUuid = new Java.Util.UUID[] { CadenceService };
+        private readonly Java.Util.UUID[] cadenceUuid = new Java.Util.UUID[] { CadenceService };
         private BluetoothAdapter btAdapter;
         private TextView textDeviceStatus;
         private ListView listDevices;
@@ -84,9 +84,9 @@ namespace WelvoTor.CrewNerd
             SetContentView(Resource.Layout.VaakaSettingsActivity);
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
-            TextView text = FindViewById<TextView>(Resource.Id.textVersion);
+            TextView activeLabel = FindViewById<TextView>(Resource.Id.textVersion);
             Color grey = Color.Goldenrod;
-            text.SetTextColor(grey);
+            activeLabel.SetTextColor(grey);
 
             FindViewById<Button>(Resource.Id.buttonDelete).Click += BtnDelete_Click;
             FindViewById<Button>(Resource.Id.buttonScan).Click += BtnScan_Click;
@@ -154,7 +154,7 @@ namespace WelvoTor.CrewNerd
             // A scan that OnPause stopped goes on where it was.
             if (isScanning)
             {
-                btAdapter.StartLeScan(hrmUuid, this);
+                btAdapter.StartLeScan(cadenceUuid, this);
             }
 
             SetControlStates();
@@ -216,7 +216,7 @@ namespace WelvoTor.CrewNerd
                 isScanning = true;
                 // Each new scan starts from an empty list.
                 devices.Clear();
-                btAdapter.StartLeScan(hrmUuid, this);
+                btAdapter.StartLeScan(cadenceUuid, this);
             }
             else
             {
@@ -449,17 +449,17 @@ namespace WelvoTor.CrewNerd
                 if (status == GattStatus.Success)
                 {
                     var service = gatt.Services.FirstOrDefault(s => s.Uuid.CompareTo(CadenceService) == 0);
-                    BluetoothGattCharacteristic characteristics = null;
+                    BluetoothGattCharacteristic cadenceChar = null;
                     if (service != null)
                     {
                         Android.Util.Log.Info(VaakaSettingsActivity.TAG, $"VaakaSettingsActivity: OnServicesDiscovered - found HR service");
-                        characteristics = service.Characteristics.FirstOrDefault(c => c.Uuid.CompareTo(CadenceCharacteristic) == 0);
+                        cadenceChar = service.Characteristics.FirstOrDefault(c => c.Uuid.CompareTo(CadenceCharacteristic) == 0);
                     }
 
-                    if (characteristics != null)
+                    if (cadenceChar != null)
                     {
-                        gatt.SetCharacteristicNotification(characteristics, true);
-                        var descriptor = characteristics.GetDescriptor(ClientCharacteristicConfig);
+                        gatt.SetCharacteristicNotification(cadenceChar, true);
+                        var descriptor = cadenceChar.GetDescriptor(ClientCharacteristicConfig);
                         // SetCharacteristicNotification only enables delivery locally. Writing the
                         // enable value to the sensor's configuration descriptor is what makes it
                         // start sending measurements.
