@@ -193,7 +193,7 @@ namespace WelvoTor.CrewNerd
         {
             Android.Util.Log.Info(TAG, "EditCustomWorkoutActivity: OnActivityResult");
             // Canceled results from the interval editor are ignored and the list stays as it was.
-            if ((int)resultCode == (int)Result.Ok)
+            if (resultCode == Result.Ok)
                 ProcessResult(requestCode, data);
         }
 

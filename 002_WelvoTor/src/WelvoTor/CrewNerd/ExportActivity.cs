@@ -152,7 +152,7 @@ namespace WelvoTor.CrewNerd
 				| (cbKML.Checked ? 2 : 0)
 				| (cbTCX.Checked ? 4 : 0)
 				| (cbSummaryCSV.Checked ? (int)ExportFormats.SummaryCSV : 0)
-				| (cbDetailCSV.Checked ? (int)ExportFormats.DetailCSV : (int)0));
+				| (cbDetailCSV.Checked ? (int)ExportFormats.DetailCSV : 0));
 			btnExport.Enabled = (int)formats != 0;
 			Model.Instance.Settings.ExportFormats = formats;
 		}

@@ -122,7 +122,7 @@ namespace WelvoTor.CrewNerd
 
             // Only Ok closes the menu. A cancelled or failed export leaves it open so another
             // export type can be picked.
-            if ((int)resultCode is (int)Result.Ok)
+            if (resultCode is Result.Ok)
             {
                 // Something was successfully exported, so close this menu
                 Finish();
