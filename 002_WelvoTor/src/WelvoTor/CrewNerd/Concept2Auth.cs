@@ -124,8 +124,7 @@ namespace WelvoTor.CrewNerd
         public static async Task<string> UploadAsync(AppCompatActivity host, Context context, JArray workouts)
         {
             var requestEncoding = new UTF8Encoding();
-            var data = workouts.ToString();
-            var rawBody = requestEncoding.GetBytes(data);
+            var rawBody = requestEncoding.GetBytes(workouts.ToString());
 
             // At most two passes: a 401 sets retrying, which forces one refresh, and a second 401
             // is returned as an error.

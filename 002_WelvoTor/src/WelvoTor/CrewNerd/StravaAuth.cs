@@ -36,8 +36,7 @@ namespace WelvoTor.CrewNerd
 
 		public static Account GetAccount(Context context)
 		{
-			AccountStore accountStore = AccountStore.Create(context);
-			return accountStore.FindAccountsForService(ServiceName).FirstOrDefault();
+			return AccountStore.Create(context).FindAccountsForService(ServiceName).FirstOrDefault();
 		}
 
 		public static bool IsTokenExpired(Context context)
@@ -82,8 +81,7 @@ namespace WelvoTor.CrewNerd
 				account.Properties["expires_in"] = dict.Value<string>("expires_in");
 				account.Properties["refresh_token"] = dict.Value<string>("refresh_token");
 				account.Properties[TimestampKey] = System.DateTime.Now.Ticks.ToString();
-				AccountStore store = AccountStore.Create(context);
-				store.Save(account, ServiceName);
+				AccountStore.Create(context).Save(account, ServiceName);
 			}
 		}
 
@@ -185,8 +183,7 @@ namespace WelvoTor.CrewNerd
 					throw new System.Exception($"Upload failed '{upError}'");
 				}
 			}
-			string uploadId = dict.Value<string>("id_str");
-			return uploadId;
+			return dict.Value<string>("id_str");
 		}
 
 		public override bool OnSupportNavigateUp()

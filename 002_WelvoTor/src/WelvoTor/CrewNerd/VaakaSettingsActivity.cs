@@ -85,8 +85,7 @@ namespace WelvoTor.CrewNerd
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
             TextView activeLabel = FindViewById<TextView>(Resource.Id.textVersion);
-            Color grey = Color.Goldenrod;
-            activeLabel.SetTextColor(grey);
+            activeLabel.SetTextColor(Color.Goldenrod);
 
             FindViewById<Button>(Resource.Id.buttonDelete).Click += BtnDelete_Click;
             FindViewById<Button>(Resource.Id.buttonScan).Click += BtnScan_Click;
