@@ -148,9 +148,9 @@ namespace WelvoTor.CrewNerd
 		/// </summary>
 		void CheckBoxChanged()
 		{
-			var formats = (ExportFormats)((cbGPX.Checked ? 1 : 0)
-				| (cbKML.Checked ? 2 : 0)
-				| (cbTCX.Checked ? 4 : 0)
+			var formats = (ExportFormats)((cbGPX.Checked ? (int)ExportFormats.GPX : 0)
+				| (cbKML.Checked ? (int)ExportFormats.KML : 0)
+				| (cbTCX.Checked ? (int)ExportFormats.TCX : 0)
 				| (cbSummaryCSV.Checked ? (int)ExportFormats.SummaryCSV : 0)
 				| (cbDetailCSV.Checked ? (int)ExportFormats.DetailCSV : 0));
 			btnExport.Enabled = (int)formats != 0;
