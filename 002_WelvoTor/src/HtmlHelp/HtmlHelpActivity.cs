@@ -33,10 +33,10 @@ namespace HtmlHelp
         /// </summary>
         public static void Activate(AppCompatActivity parentActivity, string helpAssetPath, bool hideStatus = false)
         {
-            var activity = new Intent(parentActivity, typeof(HtmlHelpActivity));
-            activity.PutExtra(HtmlPathKey, helpAssetPath);
-            activity.PutExtra(HideStatusKey, hideStatus);
-            parentActivity.StartActivity(activity);
+            var intent = new Intent(parentActivity, typeof(HtmlHelpActivity));
+            intent.PutExtra(HtmlPathKey, helpAssetPath);
+            intent.PutExtra(HideStatusKey, hideStatus);
+            parentActivity.StartActivity(intent);
         }
 
         public override bool OnSupportNavigateUp()
@@ -113,11 +113,11 @@ namespace HtmlHelp
 
             // A section without subsections shows its own body. Only such sections have a
             // BodyRange, so GetSectionHtml must not be given a section with subsections.
-            var activity = new Intent(this, typeof(ContentActivity));
-            activity.PutExtra(HideStatusKey, hideStatus);
-            activity.PutExtra("Title", section.Header);
-            activity.PutExtra("Content", doc.GetSectionHtml(section));
-            StartActivity(activity);
+            var contentIntent = new Intent(this, typeof(ContentActivity));
+            contentIntent.PutExtra(HideStatusKey, hideStatus);
+            contentIntent.PutExtra("Title", section.Header);
+            contentIntent.PutExtra("Content", doc.GetSectionHtml(section));
+            StartActivity(contentIntent);
         }
 
         /// <summary>

@@ -80,11 +80,11 @@ namespace HtmlHelp
         {
             // The click position indexes both lists directly. This holds because the adapter shows
             // subsections in list order and the list has no header rows.
-            var activity = new Intent(this, typeof(ContentActivity));
-            activity.PutExtra(HideStatusKey, hideStatus);
-            activity.PutExtra("Content", contents[e.Position]);
-            activity.PutExtra("Title", subsections[e.Position]);
-            StartActivity(activity);
+            var intent = new Intent(this, typeof(ContentActivity));
+            intent.PutExtra(HideStatusKey, hideStatus);
+            intent.PutExtra("Content", contents[e.Position]);
+            intent.PutExtra("Title", subsections[e.Position]);
+            StartActivity(intent);
         }
     }
 }

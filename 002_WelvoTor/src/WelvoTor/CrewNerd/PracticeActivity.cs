@@ -215,9 +215,9 @@ namespace WelvoTor.CrewNerd
                 case ExportCommand:
                     // Export passes only the index, as Map does, and the export screen looks the
                     // practice up again.
-                    Intent intent2 = new Intent(this, typeof(SelectExportTypeActivity));
-                    intent2.PutExtra("PracticeIndex", practiceIndex);
-                    StartActivity(intent2);
+                    Intent intent = new Intent(this, typeof(SelectExportTypeActivity));
+                    intent.PutExtra("PracticeIndex", practiceIndex);
+                    StartActivity(intent);
                     break;
                 // Any other id, including the home/up item, goes to the base class.
                 default:
