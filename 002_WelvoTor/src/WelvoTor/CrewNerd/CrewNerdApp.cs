@@ -81,10 +81,10 @@ namespace WelvoTor.CrewNerd
 		{
 			#pragma warning disable 219
 
-			var a = new System.Globalization.GregorianCalendar();
-			var b = new System.Globalization.PersianCalendar();
-			var c = new System.Globalization.UmAlQuraCalendar();
-			var d = new System.Globalization.ThaiBuddhistCalendar();
+			var gregorian = new System.Globalization.GregorianCalendar();
+			var persian = new System.Globalization.PersianCalendar();
+			var umAlQura = new System.Globalization.UmAlQuraCalendar();
+			var thaiBuddhist = new System.Globalization.ThaiBuddhistCalendar();
 
 			#pragma warning restore 219
 		}

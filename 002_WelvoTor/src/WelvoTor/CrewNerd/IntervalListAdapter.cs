@@ -97,11 +97,11 @@ namespace WelvoTor.CrewNerd
             view.FindViewById<TextView>(Resource.Id.textOrderLabel).SetTextColor(color);
             view.FindViewById<TextView>(Resource.Id.textDistanceLabel).SetTextColor(color);
             view.FindViewById<TextView>(Resource.Id.textDurationTypeLabel).SetTextColor(color);
-            TextView tv = view.FindViewById<TextView>(Resource.Id.textVelocityLabel);
-            tv.SetTextColor(color);
+            TextView velocityLabel = view.FindViewById<TextView>(Resource.Id.textVelocityLabel);
+            velocityLabel.SetTextColor(color);
             // The label follows the current setting on every bind, so a recycled row never shows a
             // stale "speed" or "pace".
-            tv.Text = Model.Instance.Settings.VelocityAsSpeed ? "speed" : "pace";
+            velocityLabel.Text = Model.Instance.Settings.VelocityAsSpeed ? "speed" : "pace";
 
             view.FindViewById<TextView>(Resource.Id.textAvgHRLabel).SetTextColor(color);
             view.FindViewById<TextView>(Resource.Id.textStrokeCountLabel).SetTextColor(color);

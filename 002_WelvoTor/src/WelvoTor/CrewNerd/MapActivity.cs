@@ -93,10 +93,10 @@ namespace WelvoTor.CrewNerd
             {
                 GoogleMapOptions mapOptions = new GoogleMapOptions()
                     .InvokeMapType(GoogleMap.MapTypeHybrid);
-                FragmentTransaction fragment = SupportFragmentManager.BeginTransaction();
+                FragmentTransaction transaction = SupportFragmentManager.BeginTransaction();
                 mapFragment = SupportMapFragment.NewInstance(mapOptions);
-                fragment.Add(Resource.Id.map_container, mapFragment, "map");
-                fragment.Commit();
+                transaction.Add(Resource.Id.map_container, mapFragment, "map");
+                transaction.Commit();
             }
         }
 
@@ -120,7 +120,7 @@ namespace WelvoTor.CrewNerd
             map.Clear();
 
             // This holds a single point, the first valid position found, not an area.
-            LatLng bounds = null;
+            LatLng cameraTarget = null;
 
             for (int index = 0; index < practice.Workouts.Count; ++index)
             {
@@ -142,8 +142,8 @@ namespace WelvoTor.CrewNerd
                         startMarker.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueGreen));
                         map.AddMarker(startMarker);
 
-                        if (bounds == null)
-                            bounds = startMarker.Position;
+                        if (cameraTarget == null)
+                            cameraTarget = startMarker.Position;
                     }
                     if ((segment.LastTimedLocation != null) &&
                         !double.IsNaN(segment.LastTimedLocation.Latitude) && !double.IsNaN(segment.LastTimedLocation.Longitude))
@@ -157,14 +157,14 @@ namespace WelvoTor.CrewNerd
                         endMarker.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueRed));
                         map.AddMarker(endMarker);
 
-                        if (bounds == null)
-                            bounds = endMarker.Position;
+                        if (cameraTarget == null)
+                            cameraTarget = endMarker.Position;
                     }
 
-                    // bounds is set only by the first valid marker of the whole practice, so from
+                    // cameraTarget is set only by the first valid marker of the whole practice, so from
                     // then on every segment draws its route, even one without valid markers, and
                     // each camera move goes back to that same point.
-                    if (bounds != null)
+                    if (cameraTarget != null)
                     {
                         PolylineOptions polyline = new PolylineOptions();
                         // ToArgb packs the colour into the ARGB int that the Android API expects.
@@ -181,7 +181,7 @@ namespace WelvoTor.CrewNerd
                         map.AddPolyline(polyline);
 
                         CameraPosition.Builder position = CameraPosition.InvokeBuilder();
-                        position.Target(bounds);
+                        position.Target(cameraTarget);
                         position.Zoom(18);
                         CameraUpdate camera = CameraUpdateFactory.NewCameraPosition(position.Build());
                         map.MoveCamera(camera);

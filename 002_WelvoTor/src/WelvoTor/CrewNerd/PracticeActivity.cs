@@ -313,10 +313,10 @@ namespace WelvoTor.CrewNerd
             {
                 var workout = practice.Workouts[e.Position - 1];
 
-                var intentArgs = new Dictionary<string, Java.Lang.Object>();
-                intentArgs.Add("NumSegments", workout.Segments.Count);
-                intentArgs.Add("Provider", workout.Provider.ToString());
-                Model.Instance.MixpanelAPI?.TrackMap("ViewWorkout", intentArgs);
+                var eventProperties = new Dictionary<string, Java.Lang.Object>();
+                eventProperties.Add("NumSegments", workout.Segments.Count);
+                eventProperties.Add("Provider", workout.Provider.ToString());
+                Model.Instance.MixpanelAPI?.TrackMap("ViewWorkout", eventProperties);
 
                 Intent intent = new Intent(this, typeof(IntervalsActivity));
                 // Indices are passed rather than objects, as with Map.

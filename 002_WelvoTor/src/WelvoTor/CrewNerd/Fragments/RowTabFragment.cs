@@ -162,11 +162,11 @@ namespace WelvoTor.CrewNerd.Fragments
 
             Android.Graphics.Point size = new Android.Graphics.Point();
 			Activity.WindowManager.DefaultDisplay.GetSize(size);
-			int w = size.X;
+			int screenWidth = size.X;
 
             // The table is sized to the full display width in pixels, taken when the view is
             // built.
-            table.LayoutParameters = new Android.Widget.LinearLayout.LayoutParams(w, Android.Widget.LinearLayout.LayoutParams.MatchParent);
+            table.LayoutParameters = new Android.Widget.LinearLayout.LayoutParams(screenWidth, Android.Widget.LinearLayout.LayoutParams.MatchParent);
             table.Click += (object sender, EventArgs e) => {
                 HandleCoachModeTap();
             };

@@ -244,10 +244,10 @@ namespace WelvoTor.CrewNerd.Fragments
             // call.
             TextView btnNone = (TextView)alertDialog.GetButton((int)DialogButtonType.Neutral);
             btnNone.TextSize = 28;
-            TextView btnLong = (TextView)alertDialog.GetButton((int)DialogButtonType.Negative);
-            btnLong.TextSize = 28;
-            TextView btnShort = (TextView)alertDialog.GetButton((int)DialogButtonType.Positive);
-            btnShort.TextSize = 28;
+            TextView btnFifteenSeconds = (TextView)alertDialog.GetButton((int)DialogButtonType.Negative);
+            btnFifteenSeconds.TextSize = 28;
+            TextView btnThirtySeconds = (TextView)alertDialog.GetButton((int)DialogButtonType.Positive);
+            btnThirtySeconds.TextSize = 28;
         }
 
         /// <summary>
@@ -293,9 +293,9 @@ namespace WelvoTor.CrewNerd.Fragments
 
             // Builds the content first because the title and button text depend on whether the
             // course load failed.
-            Android.Views.View val = PrepareCoursesList(alertDialog, out bool isError);
+            Android.Views.View coursesView = PrepareCoursesList(alertDialog, out bool isError);
 
-            alertDialog.SetView(val);
+            alertDialog.SetView(coursesView);
 
             if (isError)
             {
@@ -321,17 +321,17 @@ namespace WelvoTor.CrewNerd.Fragments
         {
             isError = false;
 
-            Android.Views.View val;
+            Android.Views.View coursesView;
             List<GeographicProvider> customCourses = Model.Instance.CustomCourses;
 
             if (Model.Instance.CustomCoursesException != null)
             {
-                val = AppCompatActivity.LayoutInflater.Inflate(Resource.Layout.CoursesListError, null);
-                val.ImportantForAccessibility = ImportantForAccessibility.Yes;
-                val.SetAccessibilityDelegate(new View.AccessibilityDelegate());
+                coursesView = AppCompatActivity.LayoutInflater.Inflate(Resource.Layout.CoursesListError, null);
+                coursesView.ImportantForAccessibility = ImportantForAccessibility.Yes;
+                coursesView.SetAccessibilityDelegate(new View.AccessibilityDelegate());
                 
-                TextView tvErrorType = val.FindViewById<TextView>(Resource.Id.txtError);
-                TextView tvErrorMessage = val.FindViewById<TextView>(Resource.Id.txtErrorMessage);
+                TextView tvErrorType = coursesView.FindViewById<TextView>(Resource.Id.txtError);
+                TextView tvErrorMessage = coursesView.FindViewById<TextView>(Resource.Id.txtErrorMessage);
                 Android.Graphics.Color clrHighlight = Android.Graphics.Color.Goldenrod;
                 tvErrorType.SetTextColor(clrHighlight);
                 tvErrorMessage.Text = Model.Instance.CustomCoursesException.Message;
@@ -340,10 +340,10 @@ namespace WelvoTor.CrewNerd.Fragments
             }
             else
             {
-                val = AppCompatActivity.LayoutInflater.Inflate(Resource.Layout.CoursesListView, null);
-                val.ImportantForAccessibility = ImportantForAccessibility.Yes;
-                val.SetAccessibilityDelegate(new View.AccessibilityDelegate());
-                ListView lv = val.FindViewById<ListView>(Resource.Id.lstCourses);
+                coursesView = AppCompatActivity.LayoutInflater.Inflate(Resource.Layout.CoursesListView, null);
+                coursesView.ImportantForAccessibility = ImportantForAccessibility.Yes;
+                coursesView.SetAccessibilityDelegate(new View.AccessibilityDelegate());
+                ListView lv = coursesView.FindViewById<ListView>(Resource.Id.lstCourses);
                 lv.Adapter = new CoursesListAdapter(AppCompatActivity, customCourses);
                 lv.ItemClick += (s, e) =>
                 {
@@ -376,7 +376,7 @@ namespace WelvoTor.CrewNerd.Fragments
                 };
             }
 
-            return val;
+            return coursesView;
         }
 
         /// <summary>
