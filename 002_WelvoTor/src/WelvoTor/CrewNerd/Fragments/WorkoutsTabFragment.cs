@@ -242,11 +242,11 @@ namespace WelvoTor.CrewNerd.Fragments
 
             // The buttons only exist after Show, so their text size can only be set after that
             // call.
-            TextView btnNone = (TextView)alertDialog.GetButton((int)DialogButtonType.Neutral);
+            TextView btnNone = alertDialog.GetButton((int)DialogButtonType.Neutral);
             btnNone.TextSize = 28;
-            TextView btnFifteenSeconds = (TextView)alertDialog.GetButton((int)DialogButtonType.Negative);
+            TextView btnFifteenSeconds = alertDialog.GetButton((int)DialogButtonType.Negative);
             btnFifteenSeconds.TextSize = 28;
-            TextView btnThirtySeconds = (TextView)alertDialog.GetButton((int)DialogButtonType.Positive);
+            TextView btnThirtySeconds = alertDialog.GetButton((int)DialogButtonType.Positive);
             btnThirtySeconds.TextSize = 28;
         }
 
