@@ -43,8 +43,7 @@ namespace HtmlHelp
                 Window.SetFlags(WindowManagerFlags.Fullscreen, WindowManagerFlags.Fullscreen);
             }
 
-            var title = Intent.Extras.GetString("Title");
-            SupportActionBar.Title = title;
+            SupportActionBar.Title = Intent.Extras.GetString("Title");
             SupportActionBar.NavigationMode = AndroidX.AppCompat.App.ActionBar.NavigationModeStandard;
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 

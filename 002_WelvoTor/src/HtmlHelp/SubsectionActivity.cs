@@ -54,8 +54,7 @@ namespace HtmlHelp
             // index i of the other.
             subsections = Intent.Extras.GetStringArrayList("Sections");
             contents = Intent.Extras.GetStringArrayList("Contents");
-            var title = Intent.Extras.GetString("Title");
-            SupportActionBar.Title = title;
+            SupportActionBar.Title = Intent.Extras.GetString("Title");
             SupportActionBar.NavigationMode = AndroidX.AppCompat.App.ActionBar.NavigationModeStandard;
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 

@@ -183,8 +183,7 @@ namespace WelvoTor.CrewNerd
                         CameraPosition.Builder position = CameraPosition.InvokeBuilder();
                         position.Target(cameraTarget);
                         position.Zoom(18);
-                        CameraUpdate camera = CameraUpdateFactory.NewCameraPosition(position.Build());
-                        map.MoveCamera(camera);
+                        map.MoveCamera(CameraUpdateFactory.NewCameraPosition(position.Build()));
                     }
                 }
             }

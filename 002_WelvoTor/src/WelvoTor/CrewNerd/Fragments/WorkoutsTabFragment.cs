@@ -258,8 +258,7 @@ namespace WelvoTor.CrewNerd.Fragments
         {
             ISegmentProvider provider = Model.Instance.WorkoutLibrary.WorkoutList[index];
 
-            var mixpanel = Model.Instance.MixpanelAPI;
-            mixpanel?.TrackMap("StartWorkout", new Dictionary<string, Java.Lang.Object>() {
+            Model.Instance.MixpanelAPI?.TrackMap("StartWorkout", new Dictionary<string, Java.Lang.Object>() {
                 { "WorkoutName", provider.Name },
                 { "Countdown", countdown },
                 { "IsCustomCourse", false },
@@ -357,8 +356,7 @@ namespace WelvoTor.CrewNerd.Fragments
                     GeographicProvider course = Model.Instance.CustomCourses[e.Position];
 
                     // Log Mixpanel workout event
-                    var mixpanel = Model.Instance.MixpanelAPI;
-                    mixpanel?.TrackMap("StartWorkout", new Dictionary<string, Java.Lang.Object>() {
+                    Model.Instance.MixpanelAPI?.TrackMap("StartWorkout", new Dictionary<string, Java.Lang.Object>() {
                         { "WorkoutName", course.Name },
                         { "Countdown", 0 },
                         { "IsCustomCourse", true },
