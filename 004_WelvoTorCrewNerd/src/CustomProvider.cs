@@ -148,18 +148,18 @@ namespace WelvoTor.CrewNerd
                 {
                     return null;
                 }
-                IntervalProvider intervalObj = Intervals[intervalIndex];
+                IntervalProvider interval = Intervals[intervalIndex];
                 if (createRestNext)
                 {
                     intervalIndex++;
-                    if (intervalObj.RestTime > 0)
+                    if (interval.RestTime > 0)
                     {
-                        nextSegment = new Segment(Common.DurationType.Time, intervalObj.RestTime, true);
+                        nextSegment = new Segment(Common.DurationType.Time, interval.RestTime, true);
                     }
                 }
                 else
                 {
-                    nextSegment = new Segment(intervalObj.WorkType, intervalObj.WorkDuration);
+                    nextSegment = new Segment(interval.WorkType, interval.WorkDuration);
                 }
                 createRestNext = !createRestNext;
             }

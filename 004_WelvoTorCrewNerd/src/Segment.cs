@@ -235,7 +235,7 @@ namespace WelvoTor.CrewNerd
         {
             get
             {
-                string s;
+                string projected;
 
                 switch (DurationType)
                 {
@@ -254,11 +254,11 @@ namespace WelvoTor.CrewNerd
                                 // elapsed time.
                                 var timeToMeters = Math.Max(UIHelpers.DurationToMeters(Duration) - Distance, 0.0f) / Model.Instance.LocationMonitor.Speed;
                                 var timeToFinish = Timer.ElapsedTime + TimeSpan.FromSeconds(timeToMeters);
-                                s = ElapsedTimeToString.Converter.Convert(timeToFinish, typeof(string), null, CultureInfo.InvariantCulture) as string;
+                                projected = ElapsedTimeToString.Converter.Convert(timeToFinish, typeof(string), null, CultureInfo.InvariantCulture) as string;
                             }
                             catch (OverflowException)
                             {
-                                s = "--:--";
+                                projected = "--:--";
                             }
                         }
                         break;
@@ -274,15 +274,15 @@ namespace WelvoTor.CrewNerd
                             // The total is clamped at zero.
                             var distanceToFinish = (float)(timeRemaining.TotalSeconds * Model.Instance.LocationMonitor.Speed);
                             var totalDistance = Math.Max(Distance + distanceToFinish, 0.0f);
-                            s = DistanceToString.Converter.Convert(totalDistance, typeof(string), null, CultureInfo.InvariantCulture) as string;
+                            projected = DistanceToString.Converter.Convert(totalDistance, typeof(string), null, CultureInfo.InvariantCulture) as string;
                         }
                         break;
                     default:
-                        s = "n/a";
+                        projected = "n/a";
                         break;
                 }
 
-                return s;
+                return projected;
             }
         }
 
@@ -1521,22 +1521,22 @@ namespace WelvoTor.CrewNerd
 
                     if (timerRunning)
                     {
-                        dynamic jsonValue = new JObject();
-                        jsonValue.t = (int)Math.Round(time.TotalSeconds * 10);
-                        jsonValue.d = (int)Math.Round(distance * 10);
+                        dynamic point = new JObject();
+                        point.t = (int)Math.Round(time.TotalSeconds * 10);
+                        point.d = (int)Math.Round(distance * 10);
                         // Pace is tenths of a second per 500 m. For example, 4 m/s gives 125 s,
                         // written as 1250. t and d are likewise in tenths of a second and tenths
                         // of a meter. With no speed yet the pace is 0.
-                        jsonValue.p = locationQueue.Speed > 0 ? (int)Math.Round(10.0 * (500.0 / locationQueue.Speed)) : 0;  // sec / 500m paddling pace * 10
-                        jsonValue.spm = (int)Math.Round((float)strokeQueue.StrokeRate);
+                        point.p = locationQueue.Speed > 0 ? (int)Math.Round(10.0 * (500.0 / locationQueue.Speed)) : 0;  // sec / 500m paddling pace * 10
+                        point.spm = (int)Math.Round((float)strokeQueue.StrokeRate);
 
                         // Heart rate is left out of the point when the reading is 0.
                         if (hr != 0)
                         {
-                            jsonValue.hr = hr;
+                            point.hr = hr;
                         }
 
-                        data.Add(jsonValue);
+                        data.Add(point);
                     }
                 }
                 else if ((((trackEvent as LocationEvent)) is LocationEvent))
@@ -1640,12 +1640,12 @@ namespace WelvoTor.CrewNerd
             var locationQueue = new LocationQueue();
             var strokeQueue = new StrokeQueue { AverageOverStrokes = 2 };
             var longStrokeQueue = new StrokeQueue { AverageOverStrokes = 10 };
-            DateTimeOffset? segmentStarTime = null;
+            DateTimeOffset? firstStrokeTime = null;
             var timerRunning = false;
             var strokeCount = 0;
             var firstTrackpointGenerated = false;
-            var lastEventTime = DateTimeOffset.MinValue;        // of location event
-            var lastTimerStateChangeTime = DateTimeOffset.MinValue;
+            var lastLocationTime = DateTimeOffset.MinValue;        // of location event
+            var lastEventTime = DateTimeOffset.MinValue;
             var timerElapsedTime = TimeSpan.Zero;
             Location lastLocation = null;
             double distance = 0.0;
@@ -1657,30 +1657,30 @@ namespace WelvoTor.CrewNerd
 
             foreach (var trackEvent in SegmentEvents)
             {
-                // Sums running time between consecutive events of any kind, despite the variable's
-                // name. The average speed below divides by this.
-                if (timerRunning && lastTimerStateChangeTime != DateTimeOffset.MinValue)
+                // Sums running time between consecutive events of any kind. The average speed
+                // below divides by this.
+                if (timerRunning && lastEventTime != DateTimeOffset.MinValue)
                 {
-                    timerElapsedTime += trackEvent.Timestamp - lastTimerStateChangeTime;
+                    timerElapsedTime += trackEvent.Timestamp - lastEventTime;
                 }
 
-                lastTimerStateChangeTime = trackEvent.Timestamp;
+                lastEventTime = trackEvent.Timestamp;
 
                 if (trackEvent as StrokeEvent is StrokeEvent strokeEvent)
                 {
-                    if (segmentStarTime == null)
+                    if (firstStrokeTime == null)
                     {
-                        segmentStarTime = strokeEvent.Timestamp;
+                        firstStrokeTime = strokeEvent.Timestamp;
                     }
 
-                    var currentTime = (int)Math.Round((strokeEvent.Timestamp - (DateTimeOffset)segmentStarTime).TotalMilliseconds);
+                    var currentTime = (int)Math.Round((strokeEvent.Timestamp - (DateTimeOffset)firstStrokeTime).TotalMilliseconds);
                     strokeQueue.EnqueueStroke(currentTime, strokeEvent);
                     longStrokeQueue.EnqueueStroke(currentTime, strokeEvent);
 
                     // Stroke values are taken only when no valid location exists at all (a reloaded
                     // segment without fixes holds a NaN one), or once a location event has been
                     // seen. Strokes between the timer start and the first fix are skipped otherwise.
-                    if (FirstValidLocation == null || Double.IsNaN(FirstValidLocation.Latitude) || lastEventTime != DateTimeOffset.MinValue)
+                    if (FirstValidLocation == null || Double.IsNaN(FirstValidLocation.Latitude) || lastLocationTime != DateTimeOffset.MinValue)
                     {
                         if (timerRunning)
                         {
@@ -1702,7 +1702,7 @@ namespace WelvoTor.CrewNerd
                 }
                 else if (trackEvent as LocationEvent is LocationEvent locationEvent)
                 {
-                    lastEventTime = locationEvent.Timestamp;
+                    lastLocationTime = locationEvent.Timestamp;
 
                     pendingLat = locationEvent.Latitude;
                     pendingLon = locationEvent.Longitude;
@@ -1751,7 +1751,7 @@ namespace WelvoTor.CrewNerd
                         {
                             // Only the first TimerStart anchors the trackpoint clock. This assigns
                             // the segmentStartTime field that GenerateTrackpoints reads, not the
-                            // local segmentStarTime used to time strokes. Later resumes leave the
+                            // local firstStrokeTime used to time strokes. Later resumes leave the
                             // clock alone, so paused seconds still get trackpoints.
                             firstTrackpointGenerated = true;
                             // this gives us a fresh set of data starting @ 0 sec
