@@ -163,7 +163,7 @@ namespace WelvoTor.CrewNerd
 				if (!trackingSession)
 				{
 					bool tracking = Settings.LiveTrackingEnabled && Settings.TrackingHours > 0;
-					WebSocketClient = tracking ? new AzureClient(Settings.TrackingUnitName, Settings.TrackingGroupName, Settings.TrackingPrivateId, TrackingFailed) : null;
+					LiveTrackingClient = tracking ? new AzureClient(Settings.TrackingUnitName, Settings.TrackingGroupName, Settings.TrackingPrivateId, TrackingFailed) : null;
 					LiveTrackingEnabled = tracking;
 				}
 			}
@@ -533,7 +533,7 @@ namespace WelvoTor.CrewNerd
 			set { if (value != iCrewTrackingEnabled) { iCrewTrackingEnabled = value; RaisePropertyChanged(); } }
 		}
 
-		public AzureClient WebSocketClient { get; set; }
+		public AzureClient LiveTrackingClient { get; set; }
 
 		/// <summary>
 		/// Makes the given workout current; the one it replaces is stopped and saved.
@@ -564,8 +564,8 @@ namespace WelvoTor.CrewNerd
 						// A tracking session runs from Start until the timer stops.
 						if (LiveTrackingEnabled)
 						{
-							WebSocketClient.StartSession();
-							WebSocketClient.SelectWorkout(WorkoutName);
+							LiveTrackingClient.StartSession();
+							LiveTrackingClient.SelectWorkout(WorkoutName);
 							trackingSession = true;
 						}
 						segment.TimerEnabled = true;
@@ -626,7 +626,7 @@ namespace WelvoTor.CrewNerd
 					if (trackingSession)
 					{
 						trackingSession = false;
-						if (WebSocketClient.EndSession())
+						if (LiveTrackingClient.EndSession())
 							LiveTrackingEnabled = false;
 					}
 				}

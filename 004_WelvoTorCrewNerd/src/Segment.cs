@@ -752,7 +752,7 @@ namespace WelvoTor.CrewNerd
 
                 if (Model.Instance.LiveTrackingEnabled)
                 {
-                    Model.Instance.WebSocketClient.StartInterval(DurationType, Duration, IsRest);
+                    Model.Instance.LiveTrackingClient.StartInterval(DurationType, Duration, IsRest);
                 }
             }
 
@@ -811,7 +811,7 @@ namespace WelvoTor.CrewNerd
 
             if (Model.Instance.LiveTrackingEnabled)
             {
-                Model.Instance.WebSocketClient.IntervalEnd();
+                Model.Instance.LiveTrackingClient.IntervalEnd();
             }
 
             if (Model.Instance.SpeechManager != null)
@@ -956,7 +956,7 @@ namespace WelvoTor.CrewNerd
 
             if (Model.Instance.LiveTrackingEnabled)
             {
-                Model.Instance.WebSocketClient.IntervalData();
+                Model.Instance.LiveTrackingClient.IntervalData();
             }
 
             Model.Instance.SpeechManager.SpeakAnnouncement(Timer.ElapsedTime.TotalSeconds);
@@ -1131,7 +1131,7 @@ namespace WelvoTor.CrewNerd
 
             if (Model.Instance.LiveTrackingEnabled)
             {
-                Model.Instance.WebSocketClient.IntervalData();
+                Model.Instance.LiveTrackingClient.IntervalData();
             }
 
             if (endSegment)

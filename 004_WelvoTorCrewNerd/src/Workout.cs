@@ -338,8 +338,8 @@ namespace WelvoTor.CrewNerd
 				// in the constructor passes false.
 				if (Model.Instance.LiveTrackingEnabled != false && isSegmentStarting != false)
 				{
-					// Send the interval to the website using the websocket protocal...
-					Model.Instance.WebSocketClient.StartInterval(nextSegment.DurationType, nextSegment.Duration, nextSegment.IsRest);
+					// Send the interval to the live tracking service...
+					Model.Instance.LiveTrackingClient.StartInterval(nextSegment.DurationType, nextSegment.Duration, nextSegment.IsRest);
 				}
 			}
 			else
