@@ -413,7 +413,7 @@ namespace WelvoTor.CrewNerd
                                 {
                                     Latitude = locationEvent.Latitude,
                                     Longitude = locationEvent.Longitude,
-                                    Time = (long)locationEvent.TimestampDateTimeTicks
+                                    Time = locationEvent.TimestampDateTimeTicks
                                 };
                                 break;
                             }
@@ -555,7 +555,7 @@ namespace WelvoTor.CrewNerd
 
                     foreach (var ev in SegmentEvents)
                     {
-                        if (ev as StrokeEvent is StrokeEvent strokeEvent)
+                        if (ev is StrokeEvent strokeEvent)
                         {
                             if (strokeEvent.HeartRate > maxHR)
                             {
@@ -607,7 +607,7 @@ namespace WelvoTor.CrewNerd
                     var hasStarted = false;
                     foreach (var trackEvent in SegmentEvents)
                     {
-                        if (trackEvent as LocationEvent is LocationEvent locationEvent)
+                        if (trackEvent is LocationEvent locationEvent)
                         {
                             if (hasStarted)
                             {
@@ -615,7 +615,7 @@ namespace WelvoTor.CrewNerd
                                 {
                                     Latitude = locationEvent.Latitude,
                                     Longitude = locationEvent.Longitude,
-                                    Time = (long)locationEvent.TimestampDateTimeTicks
+                                    Time = locationEvent.TimestampDateTimeTicks
                                 };
                             }
                         }
@@ -1206,7 +1206,7 @@ namespace WelvoTor.CrewNerd
             var locationQueue = new LocationQueue();
 
             strokeQueue.AverageOverStrokes = Model.Instance.Settings.ChartStrokeRateSmoothing;
-            locationQueue.SmoothingWindow = (float)Model.Instance.Settings.ChartSpeedSmoothing;
+            locationQueue.SmoothingWindow = Model.Instance.Settings.ChartSpeedSmoothing;
 
             Location lastLocation = null;
             var distance = 0.0f;
@@ -1260,7 +1260,7 @@ namespace WelvoTor.CrewNerd
 
                             // The offset from the first plotted point is stored as a DateTime. For
                             // example, 90 s after it gives 0001-01-01 00:01:30.
-                            timeValues.Add(new System.DateTime(((DateTimeOffset)trackEvent.Timestamp).Ticks - ((DateTimeOffset)segmentStartTime).Ticks));
+                            timeValues.Add(new System.DateTime(trackEvent.Timestamp.Ticks - ((DateTimeOffset)segmentStartTime).Ticks));
                             speedValues.Add(0);
                             srValues.Add(strokeQueue.StrokeRate);
                             hrValues.Add(heartRate);
@@ -1274,7 +1274,7 @@ namespace WelvoTor.CrewNerd
                 {
                     var location = new Location("gps")
                     {
-                        Time = (long)locationEvent.Timestamp.Ticks,
+                        Time = locationEvent.Timestamp.Ticks,
                         Latitude = locationEvent.Latitude,
                         Longitude = locationEvent.Longitude
                     };
@@ -1306,7 +1306,7 @@ namespace WelvoTor.CrewNerd
 
                         var sr = strokeQueue.StrokeRate;
 
-                        timeValues.Add(new System.DateTime(((DateTimeOffset)trackEvent.Timestamp).Ticks - ((DateTimeOffset)segmentStartTime).Ticks));
+                        timeValues.Add(new System.DateTime(trackEvent.Timestamp.Ticks - ((DateTimeOffset)segmentStartTime).Ticks));
                         speedValues.Add(UIHelpers.MpsToSpeedUnits(speed));
                         srValues.Add(sr);
                         hrValues.Add(heartRate);
@@ -1409,7 +1409,7 @@ namespace WelvoTor.CrewNerd
                 {
                     var location = new Location("gps")
                     {
-                        Time = (long)locationEvent.Timestamp.Ticks,
+                        Time = locationEvent.Timestamp.Ticks,
                         Latitude = locationEvent.Latitude,
                         Longitude = locationEvent.Longitude
                     };
@@ -1507,7 +1507,7 @@ namespace WelvoTor.CrewNerd
 
                 lastEventTime = trackEvent.Timestamp;
 
-                if ((((trackEvent as StrokeEvent)) is StrokeEvent))
+                if (trackEvent is StrokeEvent)
                 {
                     var strokeEvent = trackEvent as StrokeEvent;
 
@@ -1528,7 +1528,7 @@ namespace WelvoTor.CrewNerd
                         // written as 1250. t and d are likewise in tenths of a second and tenths
                         // of a meter. With no speed yet the pace is 0.
                         point.p = locationQueue.Speed > 0 ? (int)Math.Round(10.0 * (500.0 / locationQueue.Speed)) : 0;  // sec / 500m paddling pace * 10
-                        point.spm = (int)Math.Round((float)strokeQueue.StrokeRate);
+                        point.spm = (int)Math.Round(strokeQueue.StrokeRate);
 
                         // Heart rate is left out of the point when the reading is 0.
                         if (hr != 0)
@@ -1539,7 +1539,7 @@ namespace WelvoTor.CrewNerd
                         data.Add(point);
                     }
                 }
-                else if ((((trackEvent as LocationEvent)) is LocationEvent))
+                else if (trackEvent is LocationEvent)
                 {
                     LocationEvent locationEvent = trackEvent as LocationEvent;
 
@@ -1562,7 +1562,7 @@ namespace WelvoTor.CrewNerd
 
                     lastLocation = location;
                 }
-                else if ((((trackEvent as ControlEvent)) is ControlEvent))
+                else if (trackEvent is ControlEvent)
                 {
                     var controlEvent = trackEvent as ControlEvent;
                     if ((controlEvent.Events & ControlEvents.TimerStart) != 0)
@@ -1586,7 +1586,7 @@ namespace WelvoTor.CrewNerd
 
             foreach (var trackEvent in SegmentEvents)
             {
-                if (trackEvent as LocationEvent is LocationEvent locationEvent)
+                if (trackEvent is LocationEvent locationEvent)
                 {
                     if (timerRunning)
                     {
@@ -1602,7 +1602,7 @@ namespace WelvoTor.CrewNerd
                         }
                     }
                 }
-                else if (trackEvent as ControlEvent is ControlEvent controlEvent)
+                else if (trackEvent is ControlEvent controlEvent)
                 {
                     if ((controlEvent.Events & ControlEvents.TimerStart) != 0)
                     {
@@ -1666,7 +1666,7 @@ namespace WelvoTor.CrewNerd
 
                 lastEventTime = trackEvent.Timestamp;
 
-                if (trackEvent as StrokeEvent is StrokeEvent strokeEvent)
+                if (trackEvent is StrokeEvent strokeEvent)
                 {
                     if (firstStrokeTime == null)
                     {
@@ -1687,10 +1687,10 @@ namespace WelvoTor.CrewNerd
                             strokeCount += strokeEvent.IsDoubleStroke == true ? 2 : 1;
                         }
 
-                        pendingHr = (int)strokeEvent.HeartRate;
+                        pendingHr = strokeEvent.HeartRate;
                         pendingSr = (int)Math.Round((double)strokeQueue.StrokeRate);
-                        pendingCheck = (int)strokeEvent.Check;
-                        pendingBounce = (int)strokeEvent.Bounce;
+                        pendingCheck = strokeEvent.Check;
+                        pendingBounce = strokeEvent.Bounce;
 
                         var strokesPerSec = (double)longStrokeQueue.StrokeRate / 60;
                         var metersPerStroke = pendingSpeed / strokesPerSec;
@@ -1700,7 +1700,7 @@ namespace WelvoTor.CrewNerd
                         pendingMetersPerStroke = (strokeCount < longStrokeQueue.AverageOverStrokes) ? 0.0f : metersPerStroke;
                     }
                 }
-                else if (trackEvent as LocationEvent is LocationEvent locationEvent)
+                else if (trackEvent is LocationEvent locationEvent)
                 {
                     lastLocationTime = locationEvent.Timestamp;
 
@@ -1714,7 +1714,7 @@ namespace WelvoTor.CrewNerd
 
                     var location = new Location("gps")
                     {
-                        Time = (long)locationEvent.Timestamp.Ticks,
+                        Time = locationEvent.Timestamp.Ticks,
                         Latitude = locationEvent.Latitude,
                         Longitude = locationEvent.Longitude
                     };
@@ -1741,7 +1741,7 @@ namespace WelvoTor.CrewNerd
 
                     lastLocation = location;
                 }
-                else if (trackEvent as ControlEvent is ControlEvent controlEvent)
+                else if (trackEvent is ControlEvent controlEvent)
                 {
                     if (controlEvent.Events.HasFlag(ControlEvents.TimerStart))
                     {
@@ -1765,7 +1765,7 @@ namespace WelvoTor.CrewNerd
 
                             // The trackpoint at second zero carries the whole segment's average
                             // rate and heart rate, because no stroke has been processed yet.
-                            pendingSr = (int)Math.Round((float)AvgStrokeRate);
+                            pendingSr = (int)Math.Round(AvgStrokeRate);
                             pendingHr = AvgHR;
 
                             GenerateTrackpoints(tcx, controlEvent.Timestamp, isForStrava);
@@ -1814,7 +1814,7 @@ namespace WelvoTor.CrewNerd
         {
             var culture = CultureInfo.InvariantCulture;
             tcx.AppendLine("          <Trackpoint>");
-            tcx.AppendFormat(culture, "            <Time>{0}</Time>", Practice.FormatXmlTime(((DateTimeOffset)(segmentStartTime + TimeSpan.FromSeconds(nextTrackpointTime))).DateTime, false, true));
+            tcx.AppendFormat(culture, "            <Time>{0}</Time>", Practice.FormatXmlTime((segmentStartTime + TimeSpan.FromSeconds(nextTrackpointTime)).DateTime, false, true));
             tcx.AppendLine();
             nextTrackpointTime++;
 
@@ -1882,7 +1882,7 @@ namespace WelvoTor.CrewNerd
 
             foreach (var trackEvent in SegmentEvents)
             {
-                if (trackEvent as LocationEvent is LocationEvent locationEvent)
+                if (trackEvent is LocationEvent locationEvent)
                 {
                     gpx.AppendFormat(CultureInfo.InvariantCulture, "    <trkpt lat=\"{0}\" lon=\"{1}\">", locationEvent.Latitude, locationEvent.Longitude);
                     gpx.AppendLine();
@@ -1908,7 +1908,7 @@ namespace WelvoTor.CrewNerd
                     }
                     gpx.AppendLine("    </trkpt>");
                 }
-                else if (trackEvent as StrokeEvent is StrokeEvent strokeEvent)
+                else if (trackEvent is StrokeEvent strokeEvent)
                 {
                     if (segmentStartTime == null)
                     {
@@ -1916,9 +1916,9 @@ namespace WelvoTor.CrewNerd
                     }
 
                     strokeQueue.EnqueueStroke((int)Math.Round((strokeEvent.Timestamp - (DateTimeOffset)segmentStartTime).TotalMilliseconds), strokeEvent);
-                    heartRate = (int)strokeEvent.HeartRate;
+                    heartRate = strokeEvent.HeartRate;
                 }
-                else if (trackEvent as ControlEvent is ControlEvent controlEvent)
+                else if (trackEvent is ControlEvent controlEvent)
                 {
                     if ((controlEvent.Events & ControlEvents.TimerStart) != 0)
                     {
@@ -1989,11 +1989,11 @@ namespace WelvoTor.CrewNerd
 
             foreach (var trackEvent in SegmentEvents)
             {
-                if (trackEvent as LocationEvent is LocationEvent locationEvent)
+                if (trackEvent is LocationEvent locationEvent)
                 {
                     var location = new Location("gps")
                     {
-                        Time = (long)locationEvent.Timestamp.Ticks,
+                        Time = locationEvent.Timestamp.Ticks,
                         Latitude = locationEvent.Latitude,
                         Longitude = locationEvent.Longitude
                     };
@@ -2027,7 +2027,7 @@ namespace WelvoTor.CrewNerd
                             pwx.AppendFormat(CultureInfo.InvariantCulture, "<hr>{0}</hr>\n", heartRate);
                         }
                         pwx.AppendFormat(CultureInfo.InvariantCulture, "<spd>{0:F2}</spd>\n", speed);
-                        pwx.AppendFormat(CultureInfo.InvariantCulture, "<cad>{0}</cad>\n", Math.Round((float)strokeQueue.StrokeRate));
+                        pwx.AppendFormat(CultureInfo.InvariantCulture, "<cad>{0}</cad>\n", Math.Round(strokeQueue.StrokeRate));
                         pwx.AppendFormat(CultureInfo.InvariantCulture, "<lat>{0}</lat>\n", location.Latitude);
                         pwx.AppendFormat(CultureInfo.InvariantCulture, "<lon>{0}</lon>\n", location.Longitude);
                         pwx.AppendLine("</sample>");
@@ -2035,7 +2035,7 @@ namespace WelvoTor.CrewNerd
 
                     lastLocation = location;
                 }
-                else if (trackEvent as StrokeEvent is StrokeEvent strokeEvent)
+                else if (trackEvent is StrokeEvent strokeEvent)
                 {
                     if (segmentStartTime == null)
                     {
@@ -2043,9 +2043,9 @@ namespace WelvoTor.CrewNerd
                     }
 
                     strokeQueue.EnqueueStroke((int)Math.Round((strokeEvent.Timestamp - (DateTimeOffset)segmentStartTime).TotalMilliseconds), strokeEvent);
-                    heartRate = (int)strokeEvent.HeartRate;
+                    heartRate = strokeEvent.HeartRate;
                 }
-                else if (trackEvent as ControlEvent is ControlEvent controlEvent)
+                else if (trackEvent is ControlEvent controlEvent)
                 {
                     if ((controlEvent.Events & ControlEvents.TimerStart) != 0)
                     {
@@ -2072,7 +2072,7 @@ namespace WelvoTor.CrewNerd
 
             foreach (var trackEvent in SegmentEvents)
             {
-                if (trackEvent as LocationEvent is LocationEvent locationEvent)
+                if (trackEvent is LocationEvent locationEvent)
                 {
                     // Every element is prefixed with a comma, except the very first one of the
                     // first segment.
@@ -2084,11 +2084,11 @@ namespace WelvoTor.CrewNerd
                     // Subtracting DateTimeOffset values compares instants, so ToLocalTime does not
                     // change the number of seconds since the Unix epoch.
                     var timestamp = Convert.ToInt64(Math.Round((locationEvent.Timestamp.ToLocalTime() - epoch).TotalSeconds));
-                    data.AppendFormat(CultureInfo.InvariantCulture, "[{0},{1},{2},0,{3},{4}]", timestamp, locationEvent.Latitude, locationEvent.Longitude, heartRate, (int)Math.Round((float)strokeQueue.StrokeRate));
+                    data.AppendFormat(CultureInfo.InvariantCulture, "[{0},{1},{2},0,{3},{4}]", timestamp, locationEvent.Latitude, locationEvent.Longitude, heartRate, (int)Math.Round(strokeQueue.StrokeRate));
 
                     firstCoordinates = false;
                 }
-                else if (trackEvent as StrokeEvent is StrokeEvent strokeEvent)
+                else if (trackEvent is StrokeEvent strokeEvent)
                 {
                     if (segmentStartTime == null)
                     {
@@ -2096,7 +2096,7 @@ namespace WelvoTor.CrewNerd
                     }
 
                     strokeQueue.EnqueueStroke((int)Math.Round((strokeEvent.Timestamp - (DateTimeOffset)segmentStartTime).TotalMilliseconds), strokeEvent);
-                    heartRate = (int)strokeEvent.HeartRate;
+                    heartRate = strokeEvent.HeartRate;
                 }
             }
         }
