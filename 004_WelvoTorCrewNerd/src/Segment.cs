@@ -1113,7 +1113,7 @@ namespace WelvoTor.CrewNerd
                 SegmentEvents.Add(new LocationEvent(currentLocation));
                 if (distanceTraveled > minimumMovement)   // this gets rid of a lot of wandering on the screen when standing still
                 {
-                    Distance += (distanceTraveled * 1.0f);
+                    Distance += (distanceTraveled * LocationMonitor.GpsDistanceAdjustment);
                     // AverageSpeed divides by this time, which advances only when movement is
                     // counted.
                     DistanceTime = Timer.ElapsedTime;
@@ -1283,7 +1283,7 @@ namespace WelvoTor.CrewNerd
                     {
                         if (timerRunning)
                         {
-                            distance += location.DistanceTo(lastLocation) * 1.0f;
+                            distance += location.DistanceTo(lastLocation) * LocationMonitor.GpsDistanceAdjustment;
                         }
                     }
 
@@ -1418,7 +1418,7 @@ namespace WelvoTor.CrewNerd
                     {
                         if (timerRunning)
                         {
-                            totalDistance += (location.DistanceTo(lastLocation) * 1.0f);
+                            totalDistance += (location.DistanceTo(lastLocation) * LocationMonitor.GpsDistanceAdjustment);
                         }
                     }
 
@@ -1554,7 +1554,7 @@ namespace WelvoTor.CrewNerd
                     {
                         if (timerRunning)
                         {
-                            distance += location.DistanceTo(lastLocation) * 1.0f;
+                            distance += location.DistanceTo(lastLocation) * LocationMonitor.GpsDistanceAdjustment;
                         }
                     }
 
@@ -1721,7 +1721,7 @@ namespace WelvoTor.CrewNerd
 
                     if(lastLocation != null)
                     {
-                        var distanceDiff = (location.DistanceTo(lastLocation) * 1.0f);
+                        var distanceDiff = (location.DistanceTo(lastLocation) * LocationMonitor.GpsDistanceAdjustment);
                         distance += distanceDiff;
                         // Two distances are kept. pendingDist uses the total, which includes
                         // movement while paused. The average speed uses only running distance.
@@ -2002,7 +2002,7 @@ namespace WelvoTor.CrewNerd
                     {
                         if (timerRunning)
                         {
-                            distance += (location.DistanceTo(lastLocation) * 1.0f);
+                            distance += (location.DistanceTo(lastLocation) * LocationMonitor.GpsDistanceAdjustment);
                         }
                     }
 
