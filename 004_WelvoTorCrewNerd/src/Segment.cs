@@ -399,15 +399,15 @@ namespace WelvoTor.CrewNerd
             {
                 if (firstTimedLocation == null)
                 {
-                    // This local shadows the field. FirstTimedLocation is the first fix after a
-                    // TimerStart. Once found it is cached. If none exists it stays null, and the
-                    // events are scanned again on each read.
-                    var hasStarted = false;
+                    // FirstTimedLocation is the first fix after a TimerStart. Once found it is
+                    // cached. If none exists it stays null, and the events are scanned again on
+                    // each read.
+                    var timerRunning = false;
                     foreach (var trackEvent in SegmentEvents)
                     {
                         if (trackEvent is LocationEvent locationEvent)
                         {
-                            if (hasStarted)
+                            if (timerRunning)
                             {
                                 firstTimedLocation = new Location("gps")
                                 {
@@ -423,11 +423,11 @@ namespace WelvoTor.CrewNerd
                             var controlEvent = trackEvent as ControlEvent;
                             if ((controlEvent.Events & ControlEvents.TimerStart) != 0)
                             {
-                                hasStarted = true;
+                                timerRunning = true;
                             }
                             else if ((controlEvent.Events & ControlEvents.TimerStop) != 0)
                             {
-                                hasStarted = false;
+                                timerRunning = false;
                             }
                         }
                     }
@@ -604,12 +604,12 @@ namespace WelvoTor.CrewNerd
             {
                 if (lastTimedLocation == null)
                 {
-                    var hasStarted = false;
+                    var timerRunning = false;
                     foreach (var trackEvent in SegmentEvents)
                     {
                         if (trackEvent is LocationEvent locationEvent)
                         {
-                            if (hasStarted)
+                            if (timerRunning)
                             {
                                 lastTimedLocation = new Location("gps")
                                 {
@@ -624,11 +624,11 @@ namespace WelvoTor.CrewNerd
                             var controlEvent = trackEvent as ControlEvent;
                             if ((controlEvent.Events & ControlEvents.TimerStart) != 0)
                             {
-                                hasStarted = true;
+                                timerRunning = true;
                             }
                             else if ((controlEvent.Events & ControlEvents.TimerStop) != 0)
                             {
-                                hasStarted = false;
+                                timerRunning = false;
                             }
                         }
                     }
