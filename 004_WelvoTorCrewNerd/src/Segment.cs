@@ -200,7 +200,7 @@ namespace WelvoTor.CrewNerd
                     return 0;
                 }
 
-                return (float)(((float)StrokeCount) / Timer.ElapsedTime.TotalMinutes);
+                return (float)(StrokeCount / Timer.ElapsedTime.TotalMinutes);
             }
         }
 
@@ -682,7 +682,7 @@ namespace WelvoTor.CrewNerd
                     var metersPerStroke = speedMps / strokesPerSec; // meters/stroke
                     // Rounds to the nearest 0.05. For example, 8.437 becomes (int)169.24 / 20 =
                     // 8.45.
-                    metersPerStroke = (float)(int)(metersPerStroke * 20 + 0.5) / 20.0;
+                    metersPerStroke = (int)(metersPerStroke * 20 + 0.5) / 20.0;
                     if (metersPerStroke < 0)
                     {
                         return "---";

@@ -747,7 +747,7 @@ namespace WelvoTor.CrewNerd
 	        // used.
 	        if (ev.StrokeRate != null)
 	        {
-	            EnqueueVaakaStroke(strokeTime, (float) ev.StrokeRate.Value);
+	            EnqueueVaakaStroke(strokeTime, ev.StrokeRate.Value);
 	        }
 	        else
 	        {

@@ -9,7 +9,7 @@ namespace WelvoTor.CrewNerd.Converters
 	{
 		static public string Convert(TimeSpan value)
 		{
-			return (string)ElapsedTimeToString.Converter.Convert((object)value, typeof(string), null, CultureInfo.CurrentCulture);
+			return (string)ElapsedTimeToString.Converter.Convert(value, typeof(string), null, CultureInfo.CurrentCulture);
 		}
 
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)

@@ -10,7 +10,7 @@ namespace WelvoTor.CrewNerd.Converters
 	{
 		static public string Convert(float value)
 		{
-			return (string)SpeedToVelocityString.Converter.Convert((object)value, typeof(string), null, CultureInfo.CurrentCulture);
+			return (string)SpeedToVelocityString.Converter.Convert(value, typeof(string), null, CultureInfo.CurrentCulture);
 		}
 
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)

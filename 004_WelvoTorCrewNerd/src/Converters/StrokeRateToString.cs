@@ -10,7 +10,7 @@ namespace WelvoTor.CrewNerd.Converters
 	{
 		static public string Convert(float value)
 		{
-			return (string)StrokeRateToString.Converter.Convert((object)value, typeof(string), null, CultureInfo.CurrentCulture);
+			return (string)StrokeRateToString.Converter.Convert(value, typeof(string), null, CultureInfo.CurrentCulture);
 		}
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
