@@ -153,7 +153,7 @@ namespace WelvoTor.CrewNerd
 				| (cbTCX.Checked ? (int)ExportFormats.TCX : 0)
 				| (cbSummaryCSV.Checked ? (int)ExportFormats.SummaryCSV : 0)
 				| (cbDetailCSV.Checked ? (int)ExportFormats.DetailCSV : 0));
-			btnExport.Enabled = (int)formats != 0;
+			btnExport.Enabled = formats != 0;
 			Model.Instance.Settings.ExportFormats = formats;
 		}
 
